@@ -1,0 +1,7 @@
+namespace EasyCore
+{ 
+    /// <summary>
+    /// Lets code check whether the map view is currently shown.
+    /// </summary>
+    public delegate bool MapViewVisible();
+}

@@ -1,0 +1,144 @@
+using System;
+using System.Collections.Generic;
+
+using Android.App;
+using Android.OS;
+using Android.Widget;
+using Android.Util;
+using Android.Text;
+using Android.Graphics;
+
+using EasyCore;
+using Convert = EasyCore.Convert;
+
+
+namespace EasyCockpitAndroid
+{
+	[Activity(Label = "E6B Calculator")]			
+	public class E6BCalculator : DialogViewController
+		{
+		private EntryElement _oatElement;
+		private EntryElement _altitudeElement;
+		private StringElement _densityAltitudeElement;
+		private EntryElement _iasElement;
+		private StringElement _tasElement;
+		private EntryElement _headingElement;
+		private StringElement _windsAloftElement;
+		
+		private double _groundSpeed;
+		private double _groundTrackMagnetic;
+		private double _groundTrackTrue;		
+		private double _gpsAltitude;		
+		private double _magneticVariation;
+		private string _speedUnits;
+		private string _altUnits;
+		
+		                       
+		protected override List<Element> GetElements()
+			{
+			_groundSpeed = MotionData.Instance().GroundSpeed;
+			_groundTrackMagnetic = MotionData.Instance().MagneticTrack;
+			_groundTrackTrue = MotionData.Instance().TrueTrack;
+			_gpsAltitude = MotionData.Instance().Altitude;
+			_magneticVariation = MotionData.Instance().MagneticVariation;
+			
+			Settings settings = Settings.GetInstance();
+			string tempUnits = settings.TemperatureUnitDescription(settings.UserTemperatureUnits, true);
+			_altUnits = settings.AltitudeUnitDescription(settings.UserAltitudeUnits, true);
+			_speedUnits = settings.SpeedUnitDescription(settings.UserSpeedUnits, true);
+						
+			double initialTemp = Convert.BaseUnitsToUserUnits(Settings.UnitCategory.eTemperature, FlightCalculator.ISATemp(_gpsAltitude));
+			string initialTempDivert = initialTemp.ToString("0.");
+			string initialAlt = Convert.BaseUnitsToUserUnits(Settings.UnitCategory.eHeight, _gpsAltitude).ToString("0.");
+			
+			double cockpitIAS = Convert.BaseUnitsToUserUnits(Settings.UnitCategory.eSpeed, FlightCalculator.IndicatedAirspeed(_groundSpeed, _gpsAltitude));
+			string initialIAS = cockpitIAS.ToString("0.");
+			string initialHeading = _groundTrackMagnetic.ToString("0.");
+			
+			InputTypes sigNumInput = InputTypes.ClassNumber | InputTypes.NumberFlagSigned;			
+			InputTypes numInput = InputTypes.ClassNumber;	
+
+			_oatElement = new EntryElement(CaptionWithUnits("OAT", tempUnits), initialTempDivert, sigNumInput);
+			_altitudeElement = new EntryElement(CaptionWithUnits("Pressure Altitude", _altUnits), initialAlt, sigNumInput);
+			_densityAltitudeElement = new StringElement("Density Altitude", initialAlt, null, false, Color.Blue);			
+			_iasElement = new EntryElement(CaptionWithUnits("IAS", _speedUnits), initialIAS, numInput);
+			_tasElement = new StringElement("TAS", initialIAS, null, false, Color.Blue);		
+			_headingElement = new EntryElement("Aircraft Heading", initialHeading, numInput);
+			
+			_windsAloftElement = new StringElement("Winds Aloft", string.Empty, null, false, Color.Blue);
+			
+			_oatElement.ValueChanged += InputsChanged;
+			_altitudeElement.ValueChanged += InputsChanged;
+			_iasElement.ValueChanged += InputsChanged;
+			_headingElement.ValueChanged += InputsChanged;
+			
+			InputsChanged();
+			
+			List<Element> rows = new List<Element>()
+				{
+				_oatElement, 
+				_altitudeElement, 
+				_densityAltitudeElement, 
+				_iasElement, 
+				_tasElement,
+				_headingElement,
+				_windsAloftElement
+				};
+				
+			return rows;
+			}
+			
+		private string CaptionWithUnits(string caption, string units)
+			{
+			return string.Format("{0} ({1})", caption, units);
+			}
+			
+		
+		private void InputsChanged ()
+			{
+			bool validInput = true;
+			double oatDivert = 0.0;
+			double altitude = 0.0;
+			double ias = 0.0;
+			double heading = 0.0;
+			try 
+				{
+				oatDivert = Double.Parse(_oatElement.Value);
+				altitude = Double.Parse(_altitudeElement.Value);
+				ias = Double.Parse(_iasElement.Value);
+				heading = Double.Parse(_headingElement.Value);
+
+				oatDivert = Convert.UserUnitsToBaseUnits(Settings.UnitCategory.eTemperature, oatDivert);
+				altitude = Convert.UserUnitsToBaseUnits(Settings.UnitCategory.eHeight, altitude);
+				ias = Convert.UserUnitsToBaseUnits(Settings.UnitCategory.eSpeed, ias);
+				}
+			catch (FormatException)
+				{
+				validInput = false;
+				}
+				
+			if (validInput)
+				{
+				double densityAltitude = FlightCalculator.DensityAltitude(altitude, oatDivert );
+				double tas = FlightCalculator.TrueAirspeed(ias, densityAltitude );
+				double magneticAclift = GeomUtils.AngularAddition(heading, _magneticVariation);
+				double windSpeed = FlightCalculator.WindSpeed(_groundSpeed, tas, _groundTrackTrue, magneticAclift );
+				double windDir = FlightCalculator.WindDirection(_groundSpeed, tas, _groundTrackTrue, magneticAclift );
+				
+				string daSet = Convert.BaseUnitsToUserUnits(Settings.UnitCategory.eHeight, densityAltitude).ToString("0.");
+				_densityAltitudeElement.Value = daSet + _altUnits;
+				string tasSet = Convert.BaseUnitsToUserUnits(Settings.UnitCategory.eSpeed, tas).ToString("0.");
+				_tasElement.Value = tasSet + _speedUnits;
+				int windDirUnrounded = (int)(System.Math.Round(windDir));
+				int windSpeedUnrounded = (int)(System.Math.Round(Convert.BaseUnitsToUserUnits(Settings.UnitCategory.eSpeed, windSpeed)));
+				_windsAloftElement.Value = string.Format("{0}° - {1}{2}", windDirUnrounded, windSpeedUnrounded, _speedUnits); 
+				}
+			else
+				{
+				_densityAltitudeElement.Value = "-----";
+				_tasElement.Value = "---";
+				_windsAloftElement.Value = "--- ---";
+				}
+			}
+		}
+}
