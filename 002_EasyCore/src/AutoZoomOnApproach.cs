@@ -24,11 +24,11 @@ namespace EasyCore
 			// From: 2002 NASA VMS DR Final
 			_autoZoomSettings = new AutoZoomParams[]
             {
-                new AutoZoomParams(DestinationRange:3.9, DisplayRange:4.0),
-                new AutoZoomParams(DestinationRange:5.8, DisplayRange:6.0),
-                new AutoZoomParams(DestinationRange:9.5, DisplayRange:10.0),
-                new AutoZoomParams(DestinationRange:19.0, DisplayRange:20.0),
-                new AutoZoomParams(DestinationRange:38.0, DisplayRange:40.0),
+                new AutoZoomParams(destinationRange:3.9, displayRange:4.0),
+                new AutoZoomParams(destinationRange:5.8, displayRange:6.0),
+                new AutoZoomParams(destinationRange:9.5, displayRange:10.0),
+                new AutoZoomParams(destinationRange:19.0, displayRange:20.0),
+                new AutoZoomParams(destinationRange:38.0, displayRange:40.0),
                 new AutoZoomParams(57.0, 60.0),
             };
 			MotionData.Instance().NotifyEvent += ProcessUpdate;

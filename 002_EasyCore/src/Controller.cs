@@ -103,7 +103,7 @@ namespace EasyCore
 				{
 					// Rounded to the nearest whole range, so 19.5 counts as 20.
 					int displayRange = (int)(settings.DisplayRange + 0.5);
-					if (settings.DeviceType == DeviceTypes.Device_Desktop)
+					if (settings.DeviceType == Settings.DeviceTypes.TABLET)
 					{
 						if (displayRange >= 20)
 						{

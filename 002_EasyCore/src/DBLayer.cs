@@ -82,7 +82,6 @@ namespace EasyCore
                 case EasyCore.LayerType.ParaHang:
                     _mapConnection = _parentMap.DBConnectionNav;
                     break;
-                case EasyCore.LayerType.AirspaceAIAA:
                 case EasyCore.LayerType.AirspaceATZ:
                 case EasyCore.LayerType.AirspaceCTA:
                 case EasyCore.LayerType.AirspaceCTR:

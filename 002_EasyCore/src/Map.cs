@@ -567,7 +567,7 @@ namespace EasyCore {
 			
 			// Only airborne mode rotates the map to the true track. Other modes leave
 			// trackingAngle at 0, which is north up.
-			if(settings.CurrentDisplayMode == EasyCoreDisplayModeEnum.AIRBORNE) {		// Current (OSD style)
+			if(settings.CurrentDisplayMode == Settings.DisplayMode.TRACK_UP) {		// Current (OSD style)
 				trackingAngle = motionData.TrueTrack;
 			}
 
@@ -583,7 +583,7 @@ namespace EasyCore {
 			_projection.ViewHeightInDegrees = viewHeightInDegrees;
 			// Outside airborne mode the forward factor is fixed at 0.5, which centres the view
 			// point vertically.
-			_projection.ForwardRangeFactor = settings.CurrentDisplayMode == EasyCoreDisplayModeEnum.AIRBORNE ? settings.ForwardRangePercentage : 0.5;
+			_projection.ForwardRangeFactor = settings.CurrentDisplayMode == Settings.DisplayMode.TRACK_UP ? settings.ForwardRangePercentage : 0.5;
 			_projection.ViewWidthHeightRatio = this._aspectRatio;
 
 			// Find the min and max point of the view...

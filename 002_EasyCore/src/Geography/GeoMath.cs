@@ -118,7 +118,7 @@ namespace EasyCore.Geography
 
             u = fmod(u, 2 * Math.PI);
 
-            // We now convert into degrees between 180 and - 180
+            // We now convert into degrees between 0 and 360
             u = GeomUtils.AngularAddition(Convert.RadiansToDegrees(u), 0.0);
 
             return u;

@@ -43,12 +43,6 @@ namespace EasyCore.LRUQueues
 
 
 
-    struct QueueElement
-    {
-      internal QueuedContainer _queuedContainer;           // reference to data
-      internal uint _previousElementIndex; // Previous
-      internal uint _nextElementIndex;     // Next
-    };
 
 
   public static class LRUQueue

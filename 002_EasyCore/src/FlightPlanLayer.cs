@@ -1,0 +1,51 @@
+using EasyCore.Geography;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace EasyCore
+{
+    /// <summary>
+    /// Draws the flight plan: the route line through the first sub-renderer of the layer's
+    /// MultiRenderer and the waypoints through its MultiFeaturePointRenderer.
+    /// </summary>
+    public class FlightPlanLayer : ILayer
+    {
+        protected Map _parentMap;
+        public FlightPlanLayer(LayerType layerType, Map parentMap)
+        {
+            LayerType = layerType;
+            _parentMap = parentMap;
+            Settings.GetInstance().SettingsChangeEvent += HandleSettingsChangeEvent;
+        }
+
+        private void HandleSettingsChangeEvent(Settings settings)
+        {
+            Visible = settings.LayerVisible(LayerType);
+        }
+
+        public LayerType LayerType { set; get; }
+
+        public ShapeType ShapeType
+        {
+            get
+            {
+                return ShapeType.POLYLINE;
+            }
+        }
+
+        public bool Visible { set; get; }
+
+        public void Draw(GeoRect clipRect)
+        {
+            List<FlightPlanWayPoint> wayPoints = FlightPlan.Instance().WayPointList;
+            if (wayPoints.Count == 0)
+            {
+                return;
+            }
+            ((Renderer as MultiRenderer).RendererAt(1) as MultiFeaturePointRenderer).SetMultiFeatures(wayPoints);
+            Renderer.Render(new TrackFeature(wayPoints.Select(w => w.Position).ToList()));
+        }
+
+        public IRenderer Renderer { set; get; }
+    }
+}
