@@ -5,6 +5,7 @@ using AndroidPaint = Android.Graphics.Paint;
 using AndroidCanvas = Android.Graphics.Canvas;
 using AndroidColor = Android.Graphics.Color;
 using AndroidPath = Android.Graphics.Path;
+using Convert = EasyCore.Convert;
 
 namespace Canvas2DRenderer
 

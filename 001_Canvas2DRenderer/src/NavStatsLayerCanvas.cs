@@ -427,7 +427,7 @@ namespace Canvas2DRenderer
 					double radial = obiRadialInfo.Radial + obiRadialInfo.FeatureMagneticDeclination;
 
 					// Add 180 if its an inbound radial
-					if (obiRadialInfo.OBIRadialType == OBIRadialType.INBOUND)
+					if (obiRadialInfo.OBIRadialType == OBIRadialType.OBIRadialTrackTp)
 						radial += 180.0;
 
 					GeoPoint wp = new GeoPoint(watchedWP.Lon, watchedWP.Lat);

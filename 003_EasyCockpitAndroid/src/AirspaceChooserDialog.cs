@@ -15,7 +15,7 @@ namespace EasyCockpitAndroid
         /// is the point measured from FromPt.
         /// </summary>
         public static IEnumerable<Tuple<IFeature, GeoPoint>> Airspaces = null;
-        public static GeoPoint FromPt = null;
+        public static GeoPoint FromPt = default;
         public static int SelectedIndex;
 
         protected override List<Element> GetElements()

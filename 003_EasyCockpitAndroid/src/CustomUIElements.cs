@@ -167,16 +167,16 @@ namespace EasyCockpitAndroid
                 // it had before.
                 switch (MotionData.Instance().SignalStatus)
                 {
-                    case MotionData.SignalStatusID.GOOD:
+                    case MotionData.SignalStatusID.OKAY:
                         // Invisible rather than Gone keeps the indicator's space in the layout, so
                         // nearby views do not move when the fix comes and goes.
                         _gpsStatusIndicator.Visibility = ViewStates.Invisible;
                         break;
-                    case MotionData.SignalStatusID.NO_GPS_FIX:
+                    case MotionData.SignalStatusID.NO_GPSDATA:
                         _gpsStatusIndicator.Text = "No GPS Data";
                         _gpsStatusIndicator.Visibility = ViewStates.Visible;
                         break;
-                    case MotionData.SignalStatusID.NO_GPS_FIX_MSL:
+                    case MotionData.SignalStatusID.NO_GPSFIX:
                         _gpsStatusIndicator.Text = "No GPS Fix";
                         _gpsStatusIndicator.Visibility = ViewStates.Visible;
                         break;

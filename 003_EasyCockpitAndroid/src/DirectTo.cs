@@ -9,7 +9,6 @@ using Android.Widget;
 using Android.Content;
 using Android.Graphics.Drawables;
 using EasyCore;
-using EasyCore.Canvas;
 using EasyCore.Geography;
 
 namespace EasyCockpitAndroid

@@ -40,7 +40,7 @@ namespace EasyCockpitAndroid
 			Settings settings = Settings.GetInstance ();
 			
 			double distance = AviationForumla.GreatCircleDistance(actualPosition, new GeoPoint(feature.Lon, feature.Lat));
-            double converted = Convert.BaseUnitsToUserUnits(Settings.UnitCategory.eDistance, distance);
+            double converted = Convert.BaseUnitsToUserUnits(Settings.UnitCategory.Distance, distance);
             string converteddist = settings.DistanceUnitDescription(settings.UserDistanceUnits, true);
             string dist = string.Format ("{0:F0}{1}", converted, converteddist);
 			

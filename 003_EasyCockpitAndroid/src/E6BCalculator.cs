@@ -47,11 +47,11 @@ namespace EasyCockpitAndroid
 			_altUnits = settings.AltitudeUnitDescription(settings.UserAltitudeUnits, true);
 			_speedUnits = settings.SpeedUnitDescription(settings.UserSpeedUnits, true);
 						
-			double initialTemp = Convert.BaseUnitsToUserUnits(Settings.UnitCategory.eTemperature, FlightCalculator.ISATemp(_gpsAltitude));
+			double initialTemp = Convert.BaseUnitsToUserUnits(Settings.UnitCategory.Temperature, FlightCalculator.ISATemp(_gpsAltitude));
 			string initialTempDivert = initialTemp.ToString("0.");
-			string initialAlt = Convert.BaseUnitsToUserUnits(Settings.UnitCategory.eHeight, _gpsAltitude).ToString("0.");
+			string initialAlt = Convert.BaseUnitsToUserUnits(Settings.UnitCategory.Altitude, _gpsAltitude).ToString("0.");
 			
-			double cockpitIAS = Convert.BaseUnitsToUserUnits(Settings.UnitCategory.eSpeed, FlightCalculator.IndicatedAirspeed(_groundSpeed, _gpsAltitude));
+			double cockpitIAS = Convert.BaseUnitsToUserUnits(Settings.UnitCategory.Speed, FlightCalculator.IndicatedAirspeed(_groundSpeed, _gpsAltitude));
 			string initialIAS = cockpitIAS.ToString("0.");
 			string initialHeading = _groundTrackMagnetic.ToString("0.");
 			
@@ -108,9 +108,9 @@ namespace EasyCockpitAndroid
 				ias = Double.Parse(_iasElement.Value);
 				heading = Double.Parse(_headingElement.Value);
 
-				oatDivert = Convert.UserUnitsToBaseUnits(Settings.UnitCategory.eTemperature, oatDivert);
-				altitude = Convert.UserUnitsToBaseUnits(Settings.UnitCategory.eHeight, altitude);
-				ias = Convert.UserUnitsToBaseUnits(Settings.UnitCategory.eSpeed, ias);
+				oatDivert = Convert.UserUnitsToBaseUnits(Settings.UnitCategory.Temperature, oatDivert);
+				altitude = Convert.UserUnitsToBaseUnits(Settings.UnitCategory.Altitude, altitude);
+				ias = Convert.UserUnitsToBaseUnits(Settings.UnitCategory.Speed, ias);
 				}
 			catch (FormatException)
 				{
@@ -125,12 +125,12 @@ namespace EasyCockpitAndroid
 				double windSpeed = FlightCalculator.WindSpeed(_groundSpeed, tas, _groundTrackTrue, magneticAclift );
 				double windDir = FlightCalculator.WindDirection(_groundSpeed, tas, _groundTrackTrue, magneticAclift );
 				
-				string daSet = Convert.BaseUnitsToUserUnits(Settings.UnitCategory.eHeight, densityAltitude).ToString("0.");
+				string daSet = Convert.BaseUnitsToUserUnits(Settings.UnitCategory.Altitude, densityAltitude).ToString("0.");
 				_densityAltitudeElement.Value = daSet + _altUnits;
-				string tasSet = Convert.BaseUnitsToUserUnits(Settings.UnitCategory.eSpeed, tas).ToString("0.");
+				string tasSet = Convert.BaseUnitsToUserUnits(Settings.UnitCategory.Speed, tas).ToString("0.");
 				_tasElement.Value = tasSet + _speedUnits;
 				int windDirUnrounded = (int)(System.Math.Round(windDir));
-				int windSpeedUnrounded = (int)(System.Math.Round(Convert.BaseUnitsToUserUnits(Settings.UnitCategory.eSpeed, windSpeed)));
+				int windSpeedUnrounded = (int)(System.Math.Round(Convert.BaseUnitsToUserUnits(Settings.UnitCategory.Speed, windSpeed)));
 				_windsAloftElement.Value = string.Format("{0}° - {1}{2}", windDirUnrounded, windSpeedUnrounded, _speedUnits); 
 				}
 			else

@@ -17,6 +17,7 @@ using AndroidX.Core.Content;
 
 namespace EasyCockpitAndroid
 {
+    [Application]
     public class EasyCockpitApp : Application
     {
         /// <summary>

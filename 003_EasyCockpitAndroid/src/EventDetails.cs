@@ -9,7 +9,6 @@ using Android.Views;
 using Java.Text;
 using Java.Util;
 
-using Webkit;
 using Android.Webkit;
 
 using EasyCore;

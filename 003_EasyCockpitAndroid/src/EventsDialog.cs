@@ -15,7 +15,6 @@ using Android.Graphics;
 using Android.Graphics.Drawables;
 
 using EasyCore;
-using Webkit;
 
 
 namespace EasyCockpitAndroid

@@ -29,13 +29,13 @@ namespace EasyCockpitAndroid
             // The call order fixes the section order on screen. Traffic comes first and the
             // forecast comes last.
             AddADSBTrafficFeatures(elements);
-            AddFeatures(elements, EasyCore.LayerType.DBFeatures, "Airfields", true);
-            AddFeatures(elements, EasyCore.LayerType.Heliports, "Helipads", false);
-            AddFeatures(elements, EasyCore.LayerType.NDBBeacons | EasyCore.LayerType.VFRReportingPoints | EasyCore.LayerType.IFRReportingPoints | EasyCore.LayerType.DMEBeacons | EasyCore.LayerType.VOR | EasyCore.LayerType.UserNavAids, "Navigational Aids", false);
-            AddFeatures(elements, EasyCore.LayerType.UserDefinedPoints, "User Defined Points", false);
+            AddFeatures(elements, EasyCore.LayerType.AirfieldsMinusHelipads, "Airfields", true);
+            AddFeatures(elements, EasyCore.LayerType.AirfieldHelipad, "Helipads", false);
+            AddFeatures(elements, EasyCore.LayerType.NDB | EasyCore.LayerType.ReportingPointVFR | EasyCore.LayerType.ReportingPoint | EasyCore.LayerType.VORDME | EasyCore.LayerType.VOR | EasyCore.LayerType.UserWaypoints, "Navigational Aids", false);
+            AddFeatures(elements, EasyCore.LayerType.RubberBandUserWaypoints, "User Defined Points", false);
             AddFeatures(elements, EasyCore.LayerType.Airspaces, "Airspaces", false);
-            AddFeatures(elements, EasyCore.LayerType.Webcams, "Webcams", false);
-            AddFeatures(elements, EasyCore.LayerType.ParaglidingPoints, "Para/Hang Points", false);
+            AddFeatures(elements, EasyCore.LayerType.WebCams, "Webcams", false);
+            AddFeatures(elements, EasyCore.LayerType.ParaHang, "Para/Hang Points", false);
             AddWeatherForecastFeatures(elements);
 
             return elements;
@@ -55,7 +55,7 @@ namespace EasyCockpitAndroid
                     string name;
                     // Webcams and paragliding points are listed by Name. Other kinds use ID and
                     // name when fullName is set, otherwise Label.
-                    if ((feature.LayerType == LayerType.Webcams) || (feature.LayerType == LayerType.ParaglidingPoints))
+                    if ((feature.LayerType == LayerType.WebCams) || (feature.LayerType == LayerType.ParaHang))
                     {
                         name = feature.Name;
                     }
@@ -67,7 +67,7 @@ namespace EasyCockpitAndroid
                     StringElement featureElement;
                     // Paragliding points get no tap handler, so they are listed but cannot be
                     // selected.
-                    if (feature.LayerType != LayerType.ParaglidingPoints)
+                    if (feature.LayerType != LayerType.ParaHang)
                     {
                         featureElement = new StringElement(name, QuickInfo(feature), delegate
                         {
@@ -105,25 +105,25 @@ namespace EasyCockpitAndroid
             // below sets it.
             switch (feature.LayerType)
             {
-                case LayerType.NDBBeacons:
+                case LayerType.NDB:
                 case LayerType.VOR:
-                case LayerType.DMEBeacons:
+                case LayerType.VORDME:
                     {
                         info = BeaconInfo(feature);
                         break;
                     }
-                case LayerType.VFRReportingPoints:
+                case LayerType.ReportingPointVFR:
                     {
                         info = "VFR Reporting Point";
                         break;
                     }
-                case LayerType.IFRReportingPoints:
+                case LayerType.ReportingPoint:
                     {
                         info = "IFR Reporting Point";
                         break;
                     }
 
-                case LayerType.UserNavAids:
+                case LayerType.UserWaypoints:
                     {
                         if (feature.Name != feature.Label && feature.Name.Length > 0)
                         {
@@ -136,12 +136,12 @@ namespace EasyCockpitAndroid
 
                         break;
                     }
-                case LayerType.Webcams:
+                case LayerType.WebCams:
                     {
                         info = "Webcam";
                         break;
                     }
-                case LayerType.UserDefinedPoints:
+                case LayerType.RubberBandUserWaypoints:
                     {
                         info = "RubberBanding User Point";
                         break;
@@ -150,7 +150,7 @@ namespace EasyCockpitAndroid
 
             // These flag tests run after the switch and override whatever it set. The airfield and
             // heliport branch always replaces info, even when no runway data exists.
-            if ((feature.LayerType & (LayerType.ParaglidingPoints)) != 0)
+            if ((feature.LayerType & (LayerType.ParaHang)) != 0)
             {
                 if (dbFeature != null)
                 {
@@ -166,7 +166,7 @@ namespace EasyCockpitAndroid
                 }
             }
 
-            if ((feature.LayerType & (LayerType.DBFeatures | LayerType.Heliports)) != 0)
+            if ((feature.LayerType & (LayerType.AirfieldsMinusHelipads | LayerType.AirfieldHelipad)) != 0)
             {
                 string runwayMessage = "";
                 if (dbFeature != null)
@@ -192,13 +192,13 @@ namespace EasyCockpitAndroid
             string radioType = "";
             switch (feature.LayerType)
             {
-                case LayerType.NDBBeacons:
+                case LayerType.NDB:
                     radioType = "NDB";
                     break;
                 case LayerType.VOR:
                     radioType = "VOR";
                     break;
-                case LayerType.DMEBeacons:
+                case LayerType.VORDME:
                     radioType = "VOR/DME";
                     break;
             }

@@ -35,7 +35,7 @@ namespace EasyCockpitAndroid
         {
             // Airfields, heliports and reporting points are titled by ID and name together; every
             // other kind uses its Label alone.
-            if ((Feature.LayerType & (LayerType.Airfields | LayerType.Heliports | LayerType.VFRReportingPoints | LayerType.IFRReportingPoints)) != 0)
+            if ((Feature.LayerType & (LayerType.Airfields | LayerType.AirfieldHelipad | LayerType.ReportingPointVFR | LayerType.ReportingPoint)) != 0)
                 Title = Feature.ID + " - " + Feature.Name;
             else
                 Title = Feature.Label;
@@ -52,7 +52,7 @@ namespace EasyCockpitAndroid
             };
             // An abeam point is offered only for reporting points. No other layer type gets this
             // row.
-            if ((Feature.LayerType & (LayerType.IFRReportingPoints | LayerType.VFRReportingPoints)) != 0)
+            if ((Feature.LayerType & (LayerType.ReportingPoint | LayerType.ReportingPointVFR)) != 0)
                 elements.Add(new StringElement(Resources.GetString(Resource.String.qi_AddAbeam), OnAddAbeamPoint));
             elements.AddRange(new List<Element>
             {
@@ -66,7 +66,7 @@ namespace EasyCockpitAndroid
 
             // The weather row appears only when the local TAF or METAR files hold at least one
             // report for this feature's ID.
-            if ((Feature.LayerType & (LayerType.Airfields | LayerType.Heliports)) != 0)
+            if ((Feature.LayerType & (LayerType.Airfields | LayerType.AirfieldHelipad)) != 0)
             {
                 var tafs = TafMetars.GetTafMetar(LocalFileStore.Instance().FilePath("EasyWeather/TAFs.aspx"), Feature.ID);
                 var metars = TafMetars.GetTafMetar(LocalFileStore.Instance().FilePath("EasyWeather/METARs.aspx"), Feature.ID);
@@ -83,7 +83,7 @@ namespace EasyCockpitAndroid
 
             // Runway details need the full database record. They are shown only when both
             // direction and length are present.
-            if ((Feature.LayerType & (LayerType.Airfields | LayerType.Heliports)) != 0)
+            if ((Feature.LayerType & (LayerType.Airfields | LayerType.AirfieldHelipad)) != 0)
             {
                 DBFeature dbFeature = Feature as DBFeature;
                 if (dbFeature != null)
@@ -155,7 +155,7 @@ namespace EasyCockpitAndroid
             {
                 var eta = Utils.CalculateETA(
                     distance / motionData.GroundSpeed,
-                    Utils.TimeResolution.Minutes);
+                    Utils.TimeResolution.HoursMinutes);
 
                 _etaElement.Value = String.Format("{0:D2}:{1:D2}", eta.Hour, eta.Minute);
             }

@@ -23,10 +23,10 @@ namespace EasyCockpitAndroid
 
             // Phones get fewer nav stat rows. The array size fixed here bounds both the build loop
             // and the update loop.
-            int numNavStatsElements = Settings.GetInstance().DeviceType == Settings.DeviceTypes.Phone ? 4 : 6;
+            int numNavStatsElements = Settings.GetInstance().DeviceType == Settings.DeviceTypes.PHONE ? 4 : 6;
             _navStats = new StringElement[numNavStatsElements];
 
-            RegisterForContextMenu(FindViewById<ListView>(Resource.Id.elements));
+            RegisterForContextMenu(FindViewById<ListView>(Resource.Id.ListView));
 
             elements.Add(new FlightLogElement("Waypt", "Dist", "GS", "DTK", "ETE", "ETA", "Frequency") { Bold = true });
             foreach (FlightPlanWayPoint wayPoint in FlightPlan.Instance().WayPoints())
@@ -136,9 +136,9 @@ namespace EasyCockpitAndroid
                     // example, 1234.56 shows as "1235" and 12.34 shows as "12.3".
                     string rangeText = string.Format(rangeUserUnits >= 1000 ? "{0:F0}" : "{0:F1}", rangeUserUnits);
                     string groundSpeedText = string.Format("{0:F0}", Convert.BaseUnitsToUserUnits(Settings.UnitCategory.Speed, motionData.GroundSpeed));
-                    string eteText = Utils.FormatTimeInterval(flightPlan.GetETEToNextWaypoint(), Utils.TimeResolution.Minutes, true);
+                    string eteText = Utils.FormatTimeInterval(flightPlan.GetETEToNextWaypoint(), Utils.TimeResolution.HoursMinutes, true);
 
-                    DateTime eta = Utils.CalculateETA(flightPlan.GetETEToNextWaypoint(), Utils.TimeResolution.Minutes);
+                    DateTime eta = Utils.CalculateETA(flightPlan.GetETEToNextWaypoint(), Utils.TimeResolution.HoursMinutes);
                     string plannedWaypointPassingTime = string.Format("{0:D2}:{1:D2}", eta.Hour, eta.Minute);
                     // The totals start here rather than adding to earlier rows, so they cover only
                     // what is still to fly. Legs before the next waypoint are already flown and
@@ -160,12 +160,12 @@ namespace EasyCockpitAndroid
                     double eteHours = legInfo.Range / groundSpeed;
                     totalETEhours += eteHours;
                     totalRangeUserUnits += rangeUserUnits;
-                    string eteText = Utils.FormatTimeInterval(eteHours, Utils.TimeResolution.Minutes, true);
+                    string eteText = Utils.FormatTimeInterval(eteHours, Utils.TimeResolution.HoursMinutes, true);
 
                     // The ETA is taken from the running total, not from this leg alone, so each
                     // row shows the clock time of arrival at that waypoint. For example, 0.25 h to
                     // the next waypoint plus a 0.5 h leg gives an ETA 45 minutes from now.
-                    DateTime eta = Utils.CalculateETA(totalETEhours, Utils.TimeResolution.Minutes);
+                    DateTime eta = Utils.CalculateETA(totalETEhours, Utils.TimeResolution.HoursMinutes);
                     string plannedWaypointPassingTime = string.Format("{0:D2}:{1:D2}", eta.Hour, eta.Minute);
 
                     element.Update(wayPoint.Label, rangeText, groundSpeedText, magneticCourse, eteText, plannedWaypointPassingTime, wayPoint.Frequency);
@@ -179,14 +179,14 @@ namespace EasyCockpitAndroid
             // number of waypoints as when the rows were built.
             FlightLogElement totalsElement = _flightPlanSectionElements[wayPointIndex] as FlightLogElement;
             string totalRangeText = string.Format(totalRangeUserUnits >= 1000 ? "{0:F0}" : "{0:F1}", totalRangeUserUnits);
-            string totalFlightTimeText = Utils.FormatTimeInterval(totalETEhours, Utils.TimeResolution.Minutes, true);
+            string totalFlightTimeText = Utils.FormatTimeInterval(totalETEhours, Utils.TimeResolution.HoursMinutes, true);
             totalsElement.Update("Totals", totalRangeText, "", "", totalFlightTimeText, "", "");
 
-            _lonElement.Value = Utils.GenerateLatLonString(motionData.Position.Lon, Utils.LatLon.Lon);
-            _latElement.Value = Utils.GenerateLatLonString(motionData.Position.Lat, Utils.LatLon.Lat);
+            _lonElement.Value = Utils.GenerateLatLonString(motionData.Position.Lon, Utils.LatLon.Longitude);
+            _latElement.Value = Utils.GenerateLatLonString(motionData.Position.Lat, Utils.LatLon.Latitude);
             DateTime utcNow = DateTime.UtcNow;
             _utcElement.Value = string.Format("{0:D2}:{1:D2} UTC", utcNow.Hour, utcNow.Minute);
-            _flightTimeElement.Value = Utils.FormatTimeInterval(flightPlan.GetFlightTime(), Utils.TimeResolution.Seconds, false);
+            _flightTimeElement.Value = Utils.FormatTimeInterval(flightPlan.GetFlightTime(), Utils.TimeResolution.HoursMinutesSeconds, false);
 
             // The 50 NM search distance is turned into degrees and applied equally to longitude
             // and latitude. This makes a square box in degrees around the aircraft, and the box is
@@ -272,13 +272,13 @@ namespace EasyCockpitAndroid
                     {
                         // "Inside" replaces the distance text completely. The other two statuses
                         // append to whichever distance text was chosen above.
-                        case EasyCore.DistanceRankedAirspace.AirspaceStatusTypes.Inside:
+                        case EasyCore.DistanceRankedAirspace.AirspaceStatusTypes.INSIDE:
                             distance = "Inside";
                             break;
-                        case EasyCore.DistanceRankedAirspace.AirspaceStatusTypes.Leaving:
+                        case EasyCore.DistanceRankedAirspace.AirspaceStatusTypes.LEAVING:
                             distance += " Leaving";
                             break;
-                        case EasyCore.DistanceRankedAirspace.AirspaceStatusTypes.Entering:
+                        case EasyCore.DistanceRankedAirspace.AirspaceStatusTypes.ENTERING:
                             distance += " Entering";
                             break;
                     }
@@ -695,11 +695,11 @@ namespace EasyCockpitAndroid
             Title = "Flight Log : " + FlightLogInfo.Filename;
             List<Element> elements = new List<Element>();
 
-            if (FlightLogInfo.FlightLogFileSource == FlightLogFileSource.Simulator)
+            if (FlightLogInfo.FlightLogFileSource == FlightLogFileSource.SymModeFlight)
             {
                 Title += " (SIM)";
             }
-            else if (FlightLogInfo.FlightLogFileSource == FlightLogFileSource.System)
+            else if (FlightLogInfo.FlightLogFileSource == FlightLogFileSource.LegacyTrack)
             {
                 Title += " (SYS)";
             }
@@ -726,7 +726,7 @@ namespace EasyCockpitAndroid
             }
             elements.Add(new FlightLogDetailsElement("Arrival Airfield", FlightLogInfo.ArrivalAirfield));
 
-            elements.Add(new FlightLogDetailsElement("Flight Time", Utils.FormatTimeInterval(FlightLogInfo.FlightTime, Utils.TimeResolution.Seconds, false)));
+            elements.Add(new FlightLogDetailsElement("Flight Time", Utils.FormatTimeInterval(FlightLogInfo.FlightTime, Utils.TimeResolution.HoursMinutesSeconds, false)));
 
             // One count row comes first, then one row per recorded track file.
             elements.Add(new FlightLogDetailsElement("Recorded Tracks", FlightLogInfo.RecordedTrackNames.Count.ToString()));

@@ -57,7 +57,7 @@ namespace EasyCockpitAndroid
             CheckCruiseSpeed();
 
             SelectableElements = true;
-			RegisterForContextMenu (FindViewById<ListView> (Resource.Id.result_list));
+			RegisterForContextMenu (FindViewById<ListView> (Resource.Id.ListView));
             var elements = new List<Element> ();
 
 			elements.Add (new FlightPlanElement ("Waypt", "Dist", "GS", "DTK", "ETE")	{ Bold=true});
@@ -74,11 +74,11 @@ namespace EasyCockpitAndroid
 					// Distances of 1000 or more drop the decimal to keep the column narrow:
 					// 1234.56 shows as "1235", 12.34 as "12.3".
 					string Range = string.Format ((distance >= 1000 ? "{0:F0}" : "{0:F1}"), distance);
-					string GroundSpeed = string.Format ("{0:F0}", EasyCore.Convert.BaseUnitsToUserUnits (Settings.UnitCategory.Airspeed, theLegInfo.GroundSpeed));
+					string GroundSpeed = string.Format ("{0:F0}", EasyCore.Convert.BaseUnitsToUserUnits (Settings.UnitCategory.Speed, theLegInfo.GroundSpeed));
 					// D3 pads the track to three digits, so 5 shows as "005°"; this format only
 					// accepts integer types.
 					string Bearing = string.Format ("{0:D3}°", theLegInfo.MagneticCourse);
-					string ete = Utils.FormatTimeInterval (theLegInfo.ETE, Utils.TimeResolution.Minutes, true);
+					string ete = Utils.FormatTimeInterval (theLegInfo.ETE, Utils.TimeResolution.HoursMinutes, true);
 					ele.Update (wpt.Label, Range, GroundSpeed, Bearing, ete);
 
 					// Totals are summed in base units and converted once at the end, so per-leg
@@ -90,7 +90,7 @@ namespace EasyCockpitAndroid
 				index++;
 			}
 			ele = new FlightPlanElement ();
-			string total = Utils.FormatTimeInterval (tele, Utils.TimeResolution.Minutes, true);
+			string total = Utils.FormatTimeInterval (tele, Utils.TimeResolution.HoursMinutes, true);
 			s = EasyCore.Convert.BaseUnitsToUserUnits (Settings.UnitCategory.Distance, sum);
 			string strRange = string.Format ((s >= 1000 ? "{0:F0}" : "{0:F1}"), s);
 			ele.Update ("Totals", strRange, "", "", total);
@@ -519,7 +519,7 @@ namespace EasyCockpitAndroid
 					Alert.ShowAlert (this,"Kml/Kmz Import Info",doneMessage);
 				} else {
 					// switch to simulator
-					EasyCore.Settings.GetInstance ().CurrentSimulationType = EasyCore.Settings.SimulationType.ReplayFlightPlan;
+					EasyCore.Settings.GetInstance ().CurrentSimulationType = EasyCore.Settings.SimulationType.FLY_USER_FLIGHTPLAN;
 					doneMessage +=  "\nShould flight plan be saved?";
 					Alert.ShowAlertConfirmation (this, "Kml/Kmz Import Info", doneMessage,"Yes","No",
 					                             new System.Action(() => { PresentSaveFileDialog (Path.GetFileNameWithoutExtension (selectedFile)); }),

@@ -18,7 +18,7 @@ using System.Globalization;
 
 namespace EasyCockpitAndroid
 {
-    [Activity(Label = "EasyCockpit", Icon = "@drawable/icon", Theme = "@android:style/Theme.NoTitleBar")]
+    [Activity(Label = "EasyCockpit", MainLauncher = true, Icon = "@drawable/icon", Theme = "@android:style/Theme.NoTitleBar")]
     public class Main : Activity, IMapNotifications
     {
         public const double maxAcceptableGPSSignalAgeInSeconds = 5.0;
@@ -145,7 +145,7 @@ namespace EasyCockpitAndroid
 			// Longest side in density-independent pixels; 590 or more counts as the default device
 			// type, anything smaller as a smaller screen.
 			int pixelHLarge = (int)(Math.Max(metrics.HeightPixels, metrics.WidthPixels) / metrics.Density);
-			settings.DeviceType = pixelHLarge >= 590 ? Settings.DeviceTypes.Default : Settings.DeviceTypes.SmallerScreen;
+			settings.DeviceType = pixelHLarge >= 590 ? Settings.DeviceTypes.TABLET : Settings.DeviceTypes.PHONE;
 
             _exitPanButton = FindViewById<Button>(Resource.Id.ExitPanButton);
             _exitPanButton.Click += ExitPanButtonClick;
@@ -167,7 +167,7 @@ namespace EasyCockpitAndroid
             _decreaseRange.Click += DecreaseRangeClick;
 
             _toggleNorthUpTrackUp = FindViewById<ImageButton>(Resource.Id.CompassRose);
-            if (settings.CurrentDisplayMode == Settings.DisplayMode.TrackUp)
+            if (settings.CurrentDisplayMode == Settings.DisplayMode.TRACK_UP)
             {
                 _toggleNorthUpTrackUp.SetImageResource(Resource.Drawable.TrackUpBackground);
             }
@@ -244,7 +244,7 @@ namespace EasyCockpitAndroid
                 Alert.ShowFunctionSelection(this, "Running in Simulation Mode", promptMessage1, "Demo", "Cancel SIM", "User",
                     () =>
                     {
-                        Settings.GetInstance().CurrentSimulationType = Settings.SimulationType.DemoPlan;
+                        Settings.GetInstance().CurrentSimulationType = Settings.SimulationType.FLY_DEMO_FLIGHTPLAN;
                         Settings.GetInstance().CreateDemoPlanRequest = true;
                     },
                     () =>
@@ -253,7 +253,7 @@ namespace EasyCockpitAndroid
                     },
                     () =>
                     {
-                        Settings.GetInstance().CurrentSimulationType = Settings.SimulationType.UserPlan;
+                        Settings.GetInstance().CurrentSimulationType = Settings.SimulationType.FLY_USER_FLIGHTPLAN;
                         StartActivity(typeof(FlightPlanDialog));
                     });
                 _simModeWarningDisplayed = true;
@@ -342,14 +342,14 @@ namespace EasyCockpitAndroid
         private void ToggleNorthUpTrackUpClick(object sender, EventArgs e)
         {
             Settings s = Settings.GetInstance();
-            if (s.CurrentDisplayMode == Settings.DisplayMode.TrackUp)
+            if (s.CurrentDisplayMode == Settings.DisplayMode.TRACK_UP)
             {
-                s.CurrentDisplayMode = Settings.DisplayMode.NorthUp;
+                s.CurrentDisplayMode = Settings.DisplayMode.NORTH_UP;
                 _toggleNorthUpTrackUp.SetImageResource(Resource.Drawable.NorthUpBackground);
             }
             else
             {
-                s.CurrentDisplayMode = Settings.DisplayMode.TrackUp;
+                s.CurrentDisplayMode = Settings.DisplayMode.TRACK_UP;
                 _toggleNorthUpTrackUp.SetImageResource(Resource.Drawable.TrackUpBackground);
             }
             UpdateUI();
@@ -501,11 +501,11 @@ namespace EasyCockpitAndroid
                 {
                     Settings settings = Settings.GetInstance();
                     settings.DisplayRange = range;
-                    settings.CurrentDisplayMode = EasyCore.Settings.DisplayMode.TrackUp;
+                    settings.CurrentDisplayMode = EasyCore.Settings.DisplayMode.TRACK_UP;
                     _toggleNorthUpTrackUp.SetImageResource(Resource.Drawable.TrackUpBackground);
                     // A dummy feature holding only the plan's midpoint, used just to give the pan
                     // a target; the layer type -1 is passed as it stands.
-                    BasicFeature mid = new BasicFeature("", lon1, lat1, (LayerType)(-1), "", "");
+                    BasicFeature mid = new BasicFeature("", lon1, lat1, unchecked((LayerType)(-1)), "", "");
                     HandleMoveToRequest(mid);
                 }
             }
@@ -559,7 +559,7 @@ namespace EasyCockpitAndroid
             Canvas2DRenderer.Scale.Factor = this.Resources.DisplayMetrics.ScaledDensity * _userVectorScaleFactor[Settings.GetInstance().VectorScaleIncrement];
             Canvas2DRenderer.Scale.FontFactor = this.Resources.DisplayMetrics.ScaledDensity;
 
-            MotionData.SignalStatusID gpsSignalStatus = MotionData.SignalStatusID.Normal;
+            MotionData.SignalStatusID gpsSignalStatus = MotionData.SignalStatusID.OKAY;
             Settings settings = Settings.GetInstance();
 
             if (settings.SimulationMode == false)
@@ -571,11 +571,11 @@ namespace EasyCockpitAndroid
                 // stale fix is never reported as unreliable.
                 if ((DateTime.Now - gps.MostRecentSignalTime).Ticks / (double)TimeSpan.TicksPerSecond >= maxAcceptableGPSSignalAgeInSeconds)
                 {
-                    gpsSignalStatus = MotionData.SignalStatusID.Lost;
+                    gpsSignalStatus = MotionData.SignalStatusID.NO_GPSDATA;
                 }
                 else if (gps.MostRecentSignalHorizontalAccuracy >= maxAcceptableGPSHorizontalAccuracy)
                 {
-                    gpsSignalStatus = MotionData.SignalStatusID.Unreliable;
+                    gpsSignalStatus = MotionData.SignalStatusID.NO_GPSFIX;
                 }
 
                 // Position and fuel are written at most every 5 minutes; since the last save time
@@ -584,7 +584,7 @@ namespace EasyCockpitAndroid
                 {
                     // Only a good fix replaces the stored last position, so a lost or poor signal
                     // keeps the previous one.
-                    if (gpsSignalStatus == MotionData.SignalStatusID.Normal)
+                    if (gpsSignalStatus == MotionData.SignalStatusID.OKAY)
                     {
                         settings.LastRecordedLon = gps.Position.Lon;
                         settings.LastRecordedLat = gps.Position.Lat;
@@ -595,7 +595,7 @@ namespace EasyCockpitAndroid
 
                 // The events check runs once per process and only after a good fix, so it never
                 // starts without a usable position.
-                if (gpsSignalStatus == MotionData.SignalStatusID.Normal && !_newUpdatedEventsChecksDone)
+                if (gpsSignalStatus == MotionData.SignalStatusID.OKAY && !_newUpdatedEventsChecksDone)
                 {
                     _newUpdatedEventsChecksDone = true;
                     CheckForNewUpdatedEvents();
@@ -912,7 +912,7 @@ namespace EasyCockpitAndroid
             {
                 // A single feature opens directly, except a UserDefined2 feature, which still goes
                 // through the list menu.
-                if (featureList.Count() == 1 && featureList.First().LayerType != LayerType.UserDefined2)
+                if (featureList.Count() == 1 && featureList.First().LayerType != LayerType.RubberBandUserWaypoints)
                 {
                     /// bypass selection menu, only one item
                     HandleFeatureListMenu(featureList.First());
@@ -936,7 +936,7 @@ namespace EasyCockpitAndroid
                 WaypointDetails.Feature = feature;
                 StartActivity(typeof(WaypointDetails));
             }
-            else if (feature.LayerType == LayerType.RandomWebCam)
+            else if (feature.LayerType == LayerType.WebCams)
             {
                 string url = Utils.RetrieveWebcamUrl(feature as DBFeature);
                 var uri = Android.Net.Uri.Parse(url);
@@ -964,7 +964,7 @@ namespace EasyCockpitAndroid
             // zero; otherwise the label stays empty.
             if (motionData.GroundSpeed > Settings.GetInstance().AircraftTaxiSpeed)
             {
-                DateTime eta = Utils.CalculateETA((range / motionData.GroundSpeed), Utils.TimeResolution.minutes);
+                DateTime eta = Utils.CalculateETA((range / motionData.GroundSpeed), Utils.TimeResolution.HoursMinutes);
                 strETA = String.Format("{0:D2}:{1:D2}", eta.Hour, eta.Minute);
             }
             string strETALabel = String.Format("ETA: {0}", strETA);

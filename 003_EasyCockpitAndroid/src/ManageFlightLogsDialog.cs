@@ -50,9 +50,9 @@ namespace EasyCockpitAndroid
 				// selected for email or deletion while in use.
 				if (flightLogDisplayName != currentFlightLogName)
 				{
-					if (flightLogInfo.FlightLogFileSource == FlightLogFileSource.SIM) {
+					if (flightLogInfo.FlightLogFileSource == FlightLogFileSource.SymModeFlight) {
 						flightLogDisplayName += " (SIM)";
-					} else if (flightLogInfo.FlightLogFileSource == FlightLogFileSource.SYS) {
+					} else if (flightLogInfo.FlightLogFileSource == FlightLogFileSource.LegacyTrack) {
 						flightLogDisplayName += " (SYS)";
 					}
 
@@ -174,9 +174,9 @@ namespace EasyCockpitAndroid
 			var txt = new System.Text.StringBuilder();
 
 			string fileNameDisplay = flightLogInfo.Filename;
-			if (flightLogInfo.FlightLogFileSource == FlightLogFileSource.SIM) {
+			if (flightLogInfo.FlightLogFileSource == FlightLogFileSource.SymModeFlight) {
 				fileNameDisplay += " (SIM)";
-			} else if (flightLogInfo.FlightLogFileSource == FlightLogFileSource.SYS) {
+			} else if (flightLogInfo.FlightLogFileSource == FlightLogFileSource.LegacyTrack) {
 				fileNameDisplay += " (SYS)";
 			}
 
@@ -199,7 +199,7 @@ namespace EasyCockpitAndroid
 			txt.AppendLine(flightStartTimeDisplay);
 			txt.AppendLine("Arrival Airfield: " + flightLogInfo.ArrivalAirfield);
 
-			txt.AppendLine("Flight Time : " + Utils.FormatTimeInterval(flightLogInfo.FlightTime, Utils.TimeResolution.Seconds));
+			txt.AppendLine("Flight Time : " + Utils.FormatTimeInterval(flightLogInfo.FlightTime, Utils.TimeResolution.HoursMinutesSeconds));
 			txt.AppendLine("Recorded Tracks : " + flightLogInfo.RecordedTrackNames.Count.ToString());
 
 			foreach (var trackName in flightLogInfo.RecordedTrackNames)
@@ -300,7 +300,7 @@ namespace EasyCockpitAndroid
 				}
 				else
 				{
-					_initialFlightTime = Utils.FormatTimeInterval(flightLogInfo.FlightTime, Utils.TimeResolution.Seconds);
+					_initialFlightTime = Utils.FormatTimeInterval(flightLogInfo.FlightTime, Utils.TimeResolution.HoursMinutesSeconds);
 				}
 
 				_initialTracks = "Tracks : " + flightLogInfo.RecordedTrackNames.Count.ToString();

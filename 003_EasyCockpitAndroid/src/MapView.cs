@@ -98,7 +98,7 @@ namespace EasyCockpitAndroid
         {
             // The shared cache is flushed before the map is replaced so no entries from the
             // previous database are reused.
-            LRUQueues.LRUQueue.Flush();
+            EasyCore.LRUQueues.LRUQueue.Flush();
             _map = new Map(this, this, _projection, NavDataConnectionString, DBKey, TopoDataConnectionString, DEMDataConnectionString, "Southern Africa", RunMessageLoop);
             _controller.Map = _map;
         }
@@ -410,12 +410,12 @@ namespace EasyCockpitAndroid
 
         public RadarSatelliteLayer CreateRadarLayer(Map parentMap)
         {
-            return new RadarSatelliteLayerCanvas(parentMap, RadarSatelliteLayer.ImageType.Radar, this);
+            return new RadarSatelliteLayerCanvas(parentMap, RadarSatelliteLayer.ImageType.RADAR, this);
         }
 
         public RadarSatelliteLayer CreateSatelliteLayer(Map parentMap)
         {
-            return new RadarSatelliteLayerCanvas(parentMap, RadarSatelliteLayer.ImageType.Satellite, this);
+            return new RadarSatelliteLayerCanvas(parentMap, RadarSatelliteLayer.ImageType.SATELLITE, this);
         }
 
         public ForecastLayer CreateForecastLayer(Map parentMap)
@@ -448,91 +448,83 @@ namespace EasyCockpitAndroid
 
             switch(layerType)
             {
-                case LayerType.DEMLayer:
-                case LayerType.BorderLayer:
-                case LayerType.FlightLayer:
-                case LayerType.FlightLog:
+                case LayerType.DEM:
+                case LayerType.Political:
+                case LayerType.TrackCurrent:
+                case LayerType.TrackOther:
                     renderer = new PolylineRenderer(this, _projection);
                     break;
-                case LayerType.RunwayHeadingsLayer:
+                case LayerType.Runways:
                     MultiRenderer rendererCollection1 = new MultiRenderer();
                     rendererCollection1.Add(new PolylineRenderer(this, _projection));
                     rendererCollection1.Add(new RunwayHeadingRenderer(this, _projection));
                     renderer = rendererCollection1;
                     break;
-                case LayerType.AirspaceLayer:
-                case LayerType.NavaidLayer:
-                case LayerType.ObstructionsLayer:
+                case LayerType.Road:
+                case LayerType.Railway:
+                case LayerType.River:
                     switch(shapeType)
                     {
-                        case ShapeType.PolygonOutline:
+                        default:
                             renderer = new PolylineRenderer(this, _projection);
                             break;
-                        case ShapeType.Polyline:
+                        case ShapeType.POLYLINE:
                             renderer = new PolylineRenderer(this, _projection);
                             break;
                     }
                     break;
-                case LayerType.VFRReportingPointsLayer:
-                    renderer = new PolylineRenderer(this, _projection);
+                case LayerType.ReportingPointVFR:
+                case LayerType.ReportingPoint:
+                    renderer = new TriangleRenderer(this, _projection);
                     break;
-                case LayerType.HydroLayer:
+                case LayerType.Urban:
                     switch (shapeType)
                     {
-                        case ShapeType.Polygon:
-                            renderer = new TriangleRenderer(this, _projection);
+                        case ShapeType.POINT:
+                            renderer = new CircleRenderer(this, _projection);
                             break;
-                        case ShapeType.Polyline:
+                        default:
                             renderer = new PolylineRenderer(this, _projection);
                             break;
                     }
                     break;
-                case LayerType.MinimumSafeAltitudesLayer:
+                case LayerType.Obstacles:
                     renderer = new TeepeeRenderer(this, _projection);
                     break;
-                case LayerType.AircraftSymbolLayer:
-                    IconRenderer iconRenderer = new IconRenderer(LoadBitmap(Resource.Drawable.aircraft), this, _projection, -1.5f, 0.0f);
+                case LayerType.AirfieldHelipad:
+                    IconRenderer iconRenderer = new IconRenderer(LoadBitmap(Resource.Drawable.navigationred), this, _projection, 0.0f, 0.0f);
                     renderer = iconRenderer;
                     break;
-                case LayerType.NavaidCentreLayer:
-                    iconRenderer = new IconRenderer(LoadBitmap(Resource.Drawable.navigationred), this, _projection, 0.0f, 0.0f);
-                    renderer = iconRenderer;
-                    break;
-                case LayerType.VFRLayerClassG:
-                case LayerType.VFRLayerClassSierra:
-                    int bitmapRes = layerType == LayerType.VFRLayerClassG ? Resource.Drawable.vfrsectorclassg : Resource.Drawable.vfrsectorclasss;
+                case LayerType.AirfieldRegistered:
+                case LayerType.AirfieldUnregistered:
+                case LayerType.AirfieldMicrolight:
+                    int bitmapRes = layerType == LayerType.AirfieldRegistered ? Resource.Drawable.map_icon_airport : layerType == LayerType.AirfieldUnregistered ? Resource.Drawable.vfrsectorclassg : Resource.Drawable.vfrsectorclasss;
                     MultiRenderer rendererCollection = new MultiRenderer();
                     rendererCollection.Add(new IconRenderer(LoadBitmap(bitmapRes), this, _projection, 0.0f, 0.0f));
                     rendererCollection.Add(new GlidingRangeRenderer(this, _projection));
                     renderer = rendererCollection;
                     break;
-                case LayerType.ObstructionsIconLayer:
+                case LayerType.ParaHang:
                     renderer = new IconRenderer(LoadBitmap(Resource.Drawable.hazard), this, _projection, 0.0f, 0.0f);
                     break;
-                case LayerType.VORIconLayer:
+                case LayerType.VOR:
+                case LayerType.VORDME:
                     renderer = new IconRenderer(LoadBitmap(Resource.Drawable.vor), this, _projection, 0.0f, 0.0f);
                     break;
-                case LayerType.NDBIconLayer:
+                case LayerType.NDB:
                     renderer = new IconRenderer(LoadBitmap(Resource.Drawable.ndb), this, _projection, 0.0f, 0.0f);
                     break;
-                case LayerType.AirportDBPointLayer:
-                    renderer = new IconRenderer(LoadBitmap(Resource.Drawable.map_icon_airport), this, _projection, 0.0f, 0.0f);
+                case LayerType.WebCams:
+                case LayerType.UserWaypoints:
+                    renderer = new CircleRenderer(this, _projection);
                     break;
-                case LayerType.MOCALayer:
-                    renderer = new IconRenderer(LoadBitmap(Resource.Drawable.moca), this, _projection, 0.0f, 0.0f);
-                    break;
-                case LayerType.BorderDBPointLayer:
-                    renderer = new IconRenderer(LoadBitmap(Resource.Drawable.map_icon_border), this, _projection, 0.0f, 0.0f);
-                    break;
-                case LayerType.RunwayLayer:
-                case LayerType.LocaliserTrackLayer:
-                case LayerType.InstrumentTrackLayer:
-                case LayerType.ProcedureLayer:
-                case LayerType.ProcedureTransitionLayer:
+                case LayerType.Dam:
+                default:
                 case LayerType.Unknown:
                     renderer = new PolylineRenderer(this, _projection);
                     break;
-                case LayerType.FlightLogMOCALayer:
+                case LayerType.FlightPlan:
+                case LayerType.Destinations:
                     MultiRenderer rendererCollection2 = new MultiRenderer();
                     rendererCollection2.Add(new PolylineRenderer(this, _projection));
                     rendererCollection2.Add(new MultiFeaturePointRenderer(new CircleRenderer(this, _projection)));
@@ -542,7 +534,7 @@ namespace EasyCockpitAndroid
             return renderer;
         }
 
-        public DBFeature CreateResourceCachingDBFeature(SqliteConnection mapConnection, int dbId, string name, double lat, double lon, string ident, LayerType layerType = LayerType.BorderDBPointLayer, double height = -1.0, string frequency = null)
+        public DBFeature CreateResourceCachingDBFeature(SqliteConnection mapConnection, int dbId, string name, double lat, double lon, string ident, LayerType layerType = LayerType.Unknown, double height = -1.0, string frequency = null)
         {
             return new DBFeatureCanvas(mapConnection, dbId, name, lat, lon, ident, layerType, height, frequency);
         }

@@ -108,7 +108,7 @@ namespace EasyCockpitAndroid
         {
             base.OnCreate(savedInstanceState);
 
-            RegisterForContextMenu (FindViewById<ListView> (Resource.Id.weatherButtons));
+            RegisterForContextMenu (FindViewById<ListView> (Resource.Id.ListView));
         }
 		
 		protected override List<Element> GetElements ()
@@ -294,8 +294,8 @@ namespace EasyCockpitAndroid
 			_id = new EntryElement ("ID", Feature.ID, InputTypes.ClassText | InputTypes.TextFlagNoSuggestions, null);
 			_name = new EntryElement ("Name", Feature.Name, InputTypes.ClassText | InputTypes.TextFlagNoSuggestions, null);
 			_frequency = new EntryElement ("Frequency", Feature.Frequency, InputTypes.ClassText | InputTypes.TextFlagNoSuggestions, null);
-			_lon = new StringElement ("Longitude", Utils.GenerateLatLonString (Feature.Lon, Utils.LatLon.Lon), () => LonLatTapped(Feature.Lon, Utils.LatLon.Lon));
-			_lat = new StringElement ("Latitude", Utils.GenerateLatLonString (Feature.Lat, Utils.LatLon.Lat), () => LonLatTapped(Feature.Lat, Utils.LatLon.Lat));
+			_lon = new StringElement ("Longitude", Utils.GenerateLatLonString (Feature.Lon, Utils.LatLon.Longitude), () => LonLatTapped(Feature.Lon, Utils.LatLon.Longitude));
+			_lat = new StringElement ("Latitude", Utils.GenerateLatLonString (Feature.Lat, Utils.LatLon.Latitude), () => LonLatTapped(Feature.Lat, Utils.LatLon.Latitude));
             _addToFlightPlan = new BooleanElement("Add to Flight Plan", false);
 
             _latlonFreeForm = new EntryElement ("Lat, Lon", "", InputTypes.ClassText | InputTypes.TextFlagNoSuggestions, null);
@@ -358,12 +358,12 @@ namespace EasyCockpitAndroid
 				double c = LatLonEditorView.Coordinate;
 				// Only a changed value updates the waypoint and the display. Any type other than
 				// Lon is treated as latitude.
-				if (type == Utils.LatLon.Lon && c != Feature.Lon)
+				if (type == Utils.LatLon.Longitude && c != Feature.Lon)
 				{
 					Feature.Lon = c;
 					this.ReloadLatLon ();
 				}
-				else if (type != Utils.LatLon.Lon && c != Feature.Lat)
+				else if (type != Utils.LatLon.Longitude && c != Feature.Lat)
 				{
 					Feature.Lat = c;
 					this.ReloadLatLon ();
@@ -373,8 +373,8 @@ namespace EasyCockpitAndroid
 		
 		private void ReloadLatLon()
 		{
-			_lon.Value = Utils.GenerateLatLonString (Feature.Lon, Utils.LatLon.Lon);
-			_lat.Value = Utils.GenerateLatLonString (Feature.Lat, Utils.LatLon.Lat);
+			_lon.Value = Utils.GenerateLatLonString (Feature.Lon, Utils.LatLon.Longitude);
+			_lat.Value = Utils.GenerateLatLonString (Feature.Lat, Utils.LatLon.Latitude);
 		}
 		
 		private void OnCancel()
@@ -425,7 +425,7 @@ namespace EasyCockpitAndroid
 		{
 			List<Element> root = new List<Element>();
 			string title = "Edit ";
-			title += LatLon == Utils.LatLon.Lat ? "Latitude" : "Longitude";
+			title += LatLon == Utils.LatLon.Latitude ? "Latitude" : "Longitude";
 			Title = title;
 			
 			int degrees;
@@ -441,9 +441,9 @@ namespace EasyCockpitAndroid
 			
 			Settings.LatLonUnits displayFormat = Settings.GetInstance().UserLatLonUnits;
 			
-			if (displayFormat == Settings.LatLonUnits.DD)
+			if (displayFormat == Settings.LatLonUnits.dptd)
 			{
-				string floatPointFormat = LatLon == Utils.LatLon.Lat ? "{0:00.0000}" : "{0:000.0000}";
+				string floatPointFormat = LatLon == Utils.LatLon.Latitude ? "{0:00.0000}" : "{0:000.0000}";
 				_originalDegrees = String.Format(floatPointFormat, degreesAsDouble);
 			
 			}
@@ -452,7 +452,7 @@ namespace EasyCockpitAndroid
 				_originalDegrees = degrees.ToString ();
 			}
 			
-			if (displayFormat == Settings.LatLonUnits.DMM)
+			if (displayFormat == Settings.LatLonUnits.dm)
 			{
 				_originalMinutes = String.Format ("{0:F2}", minutesAsDouble);
 			}
@@ -461,7 +461,7 @@ namespace EasyCockpitAndroid
 				_originalMinutes = minutes.ToString ();
 			}
 			
-			if (displayFormat == Settings.LatLonUnits.DMS)
+			if (displayFormat == Settings.LatLonUnits.dmspts)
 			{
 				_originalSeconds = String.Format ("{0:F2}", seconds);
 			}
@@ -473,26 +473,26 @@ namespace EasyCockpitAndroid
             InputTypes textFlags = InputTypes.NumberFlagDecimal | InputTypes.ClassNumber;
 
             _degrees = new EntryElement ("Degrees", _originalDegrees, textFlags, null);
-			_minutes = new EntryElement (displayFormat == Settings.LatLonUnits.DMM ? "Decimal Minutes" : "Minutes", _originalMinutes, textFlags, null);
-			_seconds = new EntryElement (displayFormat == Settings.LatLonUnits.DMS ? "Decimal Seconds" : "Seconds", _originalSeconds, textFlags, null);
+			_minutes = new EntryElement (displayFormat == Settings.LatLonUnits.dm ? "Decimal Minutes" : "Minutes", _originalMinutes, textFlags, null);
+			_seconds = new EntryElement (displayFormat == Settings.LatLonUnits.dmspts ? "Decimal Seconds" : "Seconds", _originalSeconds, textFlags, null);
 			
 			// The index is 0 for E or N and 1 for W or S. A latitude of exactly 0 shows S.
 			int hemisphereIndex = Coordinate < 0 ? 1 : 0;
-			if (LatLon == Utils.LatLon.Lat && Coordinate == 0)
+			if (LatLon == Utils.LatLon.Latitude && Coordinate == 0)
 			{
 				hemisphereIndex = 1;
 			}
 			_originalHemisphereIndex = hemisphereIndex;
-			string[] choices = new string[] { LatLon == Utils.LatLon.Lon ? "E" : "N", LatLon == Utils.LatLon.Lon ? "W" : "S" };
+			string[] choices = new string[] { LatLon == Utils.LatLon.Longitude ? "E" : "N", LatLon == Utils.LatLon.Longitude ? "W" : "S" };
 			_hemisphere = new SpinnerElement("Hemisphere", choices, hemisphereIndex, false);
 			root.Add (_hemisphere);
 			
 			root.Add (_degrees);
-			if (displayFormat != Settings.LatLonUnits.DD)
+			if (displayFormat != Settings.LatLonUnits.dptd)
 			{
 				root.Add (_minutes);
 				
-				if (displayFormat != Settings.LatLonUnits.DMM)
+				if (displayFormat != Settings.LatLonUnits.dm)
 				{
 					root.Add (_seconds);
 				}
@@ -526,11 +526,11 @@ namespace EasyCockpitAndroid
 					double minutesAsDouble = 0;
 					double secondsAsDouble = 0;
 					
-					if (Settings.GetInstance().UserLatLonUnits != Settings.LatLonUnits .DD)
+					if (Settings.GetInstance().UserLatLonUnits != Settings.LatLonUnits .dptd)
 					{
 						minutesAsDouble = ParseDoubleEntry(_minutes.Value);
 
-						if (Settings.GetInstance().UserLatLonUnits != Settings.LatLonUnits.DMM)
+						if (Settings.GetInstance().UserLatLonUnits != Settings.LatLonUnits.dm)
 						{
 							secondsAsDouble = ParseDoubleEntry(_seconds.Value);
 						}
@@ -538,7 +538,7 @@ namespace EasyCockpitAndroid
 					
 					double coordinateAsDouble = degreesAsDouble + minutesAsDouble/60.0 + secondsAsDouble/3600.0;
 					
-					double maxDegrees = LatLon == Utils.LatLon.Lat ? 90.0 : 180.0;
+					double maxDegrees = LatLon == Utils.LatLon.Latitude ? 90.0 : 180.0;
 					// The magnitude is checked before the hemisphere sign is applied. Minutes and
 					// seconds must be under 60, and the total must be at most 90 for latitude or
 					// 180 for longitude; for example, 90° 0' 1" fails for a latitude.

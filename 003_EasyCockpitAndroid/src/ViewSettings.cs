@@ -85,29 +85,29 @@ namespace EasyCockpitAndroid
             _urbanLayer = new BooleanElement("Urban", (settings.VisibleLayers & LayerType.Urban) != 0);
             _obstacleLayer = new BooleanElement("Obstacles", (settings.VisibleLayers & LayerType.Obstacles) != 0);
 
-            _webcamLayer = new BooleanElement("Webcams", (settings.VisibleLayers & LayerType.Webcams) != 0);
+            _webcamLayer = new BooleanElement("Webcams", (settings.VisibleLayers & LayerType.WebCams) != 0);
             _paraHangLayer = new BooleanElement("Para/Hang", (settings.VisibleLayers & LayerType.ParaHang) != 0);
-            _terrainLayer = new BooleanElement("Terrain", (settings.VisibleLayers & LayerType.Terrain) != 0);
+            _terrainLayer = new BooleanElement("Terrain", (settings.VisibleLayers & LayerType.DEM) != 0);
             _ndbLayer = new BooleanElement("NDB", (settings.VisibleLayers & LayerType.NDB) != 0);
             _vorLayer = new BooleanElement("VOR", (settings.VisibleLayers & LayerType.VOR) != 0);
-            _reportingPointsLayer = new BooleanElement("Reporting Points", (settings.VisibleLayers & LayerType.ReportingPoints) != 0);
-            _vfrReportingPointsLayer = new BooleanElement("Reporting Points (VFR)", (settings.VisibleLayers & LayerType.ReportingPointsVFR) != 0);
-            _airfieldsRegisteredLayer = new BooleanElement("Airfields (licensed)", (settings.VisibleLayers & LayerType.RegisteredAirfield) != 0);
-            _airfieldsUnregisteredLayer = new BooleanElement("Airfields (registered/other)", (settings.VisibleLayers & LayerType.UnregisteredAirfield) != 0);
-            _airfieldsMicrolightLayer = new BooleanElement("Airfields (microlight)", (settings.VisibleLayers & LayerType.Microlight) != 0);
+            _reportingPointsLayer = new BooleanElement("Reporting Points", (settings.VisibleLayers & LayerType.ReportingPoint) != 0);
+            _vfrReportingPointsLayer = new BooleanElement("Reporting Points (VFR)", (settings.VisibleLayers & LayerType.ReportingPointVFR) != 0);
+            _airfieldsRegisteredLayer = new BooleanElement("Airfields (licensed)", (settings.VisibleLayers & LayerType.AirfieldRegistered) != 0);
+            _airfieldsUnregisteredLayer = new BooleanElement("Airfields (registered/other)", (settings.VisibleLayers & LayerType.AirfieldUnregistered) != 0);
+            _airfieldsMicrolightLayer = new BooleanElement("Airfields (microlight)", (settings.VisibleLayers & LayerType.AirfieldMicrolight) != 0);
 
-            _helipadLayer = new BooleanElement("Helipads", (settings.VisibleLayers & LayerType.Helipad) != 0);
-            _firLayer = new BooleanElement("FIR", (settings.VisibleLayers & LayerType.FIR) != 0);
-            _ctratzLayer = new BooleanElement("CTR, ATZ", (settings.VisibleLayers & LayerType.CTR) != 0);
-            _tmaLayer = new BooleanElement("TMA", (settings.VisibleLayers & LayerType.TMA) != 0);
-            _farLayer = new BooleanElement("FAR", (settings.VisibleLayers & LayerType.FAR) != 0);
-            _fapLayer = new BooleanElement("FAP", (settings.VisibleLayers & LayerType.FAP) != 0);
-            _fadLayer = new BooleanElement("FAD", (settings.VisibleLayers & LayerType.FAD) != 0);
-            _ctautaLayer = new BooleanElement("CTA, UTA", (settings.VisibleLayers & LayerType.CTA) != 0);
-            _otherAreasLayer = new BooleanElement("Other areas", (settings.VisibleLayers & LayerType.OtherNotams) != 0);
-            _fanpLayer = new BooleanElement("National Parks", (settings.VisibleLayers & LayerType.FANP) != 0);
+            _helipadLayer = new BooleanElement("Helipads", (settings.VisibleLayers & LayerType.AirfieldHelipad) != 0);
+            _firLayer = new BooleanElement("FIR", (settings.VisibleLayers & LayerType.AirspaceFIR) != 0);
+            _ctratzLayer = new BooleanElement("CTR, ATZ", (settings.VisibleLayers & LayerType.AirspaceCTR) != 0);
+            _tmaLayer = new BooleanElement("TMA", (settings.VisibleLayers & LayerType.AirspaceTMA) != 0);
+            _farLayer = new BooleanElement("FAR", (settings.VisibleLayers & LayerType.AirspaceFAR) != 0);
+            _fapLayer = new BooleanElement("FAP", (settings.VisibleLayers & LayerType.AirspaceFAP) != 0);
+            _fadLayer = new BooleanElement("FAD", (settings.VisibleLayers & LayerType.AirspaceFAD) != 0);
+            _ctautaLayer = new BooleanElement("CTA, UTA", (settings.VisibleLayers & LayerType.AirspaceCTA) != 0);
+            _otherAreasLayer = new BooleanElement("Other areas", (settings.VisibleLayers & LayerType.AirspaceSpecial) != 0);
+            _fanpLayer = new BooleanElement("National Parks", (settings.VisibleLayers & LayerType.AirspaceFANP) != 0);
 
-            _currentTrackLayer = new BooleanElement("Current Track", (settings.VisibleLayers & LayerType.CurrentTrack) != 0);
+            _currentTrackLayer = new BooleanElement("Current Track", (settings.VisibleLayers & LayerType.TrackCurrent) != 0);
 
             string[] trackList = PopulateRecordedTracks(out int selectedTrackIndex);
             _otherTrackLayer = new SpinnerElement("Saved Track", trackList, selectedTrackIndex, false);
@@ -364,7 +364,7 @@ namespace EasyCockpitAndroid
 
             if (_webcamLayer.Value)
             {
-                layers |= LayerType.Webcams;
+                layers |= LayerType.WebCams;
             }
             if (_paraHangLayer.Value)
             {
@@ -372,7 +372,7 @@ namespace EasyCockpitAndroid
             }
             if (_terrainLayer.Value)
             {
-                layers |= LayerType.Terrain;
+                layers |= LayerType.DEM;
             }
             if (_ndbLayer.Value)
             {
@@ -386,75 +386,75 @@ namespace EasyCockpitAndroid
             }
             if (_reportingPointsLayer.Value)
             {
-                layers |= LayerType.ReportingPoints;
+                layers |= LayerType.ReportingPoint;
             }
             if (_vfrReportingPointsLayer.Value)
             {
-                layers |= LayerType.ReportingPointsVFR;
+                layers |= LayerType.ReportingPointVFR;
             }
             if (_airfieldsRegisteredLayer.Value)
             {
-                layers |= LayerType.RegisteredAirfield;
+                layers |= LayerType.AirfieldRegistered;
             }
             if (_airfieldsUnregisteredLayer.Value)
             {
-                layers |= LayerType.UnregisteredAirfield;
+                layers |= LayerType.AirfieldUnregistered;
             }
             if (_airfieldsMicrolightLayer.Value)
             {
-                layers |= LayerType.Microlight;
+                layers |= LayerType.AirfieldMicrolight;
             }
             if (_helipadLayer.Value)
             {
-                layers |= LayerType.Helipad;
+                layers |= LayerType.AirfieldHelipad;
             }
             if (_firLayer.Value)
             {
-                layers |= LayerType.FIR;
+                layers |= LayerType.AirspaceFIR;
             }
             if (_ctratzLayer.Value)
             {
                 // The initial state reads only CTR, and ATZ is set or cleared along with it.
-                layers |= LayerType.CTR | LayerType.ATZ;
+                layers |= LayerType.AirspaceCTR | LayerType.AirspaceATZ;
             }
             if (_tmaLayer.Value)
             {
-                layers |= LayerType.TMA;
+                layers |= LayerType.AirspaceTMA;
             }
             if (_farLayer.Value)
             {
-                layers |= LayerType.FAR;
+                layers |= LayerType.AirspaceFAR;
             }
             if (_fapLayer.Value)
             {
-                layers |= LayerType.FAP;
+                layers |= LayerType.AirspaceFAP;
             }
             if (_fadLayer.Value)
             {
-                layers |= LayerType.FAD;
+                layers |= LayerType.AirspaceFAD;
             }
             if (_ctautaLayer.Value)
             {
                 // The initial state reads only CTA, and UTA is set or cleared along with it.
-                layers |= LayerType.CTA | LayerType.UTA;
+                layers |= LayerType.AirspaceCTA | LayerType.AirspaceUTA;
             }
             if (_otherAreasLayer.Value)
             {
-                layers |= LayerType.OtherNotams;
+                layers |= LayerType.AirspaceSpecial;
             }
             if (_fanpLayer.Value)
             {
-                layers |= LayerType.FANP;
+                layers |= LayerType.AirspaceFANP;
             }
             if (_currentTrackLayer.Value)
             {
-                layers |= LayerType.CurrentTrack;
+                layers |= LayerType.TrackCurrent;
             }
             // Index 0 is the "None" entry, so the saved-track layer is set only when a real track
             // is chosen.
             if (_otherTrackLayer.SelectionIndex > 0)
             {
-                layers |= LayerType.OtherTrack;
+                layers |= LayerType.TrackOther;
             }
 
             // Layers with no switch on this screen are kept on by merging in AlwaysVisibleLayers,

@@ -95,7 +95,7 @@ namespace EasyCockpitAndroid
 
             // Control zones and restricted, prohibited and danger areas are airspaces and get
             // bounds and validity rows; every other layer is shown as a navigation aid.
-            if ((dbFeature.LayerType & (EasyCore.LayerType.Control_Zones | EasyCore.LayerType.Restricted_Areas | EasyCore.LayerType.Prohibited_Areas | EasyCore.LayerType.Danger_Areas)) != 0)
+            if ((dbFeature.LayerType & (EasyCore.LayerType.AirspaceCTR | EasyCore.LayerType.AirspaceATZ | EasyCore.LayerType.AirspaceFAR | EasyCore.LayerType.AirspaceFAP | EasyCore.LayerType.AirspaceFAD)) != 0)
             {
                 return AirspaceInfo(dbFeature);
             }
@@ -190,7 +190,7 @@ namespace EasyCockpitAndroid
 
             // Only aerodromes and heliports have weather reports, looked up by feature ID in the
             // stored TAF and METAR files. The row appears only when either list is non-empty.
-            if ((feature.LayerType & (EasyCore.LayerType.Aerodromes | EasyCore.LayerType.Heliports)) != 0)
+            if ((feature.LayerType & (EasyCore.LayerType.Airfields | EasyCore.LayerType.AirfieldHelipad)) != 0)
             {
                 List<Tuple<string, string>> tafs = TafMetars.GetTafMetar(LocalFileStore.Instance().FilePath("EasyWeather/TAFs.aspx"), feature.ID);
                 List<Tuple<string, string>> metars = TafMetars.GetTafMetar(LocalFileStore.Instance().FilePath("EasyWeather/METARs.aspx"), feature.ID);

@@ -32,14 +32,14 @@ namespace EasyCockpitAndroid
             
             // The cache is reused only if no refresh was asked for, a list exists, and the nav-aid
             // layer mask matches the one it was built with.
-            if (!settings.UpdateWaypointFinderRequest && (_cachedWaypoints != null) && ((settings.VisibleLayers & LayerType.Everything_Nav_Aids) == _cachedNavAidLayers))
+            if (!settings.UpdateWaypointFinderRequest && (_cachedWaypoints != null) && ((settings.VisibleLayers & LayerType.NavAids) == _cachedNavAidLayers))
             {
                 WaypointsDisplayList = _cachedWaypoints;
                 return;
             }
 
             settings.UpdateWaypointFinderRequest = false;
-            _cachedNavAidLayers = settings.VisibleLayers & LayerType.Everything_Nav_Aids;
+            _cachedNavAidLayers = settings.VisibleLayers & LayerType.NavAids;
 
             _cachedWaypoints = new List<WaypointDisplayItem>();
             
@@ -50,7 +50,7 @@ namespace EasyCockpitAndroid
             // Favourites are inserted at the front and listed only under their label. Other
             // features also get a second entry by name when the name is not empty and differs from
             // the label.
-            foreach (IFeature navAid in Controller.Instance().Map.NavaidFeatures(LayerType.Everything_Nav_Aids, true))
+            foreach (IFeature navAid in Controller.Instance().Map.NavaidFeatures(LayerType.NavAids, true))
             {
                 if (!settings.IsWaypointFavorite(navAid))
                 {

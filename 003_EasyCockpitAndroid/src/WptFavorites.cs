@@ -27,7 +27,7 @@ namespace EasyCockpitAndroid
         {
             base.OnCreate(savedInstanceState);
 
-            RegisterForContextMenu(FindViewById<ListView>(Resource.Id.element_listview));
+            RegisterForContextMenu(FindViewById<ListView>(Resource.Id.ListView));
         }
 
         protected override List<Element> GetElements()

@@ -1,0 +1,78 @@
+using System.Reflection;
+using System.Runtime.Loader;
+
+namespace EasyCockpit.Tests
+{
+    /// <summary>
+    /// The app run by the host on a device of its own: each one gets a fresh load of the app and
+    /// the stand-in (as a new process would), and is driven with the host's commands.
+    /// </summary>
+    public sealed class HostApp : IDisposable
+    {
+        private readonly object _session;
+        private readonly MethodInfo _execute;
+
+        public string DeviceFolder { get; }
+        public string Screen { get; private set; }
+
+        public HostApp(string deviceFolder = null, params string[] options)
+        {
+            DeviceFolder = deviceFolder ?? Directory.CreateTempSubdirectory("easycockpit-device").FullName;
+            var context = new AppLoadContext();
+            Type session = context.LoadFromAssemblyName(new AssemblyName("Host")).GetType("EasyCockpit.Host.Session");
+            _session = Create(session, new[] { "--device", DeviceFolder }.Concat(options).ToArray());
+            _execute = session.GetMethod("Execute");
+            Screen = (string)session.GetMethod("Screen").Invoke(_session, null);
+        }
+
+        private static object Create(Type session, string[] args)
+        {
+            try
+            {
+                return Activator.CreateInstance(session, new object[] { args });
+            }
+            catch (TargetInvocationException e)
+            {
+                throw e.InnerException;
+            }
+        }
+
+        /// <summary>
+        /// Runs one host command and returns the screen after it.
+        /// </summary>
+        public string Do(string command)
+        {
+            try
+            {
+                return Screen = (string)_execute.Invoke(_session, new object[] { command });
+            }
+            catch (TargetInvocationException e)
+            {
+                throw e.InnerException;
+            }
+        }
+
+        /// <summary>
+        /// The text of a view in the current screen, e.g. Text("ItemDataText2").
+        /// </summary>
+        public string Text(string id)
+        {
+            string line = Screen.Split('\n').FirstOrDefault(l => l.Contains("#" + id + " "));
+            return line == null ? null : line.Substring(line.IndexOf('"') + 1, line.LastIndexOf('"') - line.IndexOf('"') - 1);
+        }
+
+        public void Dispose()
+        {
+            ((IDisposable)_session).Dispose();
+        }
+
+        private class AppLoadContext : AssemblyLoadContext
+        {
+            protected override Assembly Load(AssemblyName name)
+            {
+                string path = Path.Combine(AppContext.BaseDirectory, name.Name + ".dll");
+                return File.Exists(path) && name.Name != "xunit.core" ? LoadFromAssemblyPath(path) : null;
+            }
+        }
+    }
+}
