@@ -804,6 +804,7 @@ namespace EasyCore
             }
             else
             {
+                Clear();
                 loaded = CreateDemoFlightPlan();
                 Settings.GetInstance().CurrentSimulationType = Settings.SimulationType.FLY_DEMO_FLIGHTPLAN;
             }
