@@ -35,6 +35,16 @@ namespace EasyCockpitAndroid
               DataScheme = ContentResolver.SchemeFile,
               DataPathPattern = ".*\\\\.efp",
               DataMimeType = "application/octet-stream")]
+    [IntentFilter(new[] { Intent.ActionView },
+              Categories = new[] { Intent.CategoryDefault, Intent.CategoryBrowsable },
+              DataScheme = ContentResolver.SchemeContent,
+              DataPathPattern = ".*\\\\.dat",
+              DataMimeType = "application/octet-stream")]
+    [IntentFilter(new[] { Intent.ActionView },
+              Categories = new[] { Intent.CategoryDefault, Intent.CategoryBrowsable },
+              DataScheme = ContentResolver.SchemeFile,
+              DataPathPattern = ".*\\\\.dat",
+              DataMimeType = "application/octet-stream")]
     public class UserDataImportActivity : Activity
     {
         protected override void OnStart()
