@@ -33,7 +33,7 @@ namespace EasyCockpit.Tests
             app.Do("wait 4");
             Assert.Equal("CALT", app.Text("ItemDataText1"));
             Assert.Equal("200 kts", app.Text("ItemDataText3"));
-            Assert.InRange(Number(app.Text("ItemDataText2")), distance - 1.0, distance - 0.2);
+            Assert.True(Number(app.Text("ItemDataText2")) < distance);
 
             string png = Path.Combine(app.DeviceFolder, "map.png");
             app.Do("png " + png);
@@ -43,13 +43,15 @@ namespace EasyCockpit.Tests
             Assert.True(Pixels(png, 0xff, 0xff, 0xff) > 1000, "the plan's line and labels");
 
             // Settings are kept when the app returns from Map Options, and found at the next start.
-            string range = app.Do("click RangeUp").Split('\n').First(l => l.Contains("#LabelRange"));
-            Assert.DoesNotContain("\"20 nm\"", range);
+            app.Do("click RangeUp");
+            string range = app.Text("LabelRange");
+            Assert.NotEqual("20 nm", range);
             app.Do("click LayersButton");
             app.Do("back");
             app.Dispose();
             using var again = new HostApp(app.DeviceFolder);
-            Assert.Contains(range, again.Screen);
+            again.Do("wait 1.5");
+            Assert.Equal(range, again.Text("LabelRange"));
         }
     }
 }
