@@ -44,13 +44,13 @@ namespace EasyCockpit.Host
     {
         public const string Help = @"commands:
   click ID|TEXT            longclick ID|TEXT         type [ID] TEXT (a dialog's field when no ID)
-  row LIST N               longrow LIST N            item N|TEXT (dialog or menu item)
+  row LIST N [ID] (ID: a view in the row)   longrow LIST N   item N|TEXT (dialog or menu item)
   press BUTTON             back                      screen
   tap X Y   doubletap X Y  longpress X Y  drag X1 Y1 X2 Y2  pinch X Y FROMSPAN TOSPAN (on the map)
   wait SECONDS             gps LAT LON [ALT_M SPEED_MS TRACK ACCURACY_M]
   adsb ADDRESS LAT LON ALT_FT GS_KT TRACK VS_FPM CALLSIGN (a GDL90 traffic report to UDP 127.0.0.1:4000)
   start CLASSNAME          open FILE                 png FILE (the map's drawing)
-  quit";
+  sounds (the sounds played so far)                  quit";
 
         public bool Ended { get; private set; }
 
@@ -141,7 +141,13 @@ namespace EasyCockpit.Host
                     else
                         Device.TypeText(rest);
                     break;
-                case "row": Device.PickRow((ListView)ViewOf(words[1]), int.Parse(words[2])); break;
+                case "row":
+                    ListView list = (ListView)ViewOf(words[1]);
+                    if (words.Length > 3)
+                        Device.Click(list.GetChildAt(int.Parse(words[2])).FindViewById(Device.IdOf(words[3])));
+                    else
+                        Device.PickRow(list, int.Parse(words[2]));
+                    break;
                 case "longrow": Device.LongPressRow((ListView)ViewOf(words[1]), int.Parse(words[2])); break;
                 case "item":
                     if (int.TryParse(rest, out int index))
@@ -173,6 +179,7 @@ namespace EasyCockpit.Host
                 case "open": Device.OpenWithApp(Path.GetFullPath(rest)); break;
                 case "png": SaveDrawing(map, rest); break;
                 case "screen": break;
+                case "sounds": return "sounds: " + string.Join(" ", Device.SoundsPlayed) + "\n" + Screen();
                 case "quit": Ended = true; return "";
                 default: return Help + "\n";
             }
