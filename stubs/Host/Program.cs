@@ -50,7 +50,7 @@ namespace EasyCockpit.Host
   wait SECONDS             gps LAT LON [ALT_M SPEED_MS TRACK ACCURACY_M]
   adsb ADDRESS LAT LON ALT_FT GS_KT TRACK VS_FPM CALLSIGN (a GDL90 traffic report to UDP 127.0.0.1:4000)
   start CLASSNAME          open FILE                 png FILE (the map's drawing)
-  sent (the intents sent to outside apps, one a line)
+  sent (the intents sent to outside apps, one a line)   sounds (the sounds played so far)
   quit";
 
         public bool Ended { get; private set; }
@@ -175,6 +175,7 @@ namespace EasyCockpit.Host
                 case "png": SaveDrawing(map, rest); break;
                 case "screen": break;
                 case "sent": return string.Concat(Device.SentIntents.Select(intent => Sent(intent) + "\n"));
+                case "sounds": return "sounds: " + string.Join(" ", Device.SoundsPlayed) + "\n" + Screen();
                 case "quit": Ended = true; return "";
                 default: return Help + "\n";
             }
