@@ -43,13 +43,14 @@ namespace EasyCockpit.Host
     public sealed class Session : IDisposable
     {
         public const string Help = @"commands:
-  click ID|TEXT            longclick ID|TEXT         type [ID] TEXT (a dialog's field when no ID)
+  click ID|TEXT|ID ROW     longclick ID|TEXT         type [ID] TEXT (a dialog's field when no ID)
   row LIST N               longrow LIST N            item N|TEXT (dialog or menu item)
   press BUTTON             back                      screen
   tap X Y   doubletap X Y  longpress X Y  drag X1 Y1 X2 Y2  pinch X Y FROMSPAN TOSPAN (on the map)
   wait SECONDS             gps LAT LON [ALT_M SPEED_MS TRACK ACCURACY_M]
   adsb ADDRESS LAT LON ALT_FT GS_KT TRACK VS_FPM CALLSIGN (a GDL90 traffic report to UDP 127.0.0.1:4000)
   start CLASSNAME          open FILE                 png FILE (the map's drawing)
+  sent (the intents sent to outside apps, one a line)
   quit";
 
         public bool Ended { get; private set; }
@@ -173,6 +174,7 @@ namespace EasyCockpit.Host
                 case "open": Device.OpenWithApp(Path.GetFullPath(rest)); break;
                 case "png": SaveDrawing(map, rest); break;
                 case "screen": break;
+                case "sent": return string.Concat(Device.SentIntents.Select(intent => Sent(intent) + "\n"));
                 case "quit": Ended = true; return "";
                 default: return Help + "\n";
             }
@@ -182,7 +184,29 @@ namespace EasyCockpit.Host
 
         private static View ViewOf(string idOrText)
         {
+            // "ID N": the view with this id in row N of the list, e.g. a row's checkbox.
+            string[] words = idOrText.Split(' ');
+            if (words.Length == 2 && int.TryParse(words[1], out int row) && Device.FindView(words[0]) != null)
+            {
+                return Device.Views().OfType<ListView>().Where(list => row < list.ChildCount).SelectMany(list => Tree(list.GetChildAt(row)))
+                    .FirstOrDefault(v => Device.IdName(v) == words[0]) ?? throw new ArgumentException("no view " + idOrText);
+            }
             return Device.FindView(idOrText) ?? Device.FindViewByText(idOrText) ?? throw new ArgumentException("no view " + idOrText);
+        }
+
+        /// <summary>
+        /// An intent sent to an outside app on one line: action, type, data, then each extra (a list's items joined by commas).
+        /// </summary>
+        private static string Sent(Android.Content.Intent intent)
+        {
+            var extras = intent.Extras.KeySet.Select(key => intent.Extras.Get(key) is System.Collections.IEnumerable items && !(items is string)
+                ? key + "=" + string.Join(",", items.Cast<object>()) : key + "=" + intent.Extras.Get(key));
+            return string.Join(" ", new[] { intent.Action, intent.Type, intent.Data?.ToString() }.Where(s => s != null).Concat(extras)).Replace("\n", "\\n");
+        }
+
+        private static IEnumerable<View> Tree(View view)
+        {
+            return new[] { view }.Concat(view is ViewGroup group ? Enumerable.Range(0, group.ChildCount).SelectMany(i => Tree(group.GetChildAt(i))) : Enumerable.Empty<View>());
         }
 
         private static void SaveDrawing(View view, string file)
