@@ -386,9 +386,9 @@ namespace EasyCore
                         // find nearest airfield to start point (if stationary)...
                         double degreesDistance = Convert.NauticalMilesToDegreesDistance(Convert.MetersToNauticalMiles(500));
                         // A recorded end is treated as being on the ground only below 1.5 times
-                        // the taxi speed. For example, a taxi speed of 10 gives a threshold of 15.
-                        // Faster ends keep "Unknown".
-                        double speed = Settings.GetInstance().AircraftTaxiSpeed * 1.5;
+                        // the taxi speed, in knots as the track stores speeds. For example, a taxi
+                        // speed of 30 kt gives a threshold of 45 kt. Faster ends keep "Unknown".
+                        double speed = Convert.MetersPerSecondToKnots(Settings.GetInstance().AircraftTaxiSpeed) * 1.5;
                         if (startPoint.GroundSpeed < speed)
                         {
                             GeoPoint point1 = new GeoPoint(startPoint.Lon - degreesDistance, startPoint.Lat + degreesDistance);
