@@ -50,7 +50,7 @@ namespace EasyCockpit.Host
   wait SECONDS             gps LAT LON [ALT_M SPEED_MS TRACK ACCURACY_M]
   adsb ADDRESS LAT LON ALT_FT GS_KT TRACK VS_FPM CALLSIGN (a GDL90 traffic report to UDP 127.0.0.1:4000)
   start CLASSNAME          open FILE                 png FILE (the map's drawing)
-  quit";
+  sent (the intents sent to outside apps: browser, maps, mail)   quit";
 
         public bool Ended { get; private set; }
 
@@ -173,11 +173,21 @@ namespace EasyCockpit.Host
                 case "open": Device.OpenWithApp(Path.GetFullPath(rest)); break;
                 case "png": SaveDrawing(map, rest); break;
                 case "screen": break;
+                case "sent": return Sent();
                 case "quit": Ended = true; return "";
                 default: return Help + "\n";
             }
             Device.RunPending();
             return Screen();
+        }
+
+        /// <summary>
+        /// The intents the app sent to outside apps, one a line, each extra below it.
+        /// </summary>
+        private static string Sent()
+        {
+            static string Value(object value) => value is System.Collections.IEnumerable list && !(value is string) ? string.Join(", ", list.Cast<object>()) : value?.ToString();
+            return string.Concat(Device.SentIntents.Select(i => i + string.Concat(i.Extras.KeySet.Select(k => "\n  " + k + "=" + Value(i.Extras.Get(k)))) + "\n"));
         }
 
         private static View ViewOf(string idOrText)
