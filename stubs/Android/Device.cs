@@ -369,20 +369,29 @@ namespace Android.StandIn
 
         // ---- touch: view coordinates, through the view's OnTouchEvent, with the loop running between events ----
 
+        // A tap's events go in one step, 80 ms apart by their times: work the loop runs in between
+        // (a slow map drawing) cannot make them a long press or two single taps.
         public static void Tap(View view, float x, float y)
         {
-            long down = Touch(view, -1, MotionEventActions.Down, (x, y));
-            Touch(view, down, MotionEventActions.Up, (x, y));
+            Touches(view, x, y, 1);
             Wait(0.35);
         }
 
-        public static void DoubleTap(View view, float x, float y)
+        public static void DoubleTap(View view, float x, float y) => Touches(view, x, y, 2);
+
+        static void Touches(View view, float x, float y, int taps)
         {
-            long down = Touch(view, -1, MotionEventActions.Down, (x, y));
-            Touch(view, down, MotionEventActions.Up, (x, y));
-            Wait(0.08);
-            down = Touch(view, -1, MotionEventActions.Down, (x, y));
-            Touch(view, down, MotionEventActions.Up, (x, y));
+            long now = Now;
+            var point = new[] { (x, y) };
+            Act(() =>
+            {
+                for (int i = 0; i < taps; i++)
+                {
+                    long down = now + i * 160;
+                    view.OnTouchEvent(new MotionEvent(down, down, MotionEventActions.Down, point));
+                    view.OnTouchEvent(new MotionEvent(down, down + 80, MotionEventActions.Up, point));
+                }
+            });
         }
 
         public static void LongPress(View view, float x, float y)
@@ -666,6 +675,8 @@ namespace Android.StandIn
                 parts.Add("{" + AppResources.NameOf(shown.ImageResource) + "}");
             if (v.Selected)
                 parts.Add("(selected)");
+            if (v is ListView list && list.FirstVisiblePosition > 0)
+                parts.Add("(top " + list.FirstVisiblePosition + ")");
             return string.Join(" ", parts);
         }
 

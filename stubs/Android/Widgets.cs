@@ -364,7 +364,10 @@ namespace Android.Widget
                 AddView(_adapter.GetView(i, i < old.Count ? old[i] : null, this));
         }
 
-        public void SetSelectionFromTop(int position, int y) { }
+        /// <summary>The row shown at the top after SetSelectionFromTop (the screen text marks it: "(top N)").</summary>
+        public int FirstVisiblePosition { get; private set; }
+
+        public void SetSelectionFromTop(int position, int y) => FirstVisiblePosition = position;
 
         internal long ItemIdAt(int position) => _adapter?.GetItemId(position) ?? position;
 
