@@ -146,7 +146,7 @@ namespace EasyCockpitAndroid
             {
                 height = Controller.Instance().Map.AltitudeFromDEM(new GeoPoint(Feature.Lon, Feature.Lat));
             }
-            height = Convert.BaseUnitsToUserUnits(Settings.UnitCategory.Distance, height);
+            height = Convert.BaseUnitsToUserUnits(Settings.UnitCategory.Altitude, height);
             _elevationElement.Value = String.Format("{0:F0} {1}", height, heightUnitDescription);
             _bearingElement.Value = Utils.FormatBearing(motionData.Position, new GeoPoint(Feature.Lon, Feature.Lat), motionData.MagneticVariation);
             // ETA is shown only above taxi speed. This also keeps a zero or near-zero ground speed
