@@ -280,9 +280,10 @@ namespace EasyCore
             }
             
             // The indices here are taken after the deletions. DT-F goes at the old next position
-            // and the new waypoint goes right after it.
+            // and the new waypoint goes right after it, as the next one.
             InsertWayPoint(new FlightPlanWayPoint(newLocation), to, null);
             InsertWayPoint(waypoint, to + 1, null);
+            _iNextWayPoint = to + 1;
         }
 
         private void BackupCurrentFlightPlan()
