@@ -179,6 +179,7 @@ namespace EasyCockpit.Tests
 
             app.Dispose();
             using var again = new HostApp(app.DeviceFolder, "--width", "1800");
+            again.Do("wait 1.5");
             Assert.Equal(remaining, again.Text("ItemDataText5"));
         }
     }
