@@ -18,7 +18,7 @@ namespace Android.OS
 
         internal void Put(string key, object value) => _map[key] = value;
 
-        internal object Get(string key) => _map.TryGetValue(key, out var value) ? value : null;
+        public object Get(string key) => _map.TryGetValue(key, out var value) ? value : null;
 
         public ICollection<string> KeySet => _map.Keys;
 

@@ -9,6 +9,7 @@ using System.Reflection;
 using Android.App;
 using Bitmap = Android.Graphics.Bitmap;
 using Canvas = Android.Graphics.Canvas;
+using Intent = Android.Content.Intent;
 using Android.StandIn;
 using Android.Views;
 using Android.Widget;
@@ -43,14 +44,14 @@ namespace EasyCockpit.Host
     public sealed class Session : IDisposable
     {
         public const string Help = @"commands:
-  click ID|TEXT            longclick ID|TEXT         type [ID] TEXT (a dialog's field when no ID)
+  click ID|TEXT [ROW]      longclick ID|TEXT         type [ID] TEXT (a dialog's field when no ID)
   row LIST N               longrow LIST N            item N|TEXT (dialog or menu item)
   press BUTTON             back                      screen
   tap X Y   doubletap X Y  longpress X Y  drag X1 Y1 X2 Y2  pinch X Y FROMSPAN TOSPAN (on the map)
   wait SECONDS             gps LAT LON [ALT_M SPEED_MS TRACK ACCURACY_M]
   adsb ADDRESS LAT LON ALT_FT GS_KT TRACK VS_FPM CALLSIGN (a GDL90 traffic report to UDP 127.0.0.1:4000)
   start CLASSNAME          open FILE                 png FILE (the map's drawing)
-  quit";
+  sent (the intents sent to other apps)              quit";
 
         public bool Ended { get; private set; }
 
@@ -132,7 +133,7 @@ namespace EasyCockpit.Host
 
             switch (words[0])
             {
-                case "click": Device.Click(ViewOf(rest)); break;
+                case "click": Device.Click(words.Length == 3 && int.TryParse(words[2], out int row) ? InRow(words[1], row) : ViewOf(rest)); break;
                 case "longclick": Device.LongClick(ViewOf(rest)); break;
                 case "type":
                     View field = words.Length > 2 ? Device.FindView(words[1]) : null;
@@ -173,6 +174,7 @@ namespace EasyCockpit.Host
                 case "open": Device.OpenWithApp(Path.GetFullPath(rest)); break;
                 case "png": SaveDrawing(map, rest); break;
                 case "screen": break;
+                case "sent": return string.Concat(Device.SentIntents.Select(i => Describe(i) + "\n"));
                 case "quit": Ended = true; return "";
                 default: return Help + "\n";
             }
@@ -183,6 +185,25 @@ namespace EasyCockpit.Host
         private static View ViewOf(string idOrText)
         {
             return Device.FindView(idOrText) ?? Device.FindViewByText(idOrText) ?? throw new ArgumentException("no view " + idOrText);
+        }
+
+        /// <summary>
+        /// The view with this id inside row N of a list on the screen, e.g. a row's checkbox or spinner.
+        /// </summary>
+        private static View InRow(string id, int row)
+        {
+            return Device.Views().OfType<ListView>().Select(list => list.GetChildAt(row)?.FindViewById(Device.IdOf(id))).FirstOrDefault(v => v != null)
+                ?? throw new ArgumentException("no view " + id + " in row " + row);
+        }
+
+        /// <summary>
+        /// An intent sent to another app on one line: action, type, data and each extra (a list's items joined by commas).
+        /// </summary>
+        private static string Describe(Intent intent)
+        {
+            string extras = string.Concat(intent.Extras.KeySet.Select(k => " " + k + "="
+                + (intent.Extras.Get(k) is System.Collections.IList list ? string.Join(",", list.Cast<object>()) : intent.Extras.Get(k))));
+            return (intent.Action + " type=" + intent.Type + " data=" + intent.Data + extras).Replace("\n", "\\n");
         }
 
         private static void SaveDrawing(View view, string file)
