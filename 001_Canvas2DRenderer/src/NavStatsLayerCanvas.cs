@@ -95,6 +95,7 @@ namespace Canvas2DRenderer
 		private Paint _rmiNeedlePaint;
 
 		private float _lastScaleFactor;
+		private float _hsiScaleFactor;
 		private int _lastNavStatFontIncrement;
 		#endregion
 
@@ -247,11 +248,11 @@ namespace Canvas2DRenderer
 
 		void InitHSIGraphics()
 		{
-			// The marker and box paths are built only when the scale factor differs from the last
-			// drawn frame. On the first call _lastScaleFactor is 0, so they are always created at
-			// least once.
-			if (_lastScaleFactor != Scale.Factor)
+			// The marker and box paths are built only when the scale factor differs from the one
+			// they were last built with, so an HSI switched on after a scale change is rebuilt.
+			if (_hsiScaleFactor != Scale.Factor)
 			{
+				_hsiScaleFactor = Scale.Factor;
 				float hsiMarkerSize = _hsiMarkerSize * Scale.Factor;
 				float hsiMarkerSpacing = _hsiMarkerSpacing * Scale.Factor;
 				float hsiHorizontalMargin = _hsiHorizontalMargin * Scale.Factor;
