@@ -9,6 +9,7 @@ using System.Reflection;
 using Android.App;
 using Bitmap = Android.Graphics.Bitmap;
 using Canvas = Android.Graphics.Canvas;
+using Intent = Android.Content.Intent;
 using Android.StandIn;
 using Android.Views;
 using Android.Widget;
@@ -204,9 +205,6 @@ namespace EasyCockpit.Host
             return Device.FindView(idOrText) ?? Device.FindViewByText(idOrText) ?? throw new ArgumentException("no view " + idOrText);
         }
 
-        /// <summary>
-        /// An intent sent to an outside app on one line: action, type, data, then each extra (a list's items joined by commas).
-        /// </summary>
         private static IEnumerable<View> Tree(View view)
         {
             return new[] { view }.Concat(view is ViewGroup group ? Enumerable.Range(0, group.ChildCount).SelectMany(i => Tree(group.GetChildAt(i))) : Enumerable.Empty<View>());
