@@ -34,7 +34,10 @@ namespace EasyCore
             }
         }
 
-        public bool Visible { set; get; }
+        /// <summary>
+        /// Always visible, as the flight plan's layer: no Map Options switch sets this layer's bit.
+        /// </summary>
+        public bool Visible { set { } get { return true; } }
 
         public void Draw(GeoRect clipRect)
         {

@@ -33,7 +33,11 @@ namespace EasyCore
             }
         }
 
-        public bool Visible { set; get; }
+        /// <summary>
+        /// Always visible: no Map Options switch sets the flight plan's layer bit, so following
+        /// VisibleLayers would hide the plan after the first visit there.
+        /// </summary>
+        public bool Visible { set { } get { return true; } }
 
         public void Draw(GeoRect clipRect)
         {
