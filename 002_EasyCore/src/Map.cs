@@ -576,8 +576,8 @@ namespace EasyCore {
 			double viewHeightInDegrees = Convert.NauticalMilesToDegreesDistance(settings.Range);
 			_projection.RotationPoint = centerViewPoint;
 			// While panning or rubber-banding, the previous rotation is kept so the view does not
-			// spin under the user's gesture.
-			if(!settings.PanModeActive && !settings.RubberBandingActive) {
+			// spin under the user's gesture; north up has no rotation to keep.
+			if((!settings.PanModeActive && !settings.RubberBandingActive) || settings.CurrentDisplayMode == Settings.DisplayMode.NORTH_UP) {
 				_projection.Rotation = trackingAngle;
 			}
 			_projection.ViewHeightInDegrees = viewHeightInDegrees;

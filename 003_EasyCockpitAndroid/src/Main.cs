@@ -501,8 +501,10 @@ namespace EasyCockpitAndroid
                 {
                     Settings settings = Settings.GetInstance();
                     settings.DisplayRange = range;
-                    settings.CurrentDisplayMode = EasyCore.Settings.DisplayMode.TRACK_UP;
-                    _toggleNorthUpTrackUp.SetImageResource(Resource.Drawable.TrackUpBackground);
+                    // North up centres the midpoint and lines the plan's extremes up with the
+                    // view; track up would put it at the forward range factor, turned to the track.
+                    settings.CurrentDisplayMode = EasyCore.Settings.DisplayMode.NORTH_UP;
+                    _toggleNorthUpTrackUp.SetImageResource(Resource.Drawable.NorthUpBackground);
                     // A dummy feature holding only the plan's midpoint, used just to give the pan
                     // a target; the layer type -1 is passed as it stands.
                     BasicFeature mid = new BasicFeature("", lon1, lat1, unchecked((LayerType)(-1)), "", "");
@@ -591,6 +593,12 @@ namespace EasyCockpitAndroid
                     }
                     SaveLastPositionAndFuelOnboard(true);
                     _lastRecordedPositionFuelSaveTime = DateTime.Now;
+                }
+                else if (gpsSignalStatus == MotionData.SignalStatusID.OKAY)
+                {
+                    // Between the saves the newest good fix is kept, so a pause or exit saves it.
+                    settings.LastRecordedLon = gps.Position.Lon;
+                    settings.LastRecordedLat = gps.Position.Lat;
                 }
 
                 // The events check runs once per process and only after a good fix, so it never
