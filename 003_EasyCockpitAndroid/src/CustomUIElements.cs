@@ -399,11 +399,11 @@ namespace EasyCockpitAndroid
                 }
 
                 // Additional rows required?
-                hostVis = (amRankedAirspaces.Count() <= 1) ? ViewStates.Gone : ViewStates.Visible;
-                _row2Name.Visibility = hostVis;
-                _row2AltitudeBounds.Visibility = hostVis;
-                _row2Frequency.Visibility = hostVis;
-                _row2Distance.Visibility = hostVis;
+                ViewStates row2Vis = (amRankedAirspaces.Count() <= 1) ? ViewStates.Gone : ViewStates.Visible;
+                _row2Name.Visibility = row2Vis;
+                _row2AltitudeBounds.Visibility = row2Vis;
+                _row2Frequency.Visibility = row2Vis;
+                _row2Distance.Visibility = row2Vis;
             }
 
             _layoutHost.Visibility = hostVis;
