@@ -211,6 +211,9 @@ namespace EasyCockpitAndroid
 			// process; only the map-change hook runs for every new map.
 			if (!_staticInit)
             {
+                // The flight plan listens to the motion first, so the monitors below read the
+                // distances of the same update.
+                FlightPlan.Instance();
                 TerrainWarning.Instance().Init(_map.MapDEMLayer);
                 AirspaceMonitor.Instance().Init(_map);
                 ObstacleWarning.Instance().Init(_map);
