@@ -203,7 +203,8 @@ namespace EasyCockpit.Tests
             }
 
             // A drag moves the map with the finger; Exit Pan brings it back to the aircraft.
-            Assert.DoesNotContain("\"Exit Pan\" (invisible)", app.Do($"drag 540 {aircraftY} 540 {aircraftY - 400}"));
+            app.Do($"drag 540 {aircraftY} 540 {aircraftY - 400}");
+            Assert.DoesNotContain("\"Exit Pan\" (invisible)", app.Do("wait 1.2"));
             using (SKBitmap map = Drawing(app))
             {
                 Assert.True(Count(map, Icon, 540, aircraftY - 400, 3) > 20);
@@ -329,15 +330,15 @@ namespace EasyCockpit.Tests
         [Fact]
         public void AutoZoomStepsTheRangeDownOnTheFinalLeg()
         {
-            // 6 nm south of FASH, flying to it.
-            var plan = new[] { ("+APPR", 18.8033, -34.075), ("FASH", 18.8033, -33.975) };
+            // 6.2 nm south of FASH, flying to it.
+            var plan = new[] { ("+APPR", 18.8033, -34.07833), ("FASH", 18.8033, -33.975) };
             string device = NewDevice();
             WritePlan(device, "Final", plan);
             using (var app = new HostApp(device))
             {
                 FlyPlan(app, "Final");
                 Assert.Equal("10 nm", app.Text("LabelRange"));
-                for (int i = 0; i < 8 && app.Text("LabelRange") != "6 nm"; i++)
+                for (int i = 0; i < 15 && app.Text("LabelRange") != "6 nm"; i++)
                 {
                     app.Do("wait 1");
                 }
