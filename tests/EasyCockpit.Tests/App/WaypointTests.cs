@@ -200,7 +200,7 @@ namespace EasyCockpit.Tests
             int nearbyAirfields = Row(list, "\"Nearby Airfields\""), nearbyWaypoints = Row(list, "\"Nearby Waypoints\"");
             Assert.True(Row(list, "\"Flight Plan WayPoints\"") < Row(list, "\"CLIF\"") && Row(list, "\"CLIF\"") < nearbyAirfields);
             Assert.InRange(Row(list, "\"FAYP\""), nearbyAirfields, nearbyWaypoints);
-            Assert.Matches("\"FAYP\"  \"[78]nm\"  \"3[34]\\d°\"", list);
+            Assert.Matches("\"FAYP\"  \"[78]nm\"  \"3[34]\\d°\"", list.Split('\n').First(l => l.Contains("\"FAYP\"")));
             Assert.True(Row(list, "\"CTV\"") > nearbyWaypoints);
 
             app.Do("row ListView " + Row(list, "\"FAYP\""));
