@@ -45,6 +45,7 @@ namespace EasyCockpit.Host
         public const string Help = @"commands:
   click ID|TEXT            longclick ID|TEXT         type [ID] TEXT (a dialog's field when no ID)
   row LIST N               longrow LIST N            item N|TEXT (dialog or menu item)
+  tick LIST N (the check box in a list row)
   press BUTTON             back                      screen
   tap X Y   doubletap X Y  longpress X Y  drag X1 Y1 X2 Y2  pinch X Y FROMSPAN TOSPAN (on the map)
   wait SECONDS             gps LAT LON [ALT_M SPEED_MS TRACK ACCURACY_M]
@@ -87,7 +88,8 @@ namespace EasyCockpit.Host
             }
             if (server != null)
             {
-                HttpClient.DefaultProxy = new WebProxy("http://" + server);
+                // HttpWebRequest (the indemnity form check) keeps a proxy of its own.
+                WebRequest.DefaultWebProxy = HttpClient.DefaultProxy = new WebProxy("http://" + server);
             }
 
             Device.LoadApp(Assembly.Load("EasyCockpitAndroid"));
@@ -143,6 +145,7 @@ namespace EasyCockpit.Host
                     break;
                 case "row": Device.PickRow((ListView)ViewOf(words[1]), int.Parse(words[2])); break;
                 case "longrow": Device.LongPressRow((ListView)ViewOf(words[1]), int.Parse(words[2])); break;
+                case "tick": Device.Click(CheckBoxIn(((ListView)ViewOf(words[1])).GetChildAt(int.Parse(words[2])))); break;
                 case "item":
                     if (int.TryParse(rest, out int index))
                         Device.PickItem(index);
@@ -183,6 +186,13 @@ namespace EasyCockpit.Host
         private static View ViewOf(string idOrText)
         {
             return Device.FindView(idOrText) ?? Device.FindViewByText(idOrText) ?? throw new ArgumentException("no view " + idOrText);
+        }
+
+        private static View CheckBoxIn(View view)
+        {
+            if (view is CheckBox || view is not ViewGroup group)
+                return view as CheckBox;
+            return Enumerable.Range(0, group.ChildCount).Select(i => CheckBoxIn(group.GetChildAt(i))).FirstOrDefault(v => v != null);
         }
 
         private static void SaveDrawing(View view, string file)

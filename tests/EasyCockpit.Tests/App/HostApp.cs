@@ -10,6 +10,7 @@ namespace EasyCockpit.Tests
     public sealed class HostApp : IDisposable
     {
         private readonly object _session;
+        private readonly AssemblyLoadContext _context;
         private readonly MethodInfo _execute;
 
         public string DeviceFolder { get; }
@@ -18,7 +19,7 @@ namespace EasyCockpit.Tests
         public HostApp(string deviceFolder = null, params string[] options)
         {
             DeviceFolder = deviceFolder ?? Directory.CreateTempSubdirectory("easycockpit-device").FullName;
-            var context = new AppLoadContext();
+            var context = _context = new AppLoadContext();
             Type session = context.LoadFromAssemblyName(new AssemblyName("Host")).GetType("EasyCockpit.Host.Session");
             _session = Create(session, new[] { "--device", DeviceFolder }.Concat(options).ToArray());
             _execute = session.GetMethod("Execute");
@@ -59,6 +60,15 @@ namespace EasyCockpit.Tests
         {
             string line = Screen.Split('\n').FirstOrDefault(l => l.Contains("#" + id + " "));
             return line == null ? null : line.Substring(line.IndexOf('"') + 1, line.LastIndexOf('"') - line.IndexOf('"') - 1);
+        }
+
+        /// <summary>
+        /// A type of this run's load of the app or the stand-in, for what no screen shows or reaches,
+        /// e.g. TypeOf("Android.StandIn.Device").
+        /// </summary>
+        public Type TypeOf(string name)
+        {
+            return _context.Assemblies.Select(a => a.GetType(name)).First(t => t != null);
         }
 
         public void Dispose()
