@@ -89,7 +89,8 @@ namespace EasyCockpit.Host
             }
             if (server != null)
             {
-                HttpClient.DefaultProxy = new WebProxy("http://" + server);
+                // HttpWebRequest (the indemnity form check) keeps a proxy of its own.
+                WebRequest.DefaultWebProxy = HttpClient.DefaultProxy = new WebProxy("http://" + server);
             }
 
             Device.LoadApp(Assembly.Load("EasyCockpitAndroid"));
