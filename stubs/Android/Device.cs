@@ -425,10 +425,6 @@ namespace Android.StandIn
         // Returns the down time (the event's own time when downTime is -1).
         static long Touch(View view, long downTime, MotionEventActions action, params (float x, float y)[] pointers)
         {
-            // A finger comes down on an idle loop, as on a device: work queued while no command ran goes
-            // first, or a long backlog would outlast the long-press timeout between down and up.
-            if (downTime < 0)
-                RunPending();
             long now = Now;
             Act(() => view.OnTouchEvent(new MotionEvent(downTime < 0 ? now : downTime, now, action, pointers)));
             return downTime < 0 ? now : downTime;
