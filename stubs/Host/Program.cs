@@ -9,6 +9,7 @@ using System.Reflection;
 using Android.App;
 using Bitmap = Android.Graphics.Bitmap;
 using Canvas = Android.Graphics.Canvas;
+using Intent = Android.Content.Intent;
 using Android.StandIn;
 using Android.Views;
 using Android.Widget;
@@ -50,7 +51,7 @@ namespace EasyCockpit.Host
   wait SECONDS             gps LAT LON [ALT_M SPEED_MS TRACK ACCURACY_M]
   adsb ADDRESS LAT LON ALT_FT GS_KT TRACK VS_FPM CALLSIGN (a GDL90 traffic report to UDP 127.0.0.1:4000)
   start CLASSNAME          open FILE                 png FILE (the map's drawing)
-  sent (the intents sent to outside apps, one a line)
+  sent (the intents sent to outside apps: browser, maps, mail)   sounds (the sounds played so far)
   quit";
 
         public bool Ended { get; private set; }
@@ -174,12 +175,22 @@ namespace EasyCockpit.Host
                 case "open": Device.OpenWithApp(Path.GetFullPath(rest)); break;
                 case "png": SaveDrawing(map, rest); break;
                 case "screen": break;
-                case "sent": return string.Concat(Device.SentIntents.Select(intent => Sent(intent) + "\n"));
+                case "sent": return Sent();
+                case "sounds": return "sounds: " + string.Join(" ", Device.SoundsPlayed) + "\n" + Screen();
                 case "quit": Ended = true; return "";
                 default: return Help + "\n";
             }
             Device.RunPending();
             return Screen();
+        }
+
+        /// <summary>
+        /// The intents the app sent to outside apps, one a line, each extra below it.
+        /// </summary>
+        private static string Sent()
+        {
+            static string Value(object value) => value is System.Collections.IEnumerable list && !(value is string) ? string.Join(", ", list.Cast<object>()) : value?.ToString();
+            return string.Concat(Device.SentIntents.Select(i => i + string.Concat(i.Extras.KeySet.Select(k => "\n  " + k + "=" + Value(i.Extras.Get(k)))) + "\n"));
         }
 
         private static View ViewOf(string idOrText)
@@ -192,16 +203,6 @@ namespace EasyCockpit.Host
                     .FirstOrDefault(v => Device.IdName(v) == words[0]) ?? throw new ArgumentException("no view " + idOrText);
             }
             return Device.FindView(idOrText) ?? Device.FindViewByText(idOrText) ?? throw new ArgumentException("no view " + idOrText);
-        }
-
-        /// <summary>
-        /// An intent sent to an outside app on one line: action, type, data, then each extra (a list's items joined by commas).
-        /// </summary>
-        private static string Sent(Android.Content.Intent intent)
-        {
-            var extras = intent.Extras.KeySet.Select(key => intent.Extras.Get(key) is System.Collections.IEnumerable items && !(items is string)
-                ? key + "=" + string.Join(",", items.Cast<object>()) : key + "=" + intent.Extras.Get(key));
-            return string.Join(" ", new[] { intent.Action, intent.Type, intent.Data?.ToString() }.Where(s => s != null).Concat(extras)).Replace("\n", "\\n");
         }
 
         private static IEnumerable<View> Tree(View view)

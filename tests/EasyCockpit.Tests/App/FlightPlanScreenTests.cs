@@ -221,7 +221,7 @@ namespace EasyCockpit.Tests
             app.Do("click value_text 3");
             app.Do("click Send");
             string sent = app.Do("sent");
-            Assert.Contains("android.intent.action.SEND_MULTIPLE message/rfc822", sent);
+            Assert.Contains("act=android.intent.action.SEND_MULTIPLE typ=message/rfc822", sent);
             Assert.Contains("android.intent.extra.STREAM=content://com.ZenlaLin.EasyCockpit.fileprovider/files/Coastal.efp\n", sent);
         }
 
