@@ -693,9 +693,7 @@ namespace EasyCockpitAndroid
 
             myprefsEditor.PutString("ProgramID", settings.ProgramID);
             myprefsEditor.PutString("SubscriptionPacket", settings.SubscriptionPacket);
-            // The stored name is the opposite of the current theme resource, so the value is
-            // inverted when read back.
-            myprefsEditor.PutString("Theme", (Application as EasyCockpitApp).ThemeResourceId == Resource.Style.Theme_Dark ? "Light" : "Dark");
+            myprefsEditor.PutString("Theme", (Application as EasyCockpitApp).ThemeResourceId == Resource.Style.LightTheme ? "Light" : "Dark");
             myprefsEditor.PutInt("NavStatsFontIncrement", settings.NavStatsFontIncrement);
             myprefsEditor.PutInt("MapFontIncrement", settings.MapFontIncrement);
             myprefsEditor.PutInt("VectorScaleIncrement", settings.VectorScaleIncrement);
