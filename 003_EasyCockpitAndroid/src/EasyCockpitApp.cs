@@ -349,6 +349,11 @@ namespace EasyCockpitAndroid
                 theSettings.ObstacleClearanceHeight = prefs.GetFloat("ObstacleClearanceHeight", 0);
             }
 
+            if (prefs.Contains("ObstacleForwardTimeWarning"))
+            {
+                theSettings.ObstacleForwardTimeWarning = prefs.GetInt("ObstacleForwardTimeWarning", 0);
+            }
+
             if (prefs.Contains("ObstacleWarnings"))
             {
                 theSettings.ObstacleWarnings = prefs.GetBoolean("ObstacleWarnings", true);
