@@ -104,10 +104,10 @@ namespace EasyCockpitAndroid
             }
             elements.Add(_registration = new EntryElement("Registration", settings.AircraftRegistration));
             elements.Add(_aircraftType = new EntryElement("Type", settings.AircraftType));
-            elements.Add(_cruiseSpeed = NumberEntry("Cruise Speed (" + speedUnits + ")", UserValue(Settings.UnitCategory.Speed, settings.CruiseSpeed)));
-            elements.Add(_climbSpeed = NumberEntry("Climb Speed (" + speedUnits + ")", UserValue(Settings.UnitCategory.Speed, settings.ClimbSpeed)));
-            elements.Add(_descentSpeed = NumberEntry("Descent Speed (" + speedUnits + ")", UserValue(Settings.UnitCategory.Speed, settings.DescentSpeed)));
-            elements.Add(_taxiSpeed = NumberEntry("Taxi Speed (" + speedUnits + ")", UserValue(Settings.UnitCategory.Speed, settings.AircraftTaxiSpeed)));
+            elements.Add(_cruiseSpeed = NumberEntry("Cruise Speed (" + speedUnits + ")", SpeedValue(settings.CruiseSpeed)));
+            elements.Add(_climbSpeed = NumberEntry("Climb Speed (" + speedUnits + ")", SpeedValue(settings.ClimbSpeed)));
+            elements.Add(_descentSpeed = NumberEntry("Descent Speed (" + speedUnits + ")", SpeedValue(settings.DescentSpeed)));
+            elements.Add(_taxiSpeed = NumberEntry("Taxi Speed (" + speedUnits + ")", SpeedValue(settings.AircraftTaxiSpeed)));
             // Consumptions are held per hour in the base fuel unit, so they convert like a quantity.
             elements.Add(_cruiseConsumption = NumberEntry("Cruise Consumption (" + fuelUnits + "/h)", UserValue(Settings.UnitCategory.Fuel, settings.AircraftCruiseConsumption)));
             elements.Add(_climbConsumption = NumberEntry("Climb Consumption (" + fuelUnits + "/h)", UserValue(Settings.UnitCategory.Fuel, settings.AircraftClimbConsumption)));
@@ -191,6 +191,15 @@ namespace EasyCockpitAndroid
         private static string UserValue(Settings.UnitCategory category, double baseValue)
         {
             return Format(EasyCore.Convert.BaseUnitsToUserUnits(category, baseValue));
+        }
+
+        /// <summary>
+        /// Speeds are loaded rounded to 0.01 m/s, so they are shown to a tenth of the user's unit
+        /// (120 kts stays 120, not 119.99, after a restart).
+        /// </summary>
+        private static string SpeedValue(double baseValue)
+        {
+            return EasyCore.Convert.BaseUnitsToUserUnits(Settings.UnitCategory.Speed, baseValue).ToString("0.#", CultureInfo.InvariantCulture);
         }
 
         private static double Value(EntryElement element)
