@@ -57,9 +57,10 @@ namespace EasyCockpitAndroid
         private void EntryChanged(EntryElement element, WeightAndBalanceEntry wb)
         {
             // The change goes straight into the settings entry object, and the totals are then
-            // worked out again.
+            // worked out again; Main saves the settings on its next tick.
             wb.Weight = Utils.DoubleParse(element.Value);
             Calculate();
+            Settings.GetInstance().SaveSettingsRequest = true;
         }
 
         private void Calculate()
@@ -91,10 +92,12 @@ namespace EasyCockpitAndroid
         }
 
         /// <summary>
-        /// Reloads whatever the result, so arm changes show up after editing.
+        /// Reloads whatever the result, so arm changes show up after editing, and asks Main to
+        /// save them.
         /// </summary>
         protected override void OnActivityResult(int requestCode, Result resultCode, Intent data)
         {
+            Settings.GetInstance().SaveSettingsRequest = true;
             Reload();
         }
     }
