@@ -17,8 +17,8 @@ namespace EasyCockpit.Tests
 
         static string Png(HostApp app, string name)
         {
-            // The map is drawn again on the next tick of the 1 Hz timer.
-            app.Do("wait 1");
+            // The map is drawn again on the next tick of the 1 Hz timer; a busy machine can delay it.
+            app.Do("wait 2");
             string png = Path.Combine(app.DeviceFolder, name);
             app.Do("png " + png);
             return png;
