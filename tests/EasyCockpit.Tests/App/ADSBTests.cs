@@ -127,7 +127,7 @@ namespace EasyCockpit.Tests
             app.Do("start ADSBDialog");
             using (var udp = new UdpClient())
             {
-                foreach (byte[] frame in new[] { Gdl90.TrafficFrame(0xABC2, -33.954, 18.6087, 9000, 0, 0, 0, "ZSTWO"), Gdl90.TrafficFrame(0xABC6, -33.95, 18.6, 1500, 0, 0, 0, "ZSBAD") })
+                foreach (byte[] frame in new[] { EasyCockpit.Host.Gdl90.TrafficFrame(0xABC2, -33.954, 18.6087, 9000, 0, 0, 0, "ZSTWO"), EasyCockpit.Host.Gdl90.TrafficFrame(0xABC6, -33.95, 18.6, 1500, 0, 0, 0, "ZSBAD") })
                 {
                     frame[29] ^= 0x01;
                     udp.Send(frame, frame.Length, "127.0.0.1", 4000);

@@ -5,19 +5,10 @@ namespace EasyCockpit.Tests
 {
     public class FlightLogTests
     {
-        /// <summary>
-        /// The number of the list row whose text holds this text.
-        /// </summary>
-        static int Row(string screen, string text)
-        {
-            string line = screen.Split('\n').First(l => l.TrimStart().StartsWith("row ") && l.Contains(text));
-            return int.Parse(line.Trim().Split(' ', ':')[1]);
-        }
-
         static void RecordTracks(HostApp app)
         {
             app.Do("click SettingsButton");
-            Assert.Contains("[x]", app.Do("click value_text " + Row(app.Screen, "\"Record Track\"")).Split('\n').First(l => l.Contains("\"Record Track\"")));
+            Assert.Contains("[x]", app.Do("click value_text " + HostApp.Row(app.Screen, "\"Record Track\"")).Split('\n').First(l => l.Contains("\"Record Track\"")));
             app.Do("back");
         }
 
@@ -73,7 +64,7 @@ namespace EasyCockpit.Tests
             app.Do("wait 12");
 
             app.Do("start ManageFlightLogsDialog");
-            int row = Row(app.Screen, "(SIM)");
+            int row = HostApp.Row(app.Screen, "(SIM)");
             Assert.Contains("\"Tracks : 1\"", app.Screen.Split('\n').First(l => l.Contains("(SIM)")));
             app.Do("click detailsDisclosure " + row);
             Assert.Contains("\"Departure Airfield\"  \"FACT\"", app.Screen);
@@ -128,7 +119,7 @@ namespace EasyCockpit.Tests
 
             using var again = new HostApp(app.DeviceFolder);
             again.Do("click LayersButton");
-            again.Do("click spinner " + Row(again.Screen, "\"Saved Track\""));
+            again.Do("click spinner " + HostApp.Row(again.Screen, "\"Saved Track\""));
             again.Do("item " + Path.GetFileNameWithoutExtension(trk));
             again.Do("back");
             again.Do("click RangeUp");
@@ -137,7 +128,7 @@ namespace EasyCockpit.Tests
             Assert.True(StartTests.Pixels(png, 0xff, 0xb3, 0x00) > 300, "the saved track");
 
             again.Do("start ManageFlightLogsDialog");
-            again.Do("click checkBox " + Row(again.Screen, "Tracks : 1"));
+            again.Do("click checkBox " + HostApp.Row(again.Screen, "Tracks : 1"));
             again.Do("click Email Selected Flight Logs");
             string[] kml = File.ReadAllLines(Path.ChangeExtension(trk, ".kml"));
             string[] coordinates = kml.SkipWhile(l => !l.Contains("<coordinates>")).Skip(1).TakeWhile(l => !l.Contains("</coordinates>")).ToArray();

@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Runtime.Loader;
+using System.Text.RegularExpressions;
 
 namespace EasyCockpit.Tests
 {
@@ -69,6 +70,16 @@ namespace EasyCockpit.Tests
         public Type TypeOf(string name)
         {
             return _context.Assemblies.Select(a => a.GetType(name)).First(t => t != null);
+        }
+
+        /// <summary>
+        /// The number of the first list row on the screen that holds this text.
+        /// </summary>
+        public static int Row(string screen, string text)
+        {
+            Match row = Regex.Matches(screen, @"row (\d+): (.*)").FirstOrDefault(m => m.Groups[2].Value.Contains(text));
+            Xunit.Assert.True(row != null, "no row " + text + " in\n" + screen);
+            return int.Parse(row.Groups[1].Value);
         }
 
         public void Dispose()

@@ -11,21 +11,11 @@ namespace EasyCockpit.Tests
     public class WaypointTests
     {
         /// <summary>
-        /// The number of the first list row holding this text.
-        /// </summary>
-        static int Row(string screen, string text)
-        {
-            Match row = Regex.Matches(screen, @"row (\d+): (.*)").FirstOrDefault(m => m.Groups[2].Value.Contains(text));
-            Assert.True(row != null, "no row " + text + " in\n" + screen);
-            return int.Parse(row.Groups[1].Value);
-        }
-
-        /// <summary>
         /// Picks the row holding this text in the list with this id.
         /// </summary>
         static string Pick(HostApp app, string list, string text)
         {
-            return app.Do("row " + list + " " + Row(app.Screen, text));
+            return app.Do("row " + list + " " + HostApp.Row(app.Screen, text));
         }
 
         /// <summary>
@@ -77,8 +67,8 @@ namespace EasyCockpit.Tests
             using var app = MapAt("FACT");
             string list = app.Do("tap 540 857");
             Assert.Contains("Activity: FeatureListMenu \"Select Feature\"", list);
-            Assert.True(Row(list, "\"Airfields\"") < Row(list, "FACT - Cape Town International"));
-            Assert.True(Row(list, "\"Navigational Aids\"") < Row(list, "\"CTV\"  \"VOR/DME 115.7\""));
+            Assert.True(HostApp.Row(list, "\"Airfields\"") < HostApp.Row(list, "FACT - Cape Town International"));
+            Assert.True(HostApp.Row(list, "\"Navigational Aids\"") < HostApp.Row(list, "\"CTV\"  \"VOR/DME 115.7\""));
 
             string info = Pick(app, "ListView", "FACT - Cape Town International");
             Assert.Contains("Activity: FeatureQuickInfo \"FACT - Cape Town International\"", info);
@@ -101,8 +91,8 @@ namespace EasyCockpit.Tests
             Tap(app, "540 857", "\"DBV\"");
             Pick(app, "ListView", "Add to Flight Plan");
             string plan = app.Do("click FlightPlanButton");
-            Assert.Equal(Row(plan, "\"FACT\"") + 1, Row(plan, "\"+DBV\""));
-            Assert.Equal(Row(plan, "\"FASH\"") + 1, Row(plan, "\"DBV\""));
+            Assert.Equal(HostApp.Row(plan, "\"FACT\"") + 1, HostApp.Row(plan, "\"+DBV\""));
+            Assert.Equal(HostApp.Row(plan, "\"FASH\"") + 1, HostApp.Row(plan, "\"DBV\""));
             app.Do("back");
 
             // DBV is in the plan now, so Direct To leads there without asking where to rejoin.
@@ -113,8 +103,8 @@ namespace EasyCockpit.Tests
             // A webcam opens its address in the browser; it shares the tap with the heliport.
             MoveTo(app, "FAVW");
             string list = app.Do("tap 527 851");
-            Assert.True(Row(list, "\"Webcams\"") < Row(list, "Cape Town Harbour Webcam"));
-            Assert.True(Row(list, "\"Helipads\"") < Row(list, "\"FAVW\""));
+            Assert.True(HostApp.Row(list, "\"Webcams\"") < HostApp.Row(list, "Cape Town Harbour Webcam"));
+            Assert.True(HostApp.Row(list, "\"Helipads\"") < HostApp.Row(list, "\"FAVW\""));
             Pick(app, "ListView", "Cape Town Harbour Webcam");
             Assert.Contains("Intent { act=android.intent.action.VIEW dat=http://webcams.example/capetown }", app.Do("sent"));
         }
@@ -175,7 +165,7 @@ namespace EasyCockpit.Tests
             app.Do("click CompassRose");
             string all = app.Do("click MoveToButton");
             foreach (string waypoint in new[] { "\"FACT\"  \"Cape Town International\"", "\"CTV\"  \"Cape Town VOR/DME\"", "\"CB\"  \"Cape Town NDB\"", "\"MSTR\"  \"Morningstar\"", "\"ODOLI\"  \"ODOLI\"" })
-                Row(all, waypoint);
+                HostApp.Row(all, waypoint);
 
             string cape = app.Do("type search cap");
             Assert.Equal(4, Regex.Matches(cape, "row \\d+: \"Cape ").Count);
@@ -184,7 +174,7 @@ namespace EasyCockpit.Tests
 
             // A letter clears the search and shows the list from the first name with that letter.
             string jumped = app.Do("click K");
-            Assert.Contains("ListView #waypointList (top " + Row(jumped, "\"KBG\"") + ")", jumped);
+            Assert.Contains("ListView #waypointList (top " + HostApp.Row(jumped, "\"KBG\"") + ")", jumped);
 
             Find(app, "FAYP");
             Assert.Contains("Button #ExitPanButton \"Exit Pan\"\n", app.Do("wait 1.2"));
@@ -197,24 +187,24 @@ namespace EasyCockpit.Tests
             using var app = new HostApp();
             app.Do("press Demo");
             string list = app.Do("click DirectToButton");
-            int nearbyAirfields = Row(list, "\"Nearby Airfields\""), nearbyWaypoints = Row(list, "\"Nearby Waypoints\"");
-            Assert.True(Row(list, "\"Flight Plan WayPoints\"") < Row(list, "\"CLIF\"") && Row(list, "\"CLIF\"") < nearbyAirfields);
-            Assert.InRange(Row(list, "\"FAYP\""), nearbyAirfields, nearbyWaypoints);
+            int nearbyAirfields = HostApp.Row(list, "\"Nearby Airfields\""), nearbyWaypoints = HostApp.Row(list, "\"Nearby Waypoints\"");
+            Assert.True(HostApp.Row(list, "\"Flight Plan WayPoints\"") < HostApp.Row(list, "\"CLIF\"") && HostApp.Row(list, "\"CLIF\"") < nearbyAirfields);
+            Assert.InRange(HostApp.Row(list, "\"FAYP\""), nearbyAirfields, nearbyWaypoints);
             Assert.Matches("\"FAYP\"  \"[78]nm\"  \"3[34]\\d°\"", list.Split('\n').First(l => l.Contains("\"FAYP\"")));
-            Assert.True(Row(list, "\"CTV\"") > nearbyWaypoints);
+            Assert.True(HostApp.Row(list, "\"CTV\"") > nearbyWaypoints);
 
-            app.Do("row ListView " + Row(list, "\"FAYP\""));
+            app.Do("row ListView " + HostApp.Row(list, "\"FAYP\""));
             string rejoin = app.Do("click selectButton");
             Assert.Contains("Activity: DirectToNextWaypointChooser \"Next Waypoint\"", rejoin);
-            Assert.Equal(0, Row(rejoin, "None - direct divert"));
+            Assert.Equal(0, HostApp.Row(rejoin, "None - direct divert"));
             Pick(app, "ListView", "\"CLIF\"");
             Assert.Equal("FAYP", app.Text("ItemDataText1"));
 
             string plan = app.Do("click FlightPlanButton");
-            int dt = Row(plan, "\"DT-F\"");
-            Assert.Equal(Row(plan, "\"FACT\"") + 1, dt);
-            Assert.Equal(dt + 1, Row(plan, "\"FAYP\""));
-            Assert.Equal(dt + 2, Row(plan, "\"CLIF\""));
+            int dt = HostApp.Row(plan, "\"DT-F\"");
+            Assert.Equal(HostApp.Row(plan, "\"FACT\"") + 1, dt);
+            Assert.Equal(dt + 1, HostApp.Row(plan, "\"FAYP\""));
+            Assert.Equal(dt + 2, HostApp.Row(plan, "\"CLIF\""));
             Assert.DoesNotContain("\"CALT\"", plan);
         }
 
@@ -234,7 +224,7 @@ namespace EasyCockpit.Tests
                     Find(app, waypoint);
                 }
                 Assert.DoesNotContain("Add Waypoint Favorite", app.Screen);
-                Assert.Contains("Dialog: \"\"\n  item 0: Delete", app.Do("longrow ListView " + Row(app.Screen, "KBG - Koeberg")));
+                Assert.Contains("Dialog: \"\"\n  item 0: Delete", app.Do("longrow ListView " + HostApp.Row(app.Screen, "KBG - Koeberg")));
                 app.Do("item Delete");
                 Assert.DoesNotContain("KBG", app.Screen);
                 Assert.Contains("Add Waypoint Favorite", app.Screen);

@@ -64,7 +64,7 @@ namespace EasyCockpit.Tests
         [Fact]
         public void TrafficReportFramesDecodeAndBadChecksumsAreDropped()
         {
-            byte[] frame = Gdl90.TrafficFrame(0xABCDEF, -33.9, 18.5, 4500, 120, -640, 90, "ZSABC");
+            byte[] frame = EasyCockpit.Host.Gdl90.TrafficFrame(0xABCDEF, -33.9, 18.5, 4500, 120, 90, -640, "ZSABC");
             ADSBTrafficReport report = new GDL90ProtocolParser().ProcessTrafficReport(frame);
             Assert.Equal(0xABCDEFu, report.Address);
             Assert.Equal(-33.9, report.Latitude, 4);
@@ -93,41 +93,6 @@ namespace EasyCockpit.Tests
             Assert.Equal(waypoint.Lat, again.Lat);
             Assert.Equal("Home Strip", again.Name);
             Assert.Equal("123.45", again.Frequency);
-        }
-    }
-
-    /// <summary>
-    /// GDL90 traffic report frames as an ADS-B receiver sends them.
-    /// </summary>
-    public static class Gdl90
-    {
-        public static byte[] TrafficFrame(int address, double lat, double lon, int altitudeFeet, int groundSpeed, int verticalSpeed, double track, string callSign)
-        {
-            var frame = new byte[32];
-            frame[0] = frame[31] = 0x7E;
-            frame[1] = 20;
-            frame[3] = (byte)(address >> 16); frame[4] = (byte)(address >> 8); frame[5] = (byte)address;
-            int latitude = (int)Math.Round(lat / 180 * (1 << 23)), longitude = (int)Math.Round(lon / 180 * (1 << 23));
-            frame[6] = (byte)(latitude >> 16); frame[7] = (byte)(latitude >> 8); frame[8] = (byte)latitude;
-            frame[9] = (byte)(longitude >> 16); frame[10] = (byte)(longitude >> 8); frame[11] = (byte)longitude;
-            int altitude = (altitudeFeet + 1000) / 25, vs = (verticalSpeed / 64) & 0xFFF;
-            frame[12] = (byte)(altitude >> 4); frame[13] = (byte)((altitude & 0xF) << 4);
-            frame[15] = (byte)(groundSpeed >> 4); frame[16] = (byte)(((groundSpeed & 0xF) << 4) | (vs >> 8)); frame[17] = (byte)vs;
-            frame[18] = (byte)(track * 256 / 360);
-            System.Text.Encoding.ASCII.GetBytes(callSign.PadRight(8)).CopyTo(frame, 20);
-            ushort crc = 0;
-            for (int i = 1; i < 29; i++)
-            {
-                // The GDL90 table step: table[crc >> 8] ^ (crc << 8) ^ byte.
-                int entry = (crc >> 8) << 8;
-                for (int bit = 0; bit < 8; bit++)
-                {
-                    entry = (entry & 0x8000) != 0 ? (entry << 1) ^ 0x1021 : entry << 1;
-                }
-                crc = (ushort)(entry ^ (crc << 8) ^ frame[i]);
-            }
-            frame[29] = (byte)crc; frame[30] = (byte)(crc >> 8);
-            return frame;
         }
     }
 }

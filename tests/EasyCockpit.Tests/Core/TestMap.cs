@@ -32,15 +32,7 @@ namespace EasyCockpit.Tests
         public static string CreateDatabase(string sqlFile, string folder)
         {
             string path = Path.Combine(folder, Path.ChangeExtension(sqlFile, ".db"));
-            using (var connection = new SqliteConnection("Data Source=" + path))
-            {
-                connection.Open();
-                using (var command = new SqliteCommand(File.ReadAllText(Path.Combine(DataFolder, sqlFile)), connection))
-                {
-                    command.ExecuteNonQuery();
-                }
-            }
-            SqliteConnection.ClearAllPools();
+            EasyCockpit.Host.Session.InstallDatabase(Path.Combine(DataFolder, sqlFile), path);
             return path;
         }
 
