@@ -33,8 +33,7 @@ public class VNavMonitor
 		       int waypointIndex = flightPlan.GetNextWaypointIndex();
 		       // Only the final waypoint of the plan triggers the descent check.
 		       if (flightPlan.WayPointIndexValid(waypointIndex) && waypointIndex == flightPlan.NoofWayPoints - 1) {
-			       // Worked out here, since the plan's own figure may not yet follow this update.
-			       double distanceToNextWaypointNM = flightPlan.GetDistanceInMetresToWaypoint(waypointIndex) - motionData.GroundSpeed*60.0;
+			       double distanceToNextWaypointNM = flightPlan.GetDistanceToNextWaypoint() - motionData.GroundSpeed*60.0;
 			       // A non-positive remaining distance is clamped to 1 so the division below stays
 			       // finite.
 			       if (distanceToNextWaypointNM <= 0.0) {distanceToNextWaypointNM = 1.0;} //avoid div-by-zero
