@@ -15,12 +15,6 @@ namespace EasyCore
         {
             LayerType = layerType;
             _parentMap = parentMap;
-            Settings.GetInstance().SettingsChangeEvent += HandleSettingsChangeEvent;
-        }
-
-        private void HandleSettingsChangeEvent(Settings settings)
-        {
-            Visible = settings.LayerVisible(LayerType);
         }
 
         public LayerType LayerType { set; get; }
