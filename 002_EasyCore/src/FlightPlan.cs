@@ -192,6 +192,9 @@ namespace EasyCore
                             // index moves forward.
                             _wayPoints[_iNextWayPoint].UTCTimeOfPassing = DateTime.UtcNow;
                             _iNextWayPoint = nextWPIndex;
+                            // The figures are worked out again for the new next waypoint.
+                            HandleMotionDataNotifyEvent(motionData);
+                            return;
                         }
                     }
                 }

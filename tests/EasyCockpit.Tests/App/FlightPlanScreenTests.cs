@@ -30,7 +30,7 @@ namespace EasyCockpit.Tests
             return Enumerable.Range(first, last - first + 1).Select(n => Row(app, n)).ToArray();
         }
 
-        private static void Add(HostApp app, string id)
+        internal static void Add(HostApp app, string id)
         {
             app.Do("click Add Waypoint");
             app.Do("type search " + id);

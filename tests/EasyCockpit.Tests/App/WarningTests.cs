@@ -141,6 +141,28 @@ namespace EasyCockpit.Tests
         }
 
         [Fact]
+        public void OnAPlanOfSeveralLegsStartDescWaitsForTheLastLegsOwnDistance()
+        {
+            using var app = new HostApp();
+            app.Do("press Cancel SIM");
+            app.Do("click FlightPlanButton");
+            foreach (string id in new[] { "FACT", "DBV", "FAFK" })
+            {
+                FlightPlanScreenTests.Add(app, id);
+            }
+            app.Do("back");
+            // At 2300 ft, 0.5 nm short of DBV from FACT, then past it for FAFK (5.6 nm): about 300 fpm needed.
+            Fly(app, -33.8388, 18.6477, 700, 12, 1, 60);
+            Fly(app, -33.828, 18.651, 700, 50, 2, 60);
+            Assert.Equal("FAFK", app.Text("ItemDataText1"));
+            Assert.Equal("5.6 nm", app.Text("ItemDataText2"));
+            Assert.False(Shows(app, "Start Desc."));
+            // At 4920 ft: about 1200 fpm.
+            Fly(app, -33.828, 18.651, 1500, 50, 2, 60);
+            Assert.True(Shows(app, "Start Desc."));
+        }
+
+        [Fact]
         public void FuelFollowsThePhasesIsSavedAndTheTankReminderComesAfterItsPeriod()
         {
             // Wide enough for slots 5 and 6: fuel remaining, and fuel used set below.
