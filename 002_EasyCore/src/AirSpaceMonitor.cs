@@ -528,8 +528,8 @@ namespace EasyCore
                     {
                         // The warning is added only on a change: a different leaving airspace, or
                         // the entering flag switching either way. An unchanged situation does not
-                        // add it again.
-                        if (isNewLeavingAirspace || (newEnteringAirspace != prevEnteringNewAirspace))
+                        // add it again, nor does any while AirspaceWarnings is off.
+                        if (settings.AirspaceWarnings && (isNewLeavingAirspace || (newEnteringAirspace != prevEnteringNewAirspace)))
                         {
                             Warnings.Instance().AddWarning("Airspace", WarningCategory.AIRSPACE_CATEGORY, 0, 0, "Airspace");
                         }
@@ -552,8 +552,8 @@ namespace EasyCore
 
         /// <summary>
         /// Lists up to MaxAirspacesListed airspaces whose boundary the straight forward path
-        /// crosses, nearest first. Init subscribes ProcessUpdate3D, not this method. This method is
-        /// gated on AirspaceWarnings, which ProcessUpdate3D does not check.
+        /// crosses, nearest first. Init subscribes ProcessUpdate3D, not this method. Both are
+        /// gated on AirspaceWarnings: this one wholly, ProcessUpdate3D only for its warning.
         /// </summary>
         public void ProcessUpdate(MotionData motionData)
         {

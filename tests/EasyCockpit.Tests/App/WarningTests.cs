@@ -69,18 +69,24 @@ namespace EasyCockpit.Tests
         }
 
         [Fact]
-        public void LowTowardsTheMountainOrTheMastWarnsUnlessSwitchedOff()
+        public void LowTowardsTheMountainOrTheMastOrIntoAnAirspaceWarnsUnlessSwitchedOff()
         {
             using var app = new HostApp();
             app.Do("press Cancel SIM");
             app.Do("click SettingsButton");
             OnRow(app, "Terrain Warnings", "value_text");
             OnRow(app, "Obstacle Warnings", "value_text");
+            OnRow(app, "Airspace Warnings", "value_text");
             app.Do("back");
             Fly(app, -33.94, 18.403, 500, 180, 2);
             Fly(app, -34.03, 18.3933, 1150, 180, 2);
             Assert.False(Shows(app, "Terrain"));
             Assert.False(Shows(app, "Obstacle"));
+            // Towards Robben Island's restricted area: its row follows, with no warning or sound.
+            Fly(app, -33.765, 18.37, 300, 180, 2);
+            Assert.Equal("Robben Island Restricted Area", app.Text("Row1_Name"));
+            Assert.False(Shows(app, "Airspace"));
+            Assert.DoesNotContain("Airspace.mp3", Sounds(app));
 
             app.Do("click SettingsButton");
             OnRow(app, "Terrain Warnings", "value_text");
