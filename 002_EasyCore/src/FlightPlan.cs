@@ -1021,12 +1021,11 @@ namespace EasyCore
 	
             _wayPoints.RemoveAt(index);
 	            
-            // Removing waypoint 0 leaves the old leg 0 as the first leg and removes no leg, so the
-            // leg count then equals the waypoint count. At index>0 the leg into the removed point
-            // is the one dropped.
-            if (index > 0)
+            // At index>0 the leg into the removed point is the one dropped; at index 0, the leg out
+            // of it. A lone waypoint has no leg.
+            if (_legInfos.Count > 0)
             {
-                _legInfos.RemoveAt(index - 1);
+                _legInfos.RemoveAt(Math.Max(0, index - 1));
                 if (index <= _iNextWayPoint)
                 {
                     // The index never falls below 1, because index 0 is the departure and there is

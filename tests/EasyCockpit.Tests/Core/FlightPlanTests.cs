@@ -49,6 +49,18 @@ namespace EasyCockpit.Tests
         }
 
         [Fact]
+        public void DeletingTheFirstWaypointDropsItsLegAndKeepsTheOthers()
+        {
+            FlightPlan plan = PlanOf("FACT", "Clifton", "FASH");
+            plan.GetLegInfo(1).Speed = 62;
+            plan.DeleteWayPoint(0);
+
+            Assert.Equal(new[] { "CLIF", "FASH" }, plan.WayPoints().Select(w => w.ID));
+            Assert.Equal(62, plan.GetLegInfo(0).Speed);
+            Assert.Null(plan.GetLegInfo(1));
+        }
+
+        [Fact]
         public void SavedPlanLoadsBackWithItsWaypointsAndLegs()
         {
             FlightPlan plan = PlanOf("FACT", "Clifton", "FASH");
