@@ -157,15 +157,13 @@ namespace EasyCockpitAndroid
 
         void ProcessDestinationsData(int cDestinations, string data)
         {
-            // -1 marks a failure with the error text in data; the zero/else check below still
-            // runs, so the caption is then overwritten.
+            // -1 marks a failure with the error text in data.
             if (cDestinations == -1)
             {
                 _destinationsStatusMessage.Caption = "Error retrieving data for destinations...";
                 Alert.ShowAlert(this, "Error", "Failed to retrieve data for destinations. " + data);
             }
-
-            if (cDestinations == 0)
+            else if (cDestinations == 0)
             {
                 _destinationsStatusMessage.Caption = "No matching destinations found";
             }

@@ -221,6 +221,12 @@ namespace EasyCockpit.Tests
 
             app.Do("click Clear Destinations");
             Assert.DoesNotContain("Airfield\"", app.Screen);
+
+            server.Dispose();
+            app.Do("click Retrieve Destinations");
+            WaitFor(app, "Failed to retrieve data for destinations");
+            app.Do("press OK");
+            Assert.Contains("\"Error retrieving data for destinations...\"", app.Screen);
         }
 
         [Fact]
