@@ -96,7 +96,8 @@ namespace EasyCockpit.Host
             Device.LoadApp(Assembly.Load("EasyCockpitAndroid"));
             Device.CreateApplication();
             Device.Launch();
-            Device.RunPending();
+            // The screen is shown once the app's first timer tick (50 ms after its start) has run.
+            Device.Wait(0.2);
         }
 
         /// <summary>
