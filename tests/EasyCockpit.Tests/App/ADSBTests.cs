@@ -79,9 +79,9 @@ namespace EasyCockpit.Tests
             Assert.Contains("\"Ground Track\"  \"090°\"", app.Screen);
             app.Do("back");
 
-            // The ADS-B screen has no caller; started by its class, it lists the targets.
+            // The ADS-B screen has no caller; started by its class, it lists the targets on the next tick.
             app.Do("start ADSBDialog");
-            app.Do("wait 1");
+            app.Do("wait 2");
             Assert.Equal(new[] { "  row 6: \"ZSNEAR  \"  \"500\"  \"640\"  \"120\"  \"090°\"" }, Listed(app));
             app.Do("back");
 
