@@ -30,7 +30,7 @@ namespace EasyCockpit.Tests
             return Enumerable.Range(first, last - first + 1).Select(n => Row(app, n)).ToArray();
         }
 
-        internal static void Add(HostApp app, string id)
+        private static void Add(HostApp app, string id)
         {
             app.Do("click Add Waypoint");
             app.Do("type search " + id);
@@ -42,7 +42,7 @@ namespace EasyCockpit.Tests
         /// The app on the ground without the simulator, its flight plan screen open on a plan made
         /// through the finder.
         /// </summary>
-        private static HostApp PlanOnTheGround(params string[] ids)
+        internal static HostApp PlanOnTheGround(params string[] ids)
         {
             var app = new HostApp();
             app.Do("press Cancel SIM");

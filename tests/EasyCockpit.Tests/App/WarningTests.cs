@@ -149,13 +149,7 @@ namespace EasyCockpit.Tests
         [Fact]
         public void OnAPlanOfSeveralLegsStartDescWaitsForTheLastLegsOwnDistance()
         {
-            using var app = new HostApp();
-            app.Do("press Cancel SIM");
-            app.Do("click FlightPlanButton");
-            foreach (string id in new[] { "FACT", "DBV", "FAFK" })
-            {
-                FlightPlanScreenTests.Add(app, id);
-            }
+            using var app = FlightPlanScreenTests.PlanOnTheGround("FACT", "DBV", "FAFK");
             app.Do("back");
             // At 2300 ft, 0.5 nm short of DBV from FACT, then past it for FAFK (5.6 nm): about 300 fpm needed.
             Fly(app, -33.8388, 18.6477, 700, 12, 1, 60);
