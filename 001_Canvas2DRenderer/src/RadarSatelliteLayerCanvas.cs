@@ -120,7 +120,7 @@ namespace Canvas2DRenderer
                 _surfaceBackedView.ApplyGeoToDeviceTransform();
                 // The image is stretched onto the geo rectangle under the geo transform, so it
                 // follows pans and zooms.
-                _surfaceBackedView.BackingSurfaceGC.DrawBitmap(_bitmapImage, new Android.Graphics.Rect(0,0, _bitmapImage.Width -1, _bitmapImage.Height -1), _layerGeoRect, _paint);
+                _surfaceBackedView.BackingSurfaceGC.DrawBitmap(_bitmapImage, new Android.Graphics.Rect(0,0, _bitmapImage.Width, _bitmapImage.Height), _layerGeoRect, _paint);
                 _surfaceBackedView.ResetState();
             }
         }

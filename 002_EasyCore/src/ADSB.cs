@@ -75,15 +75,17 @@ namespace EasyCore
                         while (remainingLength >= TrafficReportLength)
                         {
 
-                            // Reports sit back to back at 32-byte strides; for a 100-byte packet
-                            // the offsets are 0, 32 and 64, and the trailing 4 bytes are ignored.
-                            Array.Copy(receivedBytes, curStart * TrafficReportLength, parsedData, 0, TrafficReportLength);
+                            // Reports sit back to back, each from its flag byte to its closing
+                            // one: 32 bytes, more when escaped bytes are in it.
+                            int end = Array.IndexOf(receivedBytes, (byte)0x7E, curStart + 1);
+                            int frameLength = (end < 0 ? receivedBytes.Length : end + 1) - curStart;
+                            parsedData = receivedBytes[curStart..(curStart + frameLength)];
 
                             //
                             // Looks like we can recieve multipple reports in 1 packet, so we need to parse the bytes we received
                             //
-                            curStart++;
-                            remainingLength -= TrafficReportLength;
+                            curStart += frameLength;
+                            remainingLength -= frameLength;
 
                             // Check we are a traffic report
                             if (parsedData[1] == TrafficReportMessageID)

@@ -41,18 +41,21 @@ namespace EasyCore{
 				return null;
 			}
 			byte[] extractedData = new byte[data.Length];
-			for (var i = 1; i < (data.Length - 2); i++)
+			// Up to the closing flag byte, an escape byte is dropped and the byte after it
+			// unescaped; n counts the unescaped bytes.
+			int n = 0;
+			for (var i = 1; i < data.Length && data[i] != 0x7e; i++)
 			{
 				if (data[i] == 0x7d)
 				{
-					extractedData[i-1] = (byte)(data[i + 1] ^ 0x20);
+					extractedData[n++] = (byte)(data[++i] ^ 0x20);
 				}else{
-					extractedData[i - 1] = data[i];
+					extractedData[n++] = data[i];
 				}
 			}
-			ushort CRC = CRCCompute(data, 1, data.Length - 4);
-			// The received checksum sits in the two bytes before the final byte, low byte first.
-			ushort receivedCheckSum = (ushort)((data[data.Length - 2] << 8) | data[data.Length - 3]);
+			ushort CRC = CRCCompute(extractedData, 0, n - 2);
+			// The received checksum is the last two unescaped bytes, low byte first.
+			ushort receivedCheckSum = (ushort)((extractedData[n - 1] << 8) | extractedData[n - 2]);
 			if (CRC != receivedCheckSum)
 			{
 				Console.WriteLine("CRC error");

@@ -372,7 +372,7 @@ namespace EasyCore
             if (quadKeyNoofRecords > 0)
             {
                 // Extract all points of features falling in the overlapping QuadKeys
-                SqliteCommand query = new SqliteCommand("SELECT DISTINCT A.Id, A.Name, A.AltMin, A.AltMax, A.Freq, X.TypeId " +
+                using SqliteCommand query = new SqliteCommand("SELECT DISTINCT A.Id, A.Name, A.AltMin, A.AltMax, A.Freq, X.TypeId " +
                     "FROM Feature A, Layer X, MultiQuadFeatureQuadKeyMatch B WHERE " +
                     "A.Id = B.FeatureId AND " +
                     "B.QuadKey IN (" + quadKeysWithinFlightRangeString + ") AND " +
@@ -381,9 +381,9 @@ namespace EasyCore
 
                 // DISTINCT collapses an airspace stored under several quad keys into one row. The
                 // TypeId bitmask keeps only the layer types enabled for warnings.
-                SqliteDataReader reader = query.ExecuteReader();
-                // When no rows come back, everything below is skipped. The detected list stays
-                // empty, and the previous state and any raised warning are left unchanged.
+                using SqliteDataReader reader = query.ExecuteReader();
+                // When no rows come back, the detected list stays empty, and the warning and the
+                // previous state are cleared in the else below.
                 if (reader.HasRows)
                 {
                     while (reader.Read())
@@ -519,9 +519,9 @@ namespace EasyCore
                     if (newEnteringAirspace)
                         _detectedAirspaces.Add(airspaceInProjectedPosition);
 
-                    // A leaving airspace counts as new only when both this update and the previous
-                    // one have one and their ids differ.
-                    bool isNewLeavingAirspace = (prevLeavingAirspace != null && newLeavingAirspace != null && prevLeavingAirspace.id != newLeavingAirspace.id);
+                    // A leaving airspace counts as new when the previous update had none or another
+                    // one.
+                    bool isNewLeavingAirspace = (newLeavingAirspace != null && (prevLeavingAirspace == null || prevLeavingAirspace.id != newLeavingAirspace.id));
 
 
                     if (newLeavingAirspace != null || newEnteringAirspace)
@@ -540,9 +540,14 @@ namespace EasyCore
                         // inside an airspace.
                         Warnings.Instance().RemoveWarning(WarningCategory.AIRSPACE_CATEGORY, 0);
                     }
-                    // Stored only on updates that returned rows.
                     prevLeavingAirspace = newLeavingAirspace;
                     prevEnteringNewAirspace = newEnteringAirspace;
+                }
+                else
+                {
+                    Warnings.Instance().RemoveWarning(WarningCategory.AIRSPACE_CATEGORY, 0);
+                    prevLeavingAirspace = null;
+                    prevEnteringNewAirspace = false;
                 }
                 query.Dispose();
             }

@@ -15,7 +15,7 @@ namespace EasyCore
     /// </summary>
     public class DestinationsData
     {
-        public const string ServiceURL = "http://easyweather.zenlalin.co.za/EasyCockpit/";
+        public const string ServiceURL = "https://easyweather.zenlalin.co.za/EasyCockpit/";
 
         public class DestDataType : BasicFeature
         {

@@ -33,7 +33,7 @@ namespace EasyCore
             {
                 // The coefficient index runs from the newest sample (i=0) to older ones; h[0]
                 // weighs the newest value.
-                output += h[i] * x[(oldest + i) % N];
+                output += h[i] * x[(oldest - i + N) % N];
             }
             // This slot becomes the next to be overwritten, so the buffer always holds the latest
             // N samples.

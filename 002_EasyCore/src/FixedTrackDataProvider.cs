@@ -106,7 +106,7 @@ namespace EasyCore
             _groundSpeed = settings.SimulationGroundSpeed;
             if (_altitude < settings.SimulationAltitude)
             {
-                _altitude = Math.Min(_altitude + settings.SimulationVerticalSpeed / 60.0 * seconds, settings.SimulationAltitude);
+                _altitude = Math.Min(_altitude + settings.SimulationVerticalSpeed * seconds, settings.SimulationAltitude);
             }
             return reached;
         }

@@ -302,7 +302,7 @@ namespace EasyCore
             {
                 try
                 {
-                    BinaryReader reader = LocalFileStore.Instance().GetBinaryReader(String.Format("FlightTracks/{0}", trackFilename));
+                    using BinaryReader reader = LocalFileStore.Instance().GetBinaryReader(String.Format("FlightTracks/{0}", trackFilename));
                     if (reader != null)
                     {
                         TrackPointInfo startPoint;

@@ -86,10 +86,9 @@ namespace EasyCore
 
             _name = "Demo FlightPlan";
 
-            // This checks only the number of requested names. Names FindFeature does not resolve
-            // are skipped silently, so the plan can end up with fewer than two waypoints while the
-            // method still returns true.
-            return wayPointIds.Count >= 2;
+            // Names FindFeature does not resolve are skipped, so the plan is made only when at
+            // least two of them are found.
+            return _wayPoints.Count >= 2;
         }
 
 
@@ -242,12 +241,12 @@ namespace EasyCore
             if (index != _iNextWayPoint)
             {
                 // Route layout: leg k joins waypoints k and k+1, so the waypoint list runs one
-                // longer than the leg list. Dropping waypoints _iNextWayPoint..index-1 means
-                // dropping one leg fewer, because the leg into waypoint index stays and then
-                // becomes the leg from the inserted DT-F point. Example: next=2, index=5 removes
-                // waypoints 2,3,4 and legs 2,3.
+                // longer than the leg list. Dropping waypoints _iNextWayPoint..index-1 drops as
+                // many legs, from the one into _iNextWayPoint on; the leg into waypoint index stays
+                // and becomes the leg from the inserted DT-F point, whose insert adds the leg into
+                // it. Example: next=2, index=5 removes waypoints 2,3,4 and legs 1,2,3.
                 _wayPoints.RemoveRange(_iNextWayPoint, index - _iNextWayPoint);
-                _legInfos.RemoveRange(_iNextWayPoint, index - _iNextWayPoint - 1);
+                _legInfos.RemoveRange(_iNextWayPoint - 1, index - _iNextWayPoint);
             }
 
             // The DT-F point goes in where the next waypoint was. Because pos equals
@@ -707,10 +706,10 @@ namespace EasyCore
                         // takes fuel rate first.
                         _legInfos[j] = new LegInfo(CruiseAlt, FuelRate, TrueAirspeed, 0.0, 0);
                     }
+
+                    // all done
+                    done = true;
                }
-                
-                // all done
-                done = true;
             }
 
             return done;
@@ -726,6 +725,8 @@ namespace EasyCore
                 // clear the current flightplan data
                 Clear();
                 int nWaypointCount = inputReader.ReadInt32();
+                // Each waypoint's data is the leg out of it, which is added with the next waypoint.
+                LegInfo previousLegInfo = null;
         
                 // read in waypoints
                 for (int i = 0; i < nWaypointCount; i++)
@@ -758,12 +759,13 @@ namespace EasyCore
             
                         LegInfo     legInfo = new LegInfo(CruiseAlt, FuelRate, CruiseSpeed, WindDirection, WindSpeed);
 
-                        AddWayPoint(newWayPoint, legInfo);
+                        AddWayPoint(newWayPoint, previousLegInfo);
+                        previousLegInfo = legInfo;
                     }
                     else
                     {
-                        // add waypoint without legInfo
-                        AddWayPoint(newWayPoint);
+                        // the last waypoint takes the leg read with the one before it
+                        AddWayPoint(newWayPoint, previousLegInfo);
                     }
                 }
 
@@ -884,6 +886,8 @@ namespace EasyCore
         public bool Delete()
         {
             _wayPoints.Clear();
+            _legInfos.Clear();
+            _iNextWayPoint = 1;
 	        return true;
         }
 
@@ -901,7 +905,7 @@ namespace EasyCore
             _iNextWayPoint = 1;
 
 
-            string              label = _wayPoints[0].Label;
+            string              label = _wayPoints.Count > 0 ? _wayPoints[0].Label : "";
             if (_wayPoints.Count >= 2)
             {
                 label += " - " + _wayPoints[_wayPoints.Count - 1].Label;

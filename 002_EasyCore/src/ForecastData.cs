@@ -13,6 +13,8 @@ namespace EasyCore {
             Close();
         }
         public bool Load(string file) {
+            // The file and level held from an earlier load are let go first.
+            Close();
             // The header layout is a 4-byte cookie, four doubles and two ints, which totals the 44
             // bytes in _headerSize.
             _file = LocalFileStore.Instance().GetBinaryReader("EasyWeather/" + file);

@@ -15,9 +15,9 @@ namespace EasyCore
 		public string GetItemDisplayData(MotionData motionData, bool typeIndicator)
 		{
 			Settings s = Settings.GetInstance();
-			// The (int) cast truncates toward zero after conversion to the user's fuel units.
+			// Rounded to the nearest whole unit after conversion to the user's fuel units.
 			return string.Format("{0} {1}",
-				(int)Convert.BaseUnitsToUserUnits(Settings.UnitCategory.Fuel, FuelAnalyser.Instance().FuelRemaining() + 0.5),
+				(int)(Convert.BaseUnitsToUserUnits(Settings.UnitCategory.Fuel, FuelAnalyser.Instance().FuelRemaining()) + 0.5),
 				s.FuelUnitDescription(s.UserFuelUnits, true));
 		}
 	}
@@ -30,9 +30,9 @@ namespace EasyCore
 		public string GetItemDisplayData(MotionData motionData, bool typeIndicator)
 		{
 			Settings s = Settings.GetInstance();
-			// The (int) cast truncates toward zero after conversion to the user's fuel units.
+			// Rounded to the nearest whole unit after conversion to the user's fuel units.
 			return string.Format("{0} {1}",
-				(int)Convert.BaseUnitsToUserUnits(Settings.UnitCategory.Fuel, FuelAnalyser.Instance().FuelUsed() + 0.5),
+				(int)(Convert.BaseUnitsToUserUnits(Settings.UnitCategory.Fuel, FuelAnalyser.Instance().FuelUsed()) + 0.5),
 				s.FuelUnitDescription(s.UserFuelUnits, true));
 		}
 	}

@@ -1038,8 +1038,8 @@ namespace EasyCore {
 			DateTime DataGenerationDate = new DateTime(2011, 1, 1);
 
 			try {
-				var command = new SqliteCommand("SELECT DataGenerationDate FROM MapMetaData", dbConnection);
-				var commandReader = command.ExecuteReader();
+				using var command = new SqliteCommand("SELECT DataGenerationDate FROM MapMetaData", dbConnection);
+				using var commandReader = command.ExecuteReader();
 
 				if(commandReader.HasRows) {
 					while(commandReader.Read()) {

@@ -232,9 +232,9 @@ namespace EasyCore
 
                 if (_inputBinaryReader != null)
                 {
-                    // A file shorter than four bytes makes ReadUInt32 throw; that exception is not
-                    // caught here.
-                    uint magicNumber = _inputBinaryReader.ReadUInt32();
+                    // A file shorter than the 24-byte header counts as one without the magic
+                    // number, so it is closed below.
+                    uint magicNumber = _inputFileStream.Length >= 24 ? _inputBinaryReader.ReadUInt32() : 0;
 
                     if (magicNumber == 0xEAC0CDE0)
                     {

@@ -103,7 +103,7 @@ namespace EasyCore
         /// <summary>
         /// Returns the .kml version of the track
         /// </summary>
-        /// <param name="trackFile">base filename minus format type</param>
+        /// <param name="trackFile">the track's file name, with its .trk extension</param>
         /// <returns>KML file as a long string</returns>
         public string GetKML(string trackFile)
         {

@@ -989,7 +989,7 @@ namespace EasyCore
             SimulationMode = true;
             SimulationGroundSpeed = Convert.KnotsToMetersPerSecond(200);
             SimulationAltitude = Convert.FeetToMeters(7000);
-            SimulationVerticalSpeed = Convert.FeetToMeters(500);
+            SimulationVerticalSpeed = Convert.FeetToMeters(500) / 60;
             SimulationResetFlag = false;
 			CurrentSimulationType = SimulationType.FLY_USER_FLIGHTPLAN;
 			CreateDemoPlanRequest = false;

@@ -19,11 +19,10 @@ namespace EasyCore
             int index = text.IndexOf(sheader);
             while (index != -1)
             {
-                // A block ends at the next header, so the last block in the file, which has no
-                // following header, is skipped.
+                // A block ends at the next header, or at the end of the file for the last block.
                 int nextIndex = text.IndexOf("<!", index + sheader.Length);
                 if (nextIndex == -1)
-                    break;
+                    nextIndex = text.Length;
 
                 int taftStartIndex = index + sheader.Length;
                 string tafText = text.Substring(taftStartIndex, nextIndex - taftStartIndex);

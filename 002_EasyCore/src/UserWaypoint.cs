@@ -35,7 +35,7 @@ namespace EasyCore
             double d;
             // Elevation text is kept as read so it round-trips unchanged; Height is set in meters
             // only when it parses.
-            if (double.TryParse(_elevation, out d))
+            if (double.TryParse(_elevation, NumberStyles.Float, CultureInfo.InvariantCulture, out d))
             {
                 Height = Convert.FeetToMeters(d);
             }

@@ -95,11 +95,16 @@ namespace EasyCore
         {
             try
             {
-                // Any exception, including a missing file, ends loading silently. Lines parsed
-                // before it stay in the list, and with no file the list is empty.
+                // A missing file leaves the list empty; a line that does not parse is skipped, and
+                // the lines after it still load.
                 foreach (string line in File.ReadAllLines(LocalFileStore.Instance().FilePath("user_points.dat")))
                 {
-                    _userWaypoints.Add(new UserWaypoint(line));
+                    try
+                    {
+                        _userWaypoints.Add(new UserWaypoint(line));
+                    }
+                    catch (Exception)
+                    { }
                 }
             }
             catch (Exception)

@@ -249,8 +249,8 @@ namespace EasyCore
 
         public static string RunwayDirectionInfo(int runwayDirection)
         {
-            // Adds 18 for the reciprocal runway with no wrap, so 27 gives 27/45.
-            return String.Format("{0:D2}/{1:D2}", runwayDirection, runwayDirection + 18);
+            // The reciprocal runway is 18 on, wrapping past 36, so 27 gives 27/09.
+            return String.Format("{0:D2}/{1:D2}", runwayDirection, (runwayDirection + 17) % 36 + 1);
         }
 
         public static void CleanupRecordedTrackKMLFiles()

@@ -108,9 +108,11 @@ namespace EasyCockpitAndroid
         {
             var settings = Settings.GetInstance();
             settings.DisplayADSBTraffic = _displayADSBTraffic.Value;
-            // float.Parse throws on an empty or non-numeric entry, and this runs from OnPause.
-            settings.ADSBHorizontalFilter = EasyCore.Convert.UserUnitsToBaseUnits(Settings.UnitCategory.Distance, float.Parse(_horizontalFilter.Value));
-            settings.ADSBVerticalFilter = EasyCore.Convert.UserUnitsToBaseUnits(Settings.UnitCategory.Altitude, float.Parse(_verticalFilter.Value));
+            // An empty or non-numeric entry leaves its filter as it was.
+            if (float.TryParse(_horizontalFilter.Value, out float horizontalFilter))
+                settings.ADSBHorizontalFilter = EasyCore.Convert.UserUnitsToBaseUnits(Settings.UnitCategory.Distance, horizontalFilter);
+            if (float.TryParse(_verticalFilter.Value, out float verticalFilter))
+                settings.ADSBVerticalFilter = EasyCore.Convert.UserUnitsToBaseUnits(Settings.UnitCategory.Altitude, verticalFilter);
         }
     }
 }

@@ -83,8 +83,8 @@ namespace EasyCockpitAndroid
 
         /// <summary>
         /// The top-level folder and the FlightTracks and EasyWeather subfolders are emptied before
-        /// the recursive delete of the source. Errors are swallowed, so startup continues
-        /// regardless.
+        /// the recursive delete of the source, which is left in place while a file could not be
+        /// moved. Errors are swallowed, so startup continues regardless.
         /// </summary>
         public static void TransferFiles(string sourcePath, string destinationPath)
         {
@@ -99,7 +99,8 @@ namespace EasyCockpitAndroid
                 MoveFiles(IO.Path.Combine(sourcePath, "FlightTracks"), IO.Path.Combine(destinationPath, "FlightTracks"));
                 MoveFiles(IO.Path.Combine(sourcePath, "EasyWeather"), IO.Path.Combine(destinationPath, "EasyWeather"));
 
-                IO.Directory.Delete(sourcePath, true);
+                if (!IO.Directory.EnumerateFiles(sourcePath, "*", IO.SearchOption.AllDirectories).Any())
+                    IO.Directory.Delete(sourcePath, true);
             }
             catch (Exception)
             {

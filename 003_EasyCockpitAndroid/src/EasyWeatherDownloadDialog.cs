@@ -91,7 +91,7 @@ namespace EasyCockpitAndroid
 			_downloadButton.Animating = true;
 			_downloadInfoSection.Caption = "Downloading weather files list...";
 					
-			string downloadlistURL = "http://easyweather.zenlalin.co.za/EasyWeather/WeatherDataFilesList.aspx?EPID=" + Settings.GetInstance().ProgramID;
+			string downloadlistURL = "https://easyweather.zenlalin.co.za/EasyWeather/WeatherDataFilesList.aspx?EPID=" + Settings.GetInstance().ProgramID;
 			 
 			try 
 				{  
@@ -237,7 +237,7 @@ namespace EasyCockpitAndroid
 				UpdateDownloadInfo( string.Format("Downloading {0}", downloadItem) );
 					
 				string downloadFile = MorphDownloadFileName(downloadItem);
-				string remoteFileURL = "http://easyweather.zenlalin.co.za/EasyWeather/" + downloadFile;
+				string remoteFileURL = "https://easyweather.zenlalin.co.za/EasyWeather/" + downloadFile;
 				
 
 				// Initialise the token each time because the download might have been cancelled.

@@ -2,6 +2,7 @@ using Android.App;
 using Android.Content;
 using Android.Database;
 using Android.Net;
+using Android.OS;
 using EasyCore;
 using System;
 using System.Collections.Generic;
@@ -33,10 +34,10 @@ namespace EasyCockpitAndroid
         DataMimeType = "application/vnd.google-earth.kmz")]
     public class KmlKmzImport : Activity
     {
-        protected override void OnStart()
+        protected override void OnCreate(Bundle savedInstanceState)
         {
            
-            base.OnStart();
+            base.OnCreate(savedInstanceState);
             if (Intent != null)
             {
                 // This activity will handle a file with .kml or .kmz extension (refer to intent-filter attributes)
@@ -69,6 +70,7 @@ namespace EasyCockpitAndroid
                     {
                         filename = cursor.GetString(nameIndex);
                     }
+                    cursor.Close();
                 }
 
                 filename = LocalFileName(filename);
@@ -120,12 +122,12 @@ namespace EasyCockpitAndroid
         {
             LocalFileStore fileStore = LocalFileStore.Instance();
 
-			Stream inputKml = ContentResolver.OpenInputStream(uri);
-			BinaryWriter outputKml = fileStore.GetBinaryWriter(name);
+			using Stream inputKml = ContentResolver.OpenInputStream(uri);
+			using BinaryWriter outputKml = fileStore.GetBinaryWriter(name);
 
-			// The buffer is sized from the stream length, and each read takes at most one byte
-			// less than that.
-			byte[] buffer = new byte[inputKml.Length];
+			// A content stream may not know its length, so a fixed buffer is used, and each read
+			// takes at most one byte less than that.
+			byte[] buffer = new byte[4096];
             int bytesRead;
             while ((bytesRead = inputKml.Read(buffer, 0, buffer.Length - 1)) > 0)
             {

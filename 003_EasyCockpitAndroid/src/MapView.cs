@@ -390,7 +390,7 @@ namespace EasyCockpitAndroid
 
 		public void Clear(ColorARGB color)
         {
-            _backingBitmap.EraseColor(global::Android.Graphics.Color.Green);
+            _backingBitmap.EraseColor(global::Android.Graphics.Color.Argb(color.A, color.R, color.G, color.B));
         }
 
         public void ApplyMainProjection()

@@ -16,7 +16,7 @@ namespace EasyCockpitAndroid
     /// </summary>
     public class RadarSatelliteBackgroundDownloader
     {
-        private const string WeatherServiceURL = "http://easyweather.zenlalin.co.za/EasyWeather/";
+        private const string WeatherServiceURL = "https://easyweather.zenlalin.co.za/EasyWeather/";
         private static readonly TimeSpan CheckPeriod = TimeSpan.FromMinutes(10);
 
         private Timer _timer;

@@ -47,9 +47,9 @@ namespace EasyCockpitAndroid
               DataMimeType = "application/octet-stream")]
     public class UserDataImportActivity : Activity
     {
-        protected override void OnStart()
+        protected override void OnCreate(Bundle savedInstanceState)
         {
-            base.OnStart();
+            base.OnCreate(savedInstanceState);
 
             if (Intent != null)
             {
@@ -91,6 +91,7 @@ namespace EasyCockpitAndroid
 					{
 						filename = cursor.GetString(nameIndex);
 					}
+					cursor.Close();
 				}
 
                 // Any directory part is removed, so the stored name cannot point outside the local
@@ -171,8 +172,8 @@ namespace EasyCockpitAndroid
         {
             LocalFileStore fileStore = LocalFileStore.Instance();
 
-			Stream importInput = ContentResolver.OpenInputStream(uri);
-			BinaryWriter writer = fileStore.GetBinaryWriter(name);
+			using Stream importInput = ContentResolver.OpenInputStream(uri);
+			using BinaryWriter writer = fileStore.GetBinaryWriter(name);
 
 			byte[] buffer = new byte[4096];
             int bytesRead;
@@ -200,7 +201,7 @@ namespace EasyCockpitAndroid
             LocalFileStore fileStore = LocalFileStore.Instance();
             
             // copy the file.
-			Stream inputImport = ContentResolver.OpenInputStream(uri);
+			using Stream inputImport = ContentResolver.OpenInputStream(uri);
 
             // The waypoint file is always copied under this fixed name, and UserWaypoints
             // registers it from there.
@@ -213,11 +214,10 @@ namespace EasyCockpitAndroid
                 fileStore.DeleteFile(importedFile);
             }
 
-            BinaryWriter importWriter = fileStore.GetBinaryWriter(importedFile);
+            using BinaryWriter importWriter = fileStore.GetBinaryWriter(importedFile);
 
-            // The buffer is sized to the whole stream length, so the stream has to report its
-            // Length.
-            byte[] buffer = new byte[inputImport.Length];
+            // A content stream may not know its length, so a fixed buffer is used.
+            byte[] buffer = new byte[4096];
             int bytesRead;
             while ((bytesRead = inputImport.Read(buffer, 0, buffer.Length - 1)) > 0)
             {

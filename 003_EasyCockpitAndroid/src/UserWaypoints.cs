@@ -159,7 +159,7 @@ namespace EasyCockpitAndroid
                 }
                 catch (Exception e)
                 {
-                    var msg = e.Message;
+                    Alert.ShowAlert(this, "Error", "Failed to email user waypoints. " + e.Message);
                 }
             }
             else

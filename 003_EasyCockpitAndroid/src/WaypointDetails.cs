@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Globalization;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 
 using Android.OS;
 using Android.App;
@@ -237,7 +238,7 @@ namespace EasyCockpitAndroid
         /// indemnity host, checks that the form exists, and falls back to the generic form if it
         /// does not.
         /// </summary>
-        private void OnIndemnity(string airfieldName, string indemnityLink)
+        private async void OnIndemnity(string airfieldName, string indemnityLink)
         {
             // We need to handle multiple cases. Here's a sample list:
             // http://www.airnav.com/airport/WSSS
@@ -278,23 +279,26 @@ namespace EasyCockpitAndroid
 
                 // in case there is no specific Indemnity set indemnity to false
                 bool specificIndemnity = false;
-                // A HEAD request checks that the form exists without downloading it. It runs
-                // synchronously on the calling thread, and any failure, including a non-success
-                // status that throws, counts as not found.
-                try
+                // A HEAD request checks that the form exists without downloading it. It runs on a
+                // worker thread, so the screen is not held while it waits, and any failure,
+                // including a non-success status that throws, counts as not found.
+                await Task.Run(() =>
                 {
-                    HttpWebRequest webRequest = WebRequest.Create(downloadLink) as HttpWebRequest;
-                    webRequest.Method = "HEAD";
-
-                    using (HttpWebResponse webResponse = webRequest.GetResponse() as HttpWebResponse)
+                    try
                     {
-                        specificIndemnity = (webResponse.StatusCode == HttpStatusCode.OK);
+                        HttpWebRequest webRequest = WebRequest.Create(downloadLink) as HttpWebRequest;
+                        webRequest.Method = "HEAD";
+
+                        using (HttpWebResponse webResponse = webRequest.GetResponse() as HttpWebResponse)
+                        {
+                            specificIndemnity = (webResponse.StatusCode == HttpStatusCode.OK);
+                        }
                     }
-                }
-                catch 
-                {
-                    // ignored
-                }
+                    catch 
+                    {
+                        // ignored
+                    }
+                });
 
                 if (!specificIndemnity)
                 {

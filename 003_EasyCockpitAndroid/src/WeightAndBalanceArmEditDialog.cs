@@ -54,9 +54,11 @@ namespace EasyCockpitAndroid
     public override void OnBackPressed()
     {
       // The fields are copied into WbEntry before base.OnBackPressed ends the activity, so the
-      // caller sees the edited values.
+      // caller sees the edited values. The arm is shown to a tenth, so it is copied only when
+      // its text was changed, and an arm of more decimals is kept.
       WbEntry.Description = _description.Value!;
-      WbEntry.Arm = EasyCore.Utils.DoubleParse(_arm.Value!);
+      if (_arm.Value != WbEntry.Arm.ToString("F1"))
+        WbEntry.Arm = EasyCore.Utils.DoubleParse(_arm.Value!);
       OperationType = ShowDelete ? EditOperation.Edit : EditOperation.Add;
       base.OnBackPressed();
     }

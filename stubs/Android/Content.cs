@@ -138,7 +138,33 @@ namespace Android.Content
             var (path, _) = Resolve(uri);
             if (path == null)
                 throw new FileNotFoundException("No content provider for " + uri);
-            return new FileStream(path, FileMode.Open, FileAccess.Read);
+            return new InputStreamInvoker(new FileStream(path, FileMode.Open, FileAccess.Read));
+        }
+
+        /// <summary>As Android hands a Java InputStream to .NET: it reads, but has no length and can't seek.</summary>
+        sealed class InputStreamInvoker : Stream
+        {
+            readonly Stream _stream;
+
+            public InputStreamInvoker(Stream stream) => _stream = stream;
+
+            public override bool CanRead => true;
+            public override bool CanSeek => false;
+            public override bool CanWrite => false;
+            public override long Length => throw new NotSupportedException();
+            public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+            public override int Read(byte[] buffer, int offset, int count) => _stream.Read(buffer, offset, count);
+            public override void Flush() { }
+            public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+            public override void SetLength(long value) => throw new NotSupportedException();
+            public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+
+            protected override void Dispose(bool disposing)
+            {
+                if (disposing)
+                    _stream.Dispose();
+                base.Dispose(disposing);
+            }
         }
 
         static (string path, string name) Resolve(Android.Net.Uri uri)
@@ -163,6 +189,8 @@ namespace Android.Content
             public int GetColumnIndex(string columnName) => Array.IndexOf(_columns, columnName);
 
             public string GetString(int columnIndex) => _position == 0 ? _values[columnIndex] : throw new InvalidOperationException("CursorIndexOutOfBoundsException: Index -1 requested");
+
+            public void Close() => _position = -1;
         }
     }
 
@@ -332,5 +360,6 @@ namespace Android.Database
         bool MoveToFirst();
         int GetColumnIndex(string columnName);
         string GetString(int columnIndex);
+        void Close();
     }
 }

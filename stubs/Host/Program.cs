@@ -268,7 +268,14 @@ namespace EasyCockpit.Host
             }
             frame[29] = (byte)crc;
             frame[30] = (byte)(crc >> 8);
-            return frame;
+            // Between the flags, a flag or escape byte goes as 0x7D and the byte XOR 0x20.
+            var sent = new List<byte> { 0x7E };
+            foreach (byte b in frame[1..31])
+            {
+                sent.AddRange(b == 0x7E || b == 0x7D ? new[] { (byte)0x7D, (byte)(b ^ 0x20) } : new[] { b });
+            }
+            sent.Add(0x7E);
+            return sent.ToArray();
         }
     }
 }

@@ -98,8 +98,8 @@ namespace EasyCore.Geography
             double toplat = Convert.DegreesToRadians(pt2.Lat);
 
             // Spherical law of cosines for the central angle in radians; rounding can push the
-            // argument just past 1 for nearly identical points, giving NaN.
-            double distVincenty = Math.Acos (Math.Sin(btmlat)*Math.Sin(toplat) + Math.Cos(btmlat)*Math.Cos(toplat)*Math.Cos(btmlon - toplon));
+            // argument just past 1 for nearly identical points, so it is held at 1.
+            double distVincenty = Math.Acos (Math.Min(1.0, Math.Sin(btmlat)*Math.Sin(toplat) + Math.Cos(btmlat)*Math.Cos(toplat)*Math.Cos(btmlon - toplon)));
 
             return Convert.RadiansDistanceToMeters(distVincenty);
         }
@@ -114,7 +114,9 @@ namespace EasyCore.Geography
 
             // The log of the tangents is the stretched Mercator latitude difference, which gives a
             // constant-bearing course.
-            double u = Math.Atan2(lon1 - lon2, Math.Log(Math.Tan(lat2 / 2 + Math.PI / 4) / Math.Tan(lat1 / 2 + Math.PI / 4)));
+            // The longitude difference is taken the short way round, across 180 when that is shorter.
+            double dLon = Math.IEEERemainder(lon1 - lon2, 2 * Math.PI);
+            double u = Math.Atan2(dLon, Math.Log(Math.Tan(lat2 / 2 + Math.PI / 4) / Math.Tan(lat1 / 2 + Math.PI / 4)));
 
             u = fmod(u, 2 * Math.PI);
 

@@ -62,7 +62,8 @@ namespace EasyCockpit.Tests
         {
             using var app = new HostApp();
             app.Do("press Cancel SIM");
-            app.Do("adsb 00ABC1 -33.98 18.61 500 120 90 640 ZSNEAR");
+            // The address holds a flag byte, which travels escaped.
+            app.Do("adsb 7EABC1 -33.98 18.61 500 120 90 640 ZSNEAR");
             string png = Png(app, "traffic.png");
             int withVector = Close(png);
             Assert.True(withVector > 300, "the close target is highlighted");
@@ -83,10 +84,15 @@ namespace EasyCockpit.Tests
             app.Do("start ADSBDialog");
             app.Do("wait 2");
             Assert.Equal(new[] { "  row 6: \"ZSNEAR  \"  \"500\"  \"640\"  \"120\"  \"090°\"" }, Listed(app));
+            // A cleared filter is left as it was when the screen goes.
+            Set(app, "Max Horizontal Range", "");
+            app.Do("back");
+            app.Do("start ADSBDialog");
+            Assert.Contains("\"Max Horizontal Range (nm)\"  \"15\"", app.Screen);
             app.Do("back");
 
             // Standing still, the target has no vector.
-            app.Do("adsb 00ABC1 -33.98 18.61 500 0 90 640 ZSNEAR");
+            app.Do("adsb 7EABC1 -33.98 18.61 500 0 90 640 ZSNEAR");
             Assert.True(Close(Png(app, "still.png")) < withVector - 100, "the one-minute vector");
         }
 

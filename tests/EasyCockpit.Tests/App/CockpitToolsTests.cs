@@ -163,6 +163,16 @@ namespace EasyCockpit.Tests
             using var again = new HostApp(app.DeviceFolder);
             again.Do("start WeightAndBalanceDialog");
             Assert.Equal(rows, Enumerable.Range(0, 6).Select(n => Row(again, n)));
+
+            // An arm of two decimals, shown to one, is kept when its entry is opened and left unchanged.
+            again.Do("click Edit Arm Entries");
+            again.Do("row ListView 3");
+            Enter(again, 1, "75.55");
+            again.Do("back");
+            again.Do("row ListView 3");
+            again.Do("back");
+            again.Do("back");
+            Assert.Equal("\"Moment\"  \"107979.1\"", Row(again, 8));
         }
     }
 }

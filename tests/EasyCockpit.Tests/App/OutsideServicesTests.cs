@@ -270,12 +270,15 @@ namespace EasyCockpit.Tests
             app.Do("type search FASH");
             app.Do("click info_image");
             app.Do("click Indemnity");
+            // The form is looked for off the screen's thread, and opened when it answers.
+            WaitFor(app, () => SentIntents(app).EndsWith("StellenboschIndemnity.pdf }"));
             Assert.EndsWith("dat=http://licensing.indemnity-forms.example/IndemnityForms/StellenboschIndemnity.pdf }", SentIntents(app));
 
             app.Do("back");
             app.Do("type search FAFK");
             app.Do("click info_image");
             app.Do("click Indemnity");
+            WaitFor(app, () => SentIntents(app).EndsWith("GenericIndemnity.pdf }"));
             Assert.EndsWith("dat=http://licensing.indemnity-forms.example/IndemnityForms/GenericIndemnity.pdf }", SentIntents(app));
         }
     }

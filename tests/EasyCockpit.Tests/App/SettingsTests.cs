@@ -157,6 +157,14 @@ namespace EasyCockpit.Tests
             Assert.Equal(new[] { "trip.efl" }, Directory.GetFiles(Path.Combine(files, "FlightTracks")).Select(Path.GetFileName));
             Assert.Equal(new[] { "cape.fore", "new.aspx", "new.fore", "new.grad", "new.gsat" },
                          Directory.GetFiles(Path.Combine(files, "EasyWeather")).Select(Path.GetFileName).Order());
+            app.Dispose();
+
+            // A file that can't be moved in, as one of its name is there, stays with its folder.
+            Directory.CreateDirectory(legacy);
+            File.WriteAllText(Path.Combine(legacy, "Coastal.efp"), "newer");
+            using var again = new HostApp(device);
+            Assert.Equal("newer", File.ReadAllText(Path.Combine(legacy, "Coastal.efp")));
+            Assert.Equal("Coastal.efp", File.ReadAllText(Path.Combine(files, "Coastal.efp")));
         }
 
         [Fact]

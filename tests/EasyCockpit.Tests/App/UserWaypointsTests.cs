@@ -104,6 +104,23 @@ namespace EasyCockpit.Tests
         }
 
         [Fact]
+        public void ALineOfTheWaypointFileThatDoesNotReadLeavesTheOthers()
+        {
+            string device = Directory.CreateTempSubdirectory("easycockpit-device").FullName;
+            string file = Path.Combine(device, "data", "files", "user_points.dat");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            System.IO.File.WriteAllLines(file, new[] { "ALPHA", "BRAVO", "CHARL" }.Select((id, i) =>
+                $"Name='{id}' Designation='{id}' CountryCode='' Type={(i == 1 ? "x" : "0")} Lat=33.9{i}00000 long=18.5000000 Freq='' Elevation='' InfoFile='' PictureFile=''"));
+
+            using var app = new HostApp(device);
+            app.Do("press Cancel SIM");
+            app.Do("click LayersButton");
+            app.Do("click User Waypoints");
+            Assert.Contains("\"ALPHA - ALPHA\"", app.Screen);
+            Assert.Contains("\"CHARL - CHARL\"", app.Screen);
+        }
+
+        [Fact]
         public void TheEditorsRefuseWhatTheCodeChecks()
         {
             using var app = new HostApp();

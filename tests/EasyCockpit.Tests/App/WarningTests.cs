@@ -120,7 +120,9 @@ namespace EasyCockpit.Tests
             Assert.Equal("Robben Island Restricted Area", app.Text("Row1_Name"));
             Assert.Equal("0.0 nm", app.Text("Row1_Dist"));
 
+            // Its exit ahead warns again.
             Fly(app, -33.82, 18.37, 300, 180, 2);
+            Assert.True(Shows(app, "Airspace"));
             Assert.Equal("Robben Island Restricted Area", app.Text("Row1_Name"));
             Assert.Equal("0.6 nm", app.Text("Row1_Dist"));
 

@@ -61,6 +61,65 @@ namespace EasyCockpit.Tests
         }
 
         [Fact]
+        public void DirectToALaterWaypointDropsTheLegsOfThoseSkipped()
+        {
+            FlightPlan plan = PlanOf("FACT", "Caltex Refinery", "Clifton", "Kommetjie");
+            plan.GetLegInfo(2).Speed = 62;
+            plan.DirectToWayPoint(3);
+
+            Assert.Equal(3, plan.NoofWayPoints);
+            Assert.Equal("DT-F", plan.WayPointForIndex(1).ID);
+            Assert.Equal("Kommetjie", plan.WayPointForIndex(2).Name);
+            Assert.Equal(2, plan.GetNextWaypointIndex());
+            Assert.Equal(62, plan.GetLegInfo(1).Speed);
+            Assert.Null(plan.GetLegInfo(2));
+        }
+
+        [Fact]
+        public void ADeletedPlanStartsAfreshAndAnEmptyOneReverses()
+        {
+            FlightPlan plan = PlanOf("FACT", "Clifton", "FASH");
+            plan.Delete();
+            plan.Reverse();
+            plan.AddWayPoint(new FlightPlanWayPoint(Controller.Instance().Map.FindFeature("FASH")));
+            plan.AddWayPoint(new FlightPlanWayPoint(Controller.Instance().Map.FindFeature("FACT")));
+
+            Assert.NotNull(plan.GetLegInfo(0));
+            Assert.Null(plan.GetLegInfo(1));
+            Assert.Equal(1, plan.GetNextWaypointIndex());
+        }
+
+        [Fact]
+        public void AnOlderPlanFileGivesEachLegTheDataOfTheWaypointItLeaves()
+        {
+            using (BinaryWriter writer = LocalFileStore.Instance().GetBinaryWriter("Old.efp"))
+            {
+                writer.Write(FlightPlan.FUBAR_FLIGHTPLAN_VERSION_HEADER);
+                writer.Write(3);
+                string[] ids = { "FACT", "CLIF", "FASH" };
+                for (int i = 0; i < 3; i++)
+                {
+                    writer.Write(ids[i]);
+                    writer.Write(18.6 + i * 0.1);
+                    writer.Write(-33.98);
+                    if (i < 2)
+                    {
+                        writer.Write(1000.0);
+                        writer.Write(50.0 + i * 10);
+                        writer.Write(30.0);
+                        writer.Write(0.0);
+                        writer.Write(0);
+                    }
+                }
+            }
+
+            FlightPlan plan = FlightPlan.Instance();
+            Assert.True(plan.Load("Old.efp"));
+            Assert.Equal(new[] { 50.0, 60.0 }, new[] { plan.GetLegInfo(0).Speed, plan.GetLegInfo(1).Speed });
+            Assert.Null(plan.GetLegInfo(2));
+        }
+
+        [Fact]
         public void SavedPlanLoadsBackWithItsWaypointsAndLegs()
         {
             FlightPlan plan = PlanOf("FACT", "Clifton", "FASH");
@@ -99,7 +158,7 @@ namespace EasyCockpit.Tests
 
             MotionData motion = MotionData.Instance();
             Assert.Equal(settings.SimulationGroundSpeed, motion.GroundSpeed, 3);
-            Assert.Equal(Math.Max(plan.WayPointForIndex(0).Height, 0) + settings.SimulationVerticalSpeed * 4, motion.Altitude, 1);
+            Assert.Equal(Math.Max(plan.WayPointForIndex(0).Height, 0) + settings.SimulationVerticalSpeed * 240, motion.Altitude, 1);
             // FACT to Caltex Refinery is about 15 km: 240 s at 200 kt is 24.7 km, so the plan has moved on.
             Assert.True(plan.GetNextWaypointIndex() >= 2);
             Assert.NotEqual(default, plan.WayPointForIndex(1).UTCTimeOfPassing);

@@ -59,6 +59,17 @@ namespace EasyCockpit.Tests
             Assert.Equal("TAF AMD\r\n", fact[1].Item2);
             Assert.Equal(new[] { "FACT", "FASH", "FACT" }, TafMetars.GetAirfields(file));
             Assert.Empty(TafMetars.GetTafMetar(file + ".missing", "FACT"));
+
+            // The last block runs to the end of the file.
+            File.WriteAllText(file, "<!FASH!>METAR FASH 141200Z 18010KT 9999 FEW020 22/13 Q1016\r\nTAF FASH 141100Z 1412/1512 18010KT 9999\r\n");
+            Assert.Equal("TAF FASH 141100Z 1412/1512 18010KT 9999\r\n", Assert.Single(TafMetars.GetTafMetar(file, "FASH")).Item2);
+        }
+
+        [Fact]
+        public void RunwayEndsAreEighteenApartWrappingPast36()
+        {
+            Assert.Equal("18/36", Utils.RunwayDirectionInfo(18));
+            Assert.Equal("27/09", Utils.RunwayDirectionInfo(27));
         }
 
         [Fact]
@@ -77,6 +88,14 @@ namespace EasyCockpit.Tests
 
             frame[10] ^= 0x01;
             Assert.Null(new GDL90ProtocolParser().ProcessTrafficReport(frame));
+
+            // Bytes equal to the flag or the escape byte travel escaped, two bytes each.
+            byte[] escaped = EasyCockpit.Host.Gdl90.TrafficFrame(0x7D7E01, -33.9, 18.5, 4500, 120, 90, -640, "ZSABC");
+            Assert.Equal(34, escaped.Length);
+            ADSBTrafficReport unescaped = new GDL90ProtocolParser().ProcessTrafficReport(escaped);
+            Assert.Equal(0x7D7E01u, unescaped.Address);
+            Assert.Equal(18.5, unescaped.Longitude, 4);
+            Assert.Equal("ZSABC   ", unescaped.CallSign);
         }
 
         [Fact]

@@ -51,6 +51,36 @@ namespace EasyCockpit.Tests
         }
 
         [Fact]
+        public void AWeatherFileLoadedAfterAnotherIsReadAfreshAndACutOneIsRefused()
+        {
+            LocalFileStore.Instance().Init(Directory.CreateTempSubdirectory("easycockpit-files").FullName);
+            foreach (var (name, windSpeed) in new[] { ("a.fore", (byte)10), ("b.fore", (byte)20) })
+            {
+                using var writer = new BinaryWriter(File.Create(LocalFileStore.Instance().FilePath("EasyWeather/" + name)));
+                writer.Write(0xF0C2F0CAu);
+                foreach (double value in new[] { 18.0, -34.0, 1000.0, 1000.0 })
+                {
+                    writer.Write(value);
+                }
+                writer.Write(1);
+                writer.Write(1);
+                for (int level = 0; level < 5; level++)
+                {
+                    writer.Write(new byte[] { windSpeed, 0, 0, 0, 0, 0, 0, 0 });
+                }
+            }
+            var forecast = new ForecastData();
+            Assert.True(forecast.Load("a.fore"));
+            Assert.Equal(10, forecast.GetForecastPoint(0, 0, 30).WindSpeed);
+            Assert.True(forecast.Load("b.fore"));
+            Assert.Equal(20, forecast.GetForecastPoint(0, 0, 30).WindSpeed);
+
+            // A radar image cut short within its header.
+            File.WriteAllBytes(LocalFileStore.Instance().FilePath("EasyWeather/cut.grad"), new byte[] { 0xE0, 0xCD, 0xC0, 0xEA, 0, 0, 0, 0 });
+            Assert.False(new TestMap.NoImage(_map).OpenInputFile("cut.grad"));
+        }
+
+        [Fact]
         public void TerrainHeightComesFromTheGrid()
         {
             Assert.Equal(1112, _map.MapDEMLayer.DEMIntervalInMetres);

@@ -66,6 +66,22 @@ namespace EasyCockpit.Tests
         }
 
         [Fact]
+        public void APointIsNoDistanceFromItself()
+        {
+            var point = new GeoPoint(18.5, -34.971);
+            Assert.Equal(0, AviationForumla.GreatCircleDistance(point, point));
+        }
+
+        [Fact]
+        public void AFiltersSecondCoefficientWeighsTheSampleBeforeTheNewest()
+        {
+            var filter = new FIRFilter(3, new[] { 0.0, 1.0, 0.0 });
+            filter.Sample(5);
+            filter.Sample(7);
+            Assert.Equal(7, filter.Sample(9));
+        }
+
+        [Fact]
         public void AnglesWrapAtNorth()
         {
             Assert.Equal(10, GeomUtils.AngularAddition(350, 20), 9);

@@ -64,7 +64,7 @@ namespace EasyCockpit.Tests
 
         class NoNavStats : NavStatsLayer { public override void Draw(GeoRect clipRect) { } }
         class NoDEM : DEMLayer { public NoDEM(Map map) : base(map) { } public override void Draw(GeoRect clipRect) { } }
-        class NoImage : RadarSatelliteLayer { public NoImage(Map map) : base(map, ImageType.RADAR) { } public override void Draw(GeoRect clipRect) { } }
+        internal class NoImage : RadarSatelliteLayer { public NoImage(Map map) : base(map, ImageType.RADAR) { } public override void Draw(GeoRect clipRect) { } }
         class NoForecast : ForecastLayer { public NoForecast(Map map) : base(map) { } public override void Draw(GeoRect clipRect) { } }
         class NoTraffic : ADSBLayer
         {
