@@ -55,7 +55,7 @@ namespace EasyCore
                 return;
             }
 
-            byte[] parsedData = new byte[TrafficReportLength];
+            byte[] parsedData;
 
             while (true)
             {

@@ -95,7 +95,7 @@ namespace EasyCore
         {
             Settings settings = Settings.GetInstance();
             double travel = settings.SimulationGroundSpeed * seconds;
-            double distance = (target.Lon == _position.Lon && target.Lat == _position.Lat) ? 0.0 : AviationForumla.GreatCircleDistance(_position, target);
+            double distance = AviationForumla.GreatCircleDistance(_position, target);
             bool reached = distance <= travel;
 
             if (!reached)
