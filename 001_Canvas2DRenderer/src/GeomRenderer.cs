@@ -45,7 +45,7 @@ namespace Canvas2DRenderer
             }
 
             PointF devicePoint = DevicePosition(feature);
-            _labelPaint.TextSize = (float)((TextSize + settings.MapFontIncrement) * Scale.FontFactor);
+            _labelPaint.TextSize = (TextSize + settings.MapFontIncrement) * Scale.FontFactor;
 
             // Every line gets the height of "Ag" (ascender to descender), so two labels of the same
             // size line up whatever their letters.

@@ -63,10 +63,10 @@ namespace Canvas2DRenderer
             double glide_range_meters = setting.AircraftGlideRatio * alt_agl;
 
             // calculate size of circle needed to draw
-            double totalRange = _surfaceBackedView.BackingSurfaceHeight / setting.Range;
+            double pixelsPerNauticalMile = _surfaceBackedView.BackingSurfaceHeight / setting.Range;
             // Example: 30 km is about 16.2 NM; at 1000 px over 50 NM that is 20 px per NM, so a
             // radius near 324 px.
-            double circleRadius = Convert.MetersToNauticalMiles(glide_range_meters) * totalRange;
+            double circleRadius = Convert.MetersToNauticalMiles(glide_range_meters) * pixelsPerNauticalMile;
             _circlePath.AddCircle(transformedPoint.X, transformedPoint.Y, (float)circleRadius, AndroidPath.Direction.Ccw);
 
 

@@ -40,7 +40,7 @@ namespace Canvas2DRenderer
             var y_offset = _icon.Height * _y_offsetScale;
 
             // Subtracting half the size centres the icon on the point before the offset applies.
-            _surfaceBackedView.BackingSurfaceGC.DrawBitmap(_icon, transformedPoint.X - _icon.Width/2+xoff, transformedPoint.Y - _icon.Height / 2+y_offset, (Paint)null);
+            _surfaceBackedView.BackingSurfaceGC.DrawBitmap(_icon, transformedPoint.X - _icon.Width/2+xoff, transformedPoint.Y - _icon.Height / 2+y_offset, null);
 
             _surfaceBackedView.ResetState();
 

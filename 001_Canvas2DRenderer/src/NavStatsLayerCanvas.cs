@@ -333,7 +333,7 @@ namespace Canvas2DRenderer
 		}
 
 		/// <summary>
-		///  RectangleF to Rect conversion. 
+		///  RectangleF to RectF conversion. 
 		///  Belongs in platform code
 		/// </summary>
 		/// <param name="rect"></param>
@@ -818,7 +818,7 @@ namespace Canvas2DRenderer
 			}
 		}
 
-		protected void UpdateRangeRingTextResources(PointF centreScreenLocation, bool northUpMode)
+		protected void UpdateRangeRingTextResources(PointF centreScreenLocation, bool trackUpMode)
 		{
 			// Label positions are stored in absolute screen coordinates, yet this check does not
 			// include the aircraft screen location.
@@ -835,9 +835,9 @@ namespace Canvas2DRenderer
 
 				float width = bounds.Width();
 				float height = bounds.Height();
-				// In north-up mode the inner label sits at the full radius, and in track-up mode
-				// at half of it. This parameter is passed true for TRACK_UP, despite its name.
-				float d = centreScreenLocation.X + (float)(northUpMode ? CompassRoseRadius : CompassRoseRadius / 2);
+				// In track-up mode the inner label sits at the full radius, and in north-up mode
+				// at half of it.
+				float d = centreScreenLocation.X + (float)(trackUpMode ? CompassRoseRadius : CompassRoseRadius / 2);
 				 
 				_rangeRingTextPosInner = new PointF(d - width / 2, centreScreenLocation.Y- height / 2);
 
@@ -982,11 +982,11 @@ namespace Canvas2DRenderer
 					if (wp.Lon != ac.Lon || wp.Lat != ac.Lat)
 					{
 						double hdg = AviationForumla.RhumbLineTrueCourse(ac, wp);
-						double trackVariationRelativeToGrid = MotionData.Instance().MagneticVariation;
+						double magneticVariation = MotionData.Instance().MagneticVariation;
 						// True course minus magnetic variation gives the magnetic bearing. The
 						// needle rotates inside the rose matrix, so these angles are added
 						// together.
-						double angle = GeomUtils.AngularAddition(hdg, -trackVariationRelativeToGrid);
+						double angle = GeomUtils.AngularAddition(hdg, -magneticVariation);
 
 						Matrix rotateTranslateNeedle = new Matrix();
 						rotateTranslateNeedle.SetRotate((float)angle);
@@ -996,7 +996,7 @@ namespace Canvas2DRenderer
 						backingSurfaceGC.Matrix = rotateTranslateNeedle;
 
 						_rmiNeedlePaint.SetStyle(Android.Graphics.Paint.Style.Stroke);
-						_rmiNeedlePaint.StrokeWidth = (float)(2 * Scale.Factor);
+						_rmiNeedlePaint.StrokeWidth = 2 * Scale.Factor;
 						_rmiNeedlePaint.Color = Color.Argb((int)RMINeedleStrokeColour.A, (int)RMINeedleStrokeColour.R, (int)RMINeedleStrokeColour.G, (int)RMINeedleStrokeColour.B);
 
 						// Needle body
@@ -1026,7 +1026,7 @@ namespace Canvas2DRenderer
 						string label = hdgInt.ToString("D3");
 
 						Rect bounds = new Rect();
-						_rmiNeedlePaint.TextSize = (float)((10.0f + Settings.GetInstance().NavStatsFontIncrement) * Scale.FontFactor);
+						_rmiNeedlePaint.TextSize = (10.0f + Settings.GetInstance().NavStatsFontIncrement) * Scale.FontFactor;
 						_rmiNeedlePaint.GetTextBounds(label, 0, label.Length, bounds);
 
 						// Paint the background
@@ -1072,7 +1072,7 @@ namespace Canvas2DRenderer
 			drawContext.DrawPath(_needlePointerPath, _rmiNeedlePaint);
 
 			_rmiNeedlePaint.SetStyle(Android.Graphics.Paint.Style.Stroke);
-			_rmiNeedlePaint.StrokeWidth = (float)(2 * Scale.Factor);
+			_rmiNeedlePaint.StrokeWidth = 2 * Scale.Factor;
 			_rmiNeedlePaint.Color = Color.Argb((int)RMINeedleStrokeColour.A, (int)RMINeedleStrokeColour.R, (int)RMINeedleStrokeColour.G, (int)RMINeedleStrokeColour.B);
 			
 			drawContext.DrawPath(_needlePointerPath, _rmiNeedlePaint);

@@ -60,7 +60,7 @@ namespace Canvas2DRenderer
                 Byte[] tmpData = _inputBinaryReader.ReadBytes(numTotalBytesInArray);
                 if (tmpData != null)
                 {
-                    int[] intReMember = new int[tmpData.Length];// one ARGB int per data byte
+                    int[] argbPixels = new int[tmpData.Length];// one ARGB int per data byte
                     for (int i = 0; i < tmpData.Length; i++)
                     {
                         bool useTransparent = false;
@@ -80,18 +80,18 @@ namespace Canvas2DRenderer
 
                         if (useTransparent)
                         {
-                            intReMember[i] = Android.Graphics.Color.Argb(0, 0, 0, 0).ToArgb();
+                            argbPixels[i] = Android.Graphics.Color.Argb(0, 0, 0, 0).ToArgb();
                         }
                         else
                         {
-                            intReMember[i] = Android.Graphics.Color.Argb(255, (int)triple._r, (int)triple._g, (int)triple._b).ToArgb();
+                            argbPixels[i] = Android.Graphics.Color.Argb(255, (int)triple._r, (int)triple._g, (int)triple._b).ToArgb();
                         }
                     }
 
                     try
                     {
                         InitMatrix();
-                        Bitmap rawBitmap = Bitmap.CreateBitmap(intReMember, _readWidth, _readHeight, Bitmap.Config.Argb8888);
+                        Bitmap rawBitmap = Bitmap.CreateBitmap(argbPixels, _readWidth, _readHeight, Bitmap.Config.Argb8888);
                         _bitmapImage = Bitmap.CreateBitmap(rawBitmap, 0,0, rawBitmap.Width, rawBitmap.Height, _bitmapFlip, false);
                         // CreateBitmap may hand back the source itself, so the raw bitmap is only
                         // released when a new one was made.

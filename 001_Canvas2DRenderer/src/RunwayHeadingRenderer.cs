@@ -56,7 +56,7 @@ namespace Canvas2DRenderer
             _paint.TextSize = (float)mapFontSize;
 
             // Only the first two points are used as the two runway ends; fewer than two leaves a
-            // null entry that the label loop reads.
+            // default (0, 0) entry that the label loop still draws.
             GeoPoint[] pointsArray = new GeoPoint[2];
             int indexer = 0;
             foreach (GeoPoint geoPt in feature.Points)
@@ -107,23 +107,23 @@ namespace Canvas2DRenderer
                 heading = runwayInfo.Heading + 18;
             }
 
-            Rect closePixelBounds1 = new Rect();
+            Rect closePixelBounds = new Rect();
             // The heading is padded to two digits, e.g. 4 and L give 04L.
-            string text1 = string.Format("{0:d2}{1}", heading, designation);
-            _paint.GetTextBounds(text1, 0, text1.Length, closePixelBounds1);
-            float textWidth1 = _paint.MeasureText(text1);
-            float textHeight = closePixelBounds1.Height();
+            string text = string.Format("{0:d2}{1}", heading, designation);
+            _paint.GetTextBounds(text, 0, text.Length, closePixelBounds);
+            float textWidth = _paint.MeasureText(text);
+            float textHeight = closePixelBounds.Height();
             int margin = 3;  // pixels
-            float width = textWidth1 + 2 * margin;
+            float width = textWidth + 2 * margin;
             float height = textHeight + 2 * margin;
-            float widthFudge = 2.0f;
+            float bottomMarginFudge = 2.0f;
             // When the advance width barely exceeds the ink width, two extra pixels on the right
             // keep the last glyph off the border.
-            float rightMarginFudge = textWidth1 - closePixelBounds1.Width() < 5 ? 2 : 0;
-            float textX1 = xPos - textWidth1 / 2;
-            float textY1 = yPos + textHeight / 2;
+            float rightMarginFudge = textWidth - closePixelBounds.Width() < 5 ? 2 : 0;
+            float textX = xPos - textWidth / 2;
+            float textY = yPos + textHeight / 2;
             Canvas ctx = _surfaceBackedView.BackingSurfaceGC;
-            RectF rect = new RectF(xPos - width / 2, yPos - height / 2, xPos + width / 2 + rightMarginFudge, yPos + height / 2 + widthFudge);
+            RectF rect = new RectF(xPos - width / 2, yPos - height / 2, xPos + width / 2 + rightMarginFudge, yPos + height / 2 + bottomMarginFudge);
 
             _paint.StrokeWidth = 1;
             _paint.SetStyle(Paint.Style.Fill);
@@ -137,7 +137,7 @@ namespace Canvas2DRenderer
             _paint.SetStyle(Paint.Style.Fill);
 
             // Text is drawn after the white fill and black border so it sits on top of the box.
-            ctx.DrawText(text1, textX1, textY1, _paint);
+            ctx.DrawText(text, textX, textY, _paint);
         }
 
         private string ReciprocalDesignation(string primaryDesignation)
