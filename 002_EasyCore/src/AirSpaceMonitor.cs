@@ -250,8 +250,8 @@ namespace EasyCore
                 // crossing. For example, 2000 ft now and 2600 ft projected over 6000 m gives 0.1
                 // ft per metre, so 2150 ft at 1500 m. A crossing outside the vertical limits is
                 // handled as a vertical approach instead.
-                double verticalSpeed = (projectedAltitude - currentAirplaneAltitude) / range;
-                double intersectionAltitude = currentAirplaneAltitude + (verticalSpeed * rangeInMetres);
+                double altitudeChangePerMetre = (projectedAltitude - currentAirplaneAltitude) / range;
+                double intersectionAltitude = currentAirplaneAltitude + (altitudeChangePerMetre * rangeInMetres);
                 if (intersectionAltitude > airspaceMaxAltitudeFeet || intersectionAltitude < airspaceMinAltitudeFeet)
                 {
                     rangeReduced = true;
@@ -341,10 +341,10 @@ namespace EasyCore
             DistanceRankedAirspace currentAirspace = null;
             DistanceRankedAirspace airspaceInProjectedPosition = null;
             Settings settings = Settings.GetInstance();
-            double vsInMetersPerSec = VerticalSpeed(motionData.Altitude);
+            double vsInFeetPerSec = VerticalSpeed(motionData.Altitude);
             // Expected altitude change over the warning window. It is added to the current
             // altitude in feet for the projected point.
-            double projectedSinkInMeters = vsInMetersPerSec * settings.AirspaceForwardTimeWarning;
+            double projectedAltitudeChangeInFeet = vsInFeetPerSec * settings.AirspaceForwardTimeWarning;
 
 
             _detectedAirspaces = new List<DistanceRankedAirspace>(); // Detected airspaces
@@ -419,7 +419,7 @@ namespace EasyCore
                         if (motionData.GroundSpeed >= settings.AircraftTaxiSpeed)
                         {
                             airspaceWarnProjectedPosition = AviationForumla.PositionWithBearingAndDistance(currentPosition, motionData.TrueTrack, metresFromAC);
-                            airspaceWarnProjectedAltitude = currentAltitude + projectedSinkInMeters;
+                            airspaceWarnProjectedAltitude = currentAltitude + projectedAltitudeChangeInFeet;
                             double terrainAltitudeProjected = Convert.MetersToFeet(Controller.Instance().Map.AltitudeFromDEM(airspaceWarnProjectedPosition));
                             airspaceInProjectedPath = PointInAirspace(airspaceId, airspaceMinAlt, airspaceMaxAlt, terrainAltitudeProjected, airspaceWarnProjectedPosition, airspaceWarnProjectedAltitude);
                             if (airspaceInProjectedPath)

@@ -79,8 +79,7 @@ namespace EasyCore
                 IFeature feature = Controller.Instance().Map.FindFeature(id, 0.0, 0.0);
                 if (feature != null)
                 {
-                    var flightPlanWayPoint = new FlightPlanWayPoint(feature);
-                    AddWayPoint(flightPlanWayPoint);
+                    AddWayPoint(new FlightPlanWayPoint(feature));
                 }
             }
 
@@ -144,18 +143,16 @@ namespace EasyCore
             _distanceOffTrack = CalculateDistanceOffTrack();
             _bearingToNextWaypoint = Geography.AviationForumla.RhumbLineTrueCourse(motionData.Position, _wayPoints[nextWPIndex].Position);
 
-            // The two courses are swapped on purpose: "anti" holds the clockwise turn and "clock"
-            // the anticlockwise one. The smaller turn wins, right turns are positive and left
-            // turns are negative.
-            double clock = GeomUtils.AntiClockwiseCourse(motionData.TrueTrack, _bearingToNextWaypoint);
-            double anti = GeomUtils.ClockwiseCourse(motionData.TrueTrack, _bearingToNextWaypoint); 
-            if (anti < clock)
+            // The smaller turn wins, right turns are positive and left turns are negative.
+            double anticlockwise = GeomUtils.AntiClockwiseCourse(motionData.TrueTrack, _bearingToNextWaypoint);
+            double clockwise = GeomUtils.ClockwiseCourse(motionData.TrueTrack, _bearingToNextWaypoint); 
+            if (clockwise < anticlockwise)
             {
-                _turnToNextWaypoint = anti;
+                _turnToNextWaypoint = clockwise;
             }
             else
             {
-                _turnToNextWaypoint = -clock;
+                _turnToNextWaypoint = -anticlockwise;
             }
 
             // check for automatic incrementing of current leg  
@@ -208,16 +205,14 @@ namespace EasyCore
             DirectToWayPoint(_iNextWayPoint + 1);
         }
 
-        // direct to a new waypoint, get the index from the bearing mod
+        // direct to a new waypoint at index
         public void DirectToWayPoint(IFeature waypoint, Int32 index)
         {
-            var flightPlanWayPoint = new FlightPlanWayPoint(waypoint);
-
             // delegate
-            DirectToWayPoint(flightPlanWayPoint, index);
+            DirectToWayPoint(new FlightPlanWayPoint(waypoint), index);
         }
 
-        // direct to a new waypoint, get the index from the bearing mod
+        // direct to the existing waypoint at index
         public void DirectToWayPoint(Int32 index)
         {
             if (index < 0 || index >= _wayPoints.Count)
@@ -412,32 +407,30 @@ namespace EasyCore
                 return false;
             }
             
-            // Despite the names, left/right hold the maximum and minimum latitude and top/bottom
-            // hold the maximum and minimum longitude. The "centre" below is actually the corner at
-            // minimum longitude and maximum latitude.
-            double leftM = Double.MinValue;
-            double rightM = Double.MaxValue;
-            double topM = Double.MinValue;
-            double bottomM = Double.MaxValue;
+            // The projection is centred on the corner at minimum longitude and maximum latitude.
+            double maxLat = Double.MinValue;
+            double minLat = Double.MaxValue;
+            double maxLon = Double.MinValue;
+            double minLon = Double.MaxValue;
             for (int i = 0; i < NoofWayPoints; i++)
             {
                 GeoPoint  wayPointGeo = WayPointForIndex(i).Position;
 
-                leftM = Math.Max(leftM, wayPointGeo.Lat);
-                rightM = Math.Min(rightM, wayPointGeo.Lat);
-                topM = Math.Max(topM, wayPointGeo.Lon);
-                bottomM = Math.Min(bottomM, wayPointGeo.Lon);
+                maxLat = Math.Max(maxLat, wayPointGeo.Lat);
+                minLat = Math.Min(minLat, wayPointGeo.Lat);
+                maxLon = Math.Max(maxLon, wayPointGeo.Lon);
+                minLon = Math.Min(minLon, wayPointGeo.Lon);
             }
 
-            GeoPoint    centreGeo = new GeoPoint(bottomM, leftM);
-            var         projection = new EquiRectangularProjection { CentrePoint = centreGeo };
-            var         centreCurrent = projection.Project(centreGeo);
-            var         destCurrent = projection.Project(new GeoPoint(topM, leftM));
-            double      distanceTop = GeomUtils.Magnitude(centreCurrent, destCurrent);
-            destCurrent = projection.Project(new GeoPoint(bottomM, rightM));
-            double      distanceRight = GeomUtils.Magnitude(centreCurrent, destCurrent);
+            GeoPoint    cornerGeo = new GeoPoint(minLon, maxLat);
+            var         projection = new EquiRectangularProjection { CentrePoint = cornerGeo };
+            var         cornerCurrent = projection.Project(cornerGeo);
+            var         destCurrent = projection.Project(new GeoPoint(maxLon, maxLat));
+            double      distanceEast = GeomUtils.Magnitude(cornerCurrent, destCurrent);
+            destCurrent = projection.Project(new GeoPoint(minLon, minLat));
+            double      distanceSouth = GeomUtils.Magnitude(cornerCurrent, destCurrent);
 
-            range = Math.Max(distanceTop, distanceRight);
+            range = Math.Max(distanceEast, distanceSouth);
             // The projected distance in degrees is turned into radians, then metres, then nautical
             // miles, and capped at the largest selectable range, or 140 if there is no list.
             range = Convert.MetersToNauticalMiles(Convert.RadiansDistanceToMeters(Convert.DegreesToRadians(range)));
@@ -453,15 +446,15 @@ namespace EasyCore
             }
 
 
-            centreLat = rightM + (leftM - rightM) / 2;
-            centreLon = bottomM + (topM - bottomM) / 2;
+            centreLat = minLat + (maxLat - minLat) / 2;
+            centreLon = minLon + (maxLon - minLon) / 2;
 
             return true;
         }
 
 
         
-        // process rubberbandhits, returns with currentRubberBandPoint having waypoint proximity index replaced if required
+        // process rubberbandhits, returns the features at the drag point (airspaces moved to their crossing with the leg) and a new rubber band waypoint
         public List<IFeature>  ProcessRubberBandingAction(double hitAreaHalfEdgeinDegrees, double rubberBandAirspaceIntersectRadiusDegrees)
         {
             Settings    settings = Settings.GetInstance();
@@ -949,25 +942,25 @@ namespace EasyCore
             // CalculateLegInfo with zeros.
             if (index < _legInfos.Count && index >= 0)
             {
-                FlightPlanWayPoint          startWP = _wayPoints[index] as FlightPlanWayPoint;
-                FlightPlanWayPoint          endWP = _wayPoints[index + 1] as FlightPlanWayPoint;
+                FlightPlanWayPoint          startWP = _wayPoints[index];
+                FlightPlanWayPoint          endWP = _wayPoints[index + 1];
                 calculateLegInfo.Range = Geography.AviationForumla.GreatCircleDistance(startWP.Position, endWP.Position);
-                double                      courseRadians = Geography.AviationForumla.RhumbLineTrueCourse(startWP.Position, endWP.Position);
-                calculateLegInfo.Course = (uint) Math.Round(courseRadians);
-                double                      magRadians;
-                double                      headingRadians = FlightCalculator.HeadingRequired(courseRadians, _legInfos[index].Speed, _legInfos[index].WindDirection, _legInfos[index].WindSpeed, out magRadians);
+                double                      trueCourse = Geography.AviationForumla.RhumbLineTrueCourse(startWP.Position, endWP.Position);
+                calculateLegInfo.Course = (uint) Math.Round(trueCourse);
+                double                      groundSpeed;
+                double                      trueHeading = FlightCalculator.HeadingRequired(trueCourse, _legInfos[index].Speed, _legInfos[index].WindDirection, _legInfos[index].WindSpeed, out groundSpeed);
                 double                      magVarDegrees = MagneticVariationModel.CalculateMagneticVariation((float) _wayPoints[index].Position.Lat, (float)_wayPoints[index].Position.Lon, (float) _wayPoints[index].Height);
-                calculateLegInfo.Heading = (uint) Math.Round(GeomUtils.AngularAddition(headingRadians, -magVarDegrees));
-                calculateLegInfo.MagneticCourse = (uint) Math.Round(GeomUtils.AngularAddition(courseRadians, -magVarDegrees));
-                calculateLegInfo.GroundSpeed = magRadians;
+                calculateLegInfo.Heading = (uint) Math.Round(GeomUtils.AngularAddition(trueHeading, -magVarDegrees));
+                calculateLegInfo.MagneticCourse = (uint) Math.Round(GeomUtils.AngularAddition(trueCourse, -magVarDegrees));
+                calculateLegInfo.GroundSpeed = groundSpeed;
             
                 // The time is truncated to whole units, and the fuel below uses that truncated
                 // time.
                 calculateLegInfo.ETE = (uint) (calculateLegInfo.Range / calculateLegInfo.GroundSpeed);
 
-                // fuel rate is in gallons per hour, ete is in secs. need to convert ete to hrs then times it by fuel rate
-                double      rateInHours = _legInfos[index].FuelConsumptionRate / 3600;
-                calculateLegInfo.FuelUsed = calculateLegInfo.ETE * rateInHours;
+                // fuel rate is per hour, ete is in secs, so the rate is turned into a rate per second
+                double      ratePerSecond = _legInfos[index].FuelConsumptionRate / 3600;
+                calculateLegInfo.FuelUsed = calculateLegInfo.ETE * ratePerSecond;
             }
 
             return calculateLegInfo;
@@ -1003,9 +996,9 @@ namespace EasyCore
                     _legInfos.Insert(legInfoPos, GetDefaultLegInfo());
                 }
 
-                // An insert at or before the next waypoint shifts it right. The index is moved
-                // with it so it keeps pointing at the same waypoint. An insert exactly at
-                // _iNextWayPoint also counts as before it.
+                // An insert before the next waypoint shifts it right. The index is moved with it
+                // so it keeps pointing at the same waypoint. An insert exactly at _iNextWayPoint
+                // leaves the index, so the new point becomes the next waypoint.
                 if (pos < _iNextWayPoint)
                 {
                     _iNextWayPoint++;

@@ -174,9 +174,9 @@ namespace EasyCore
 		{
 			Settings s = Settings.GetInstance();
 			var fp = FlightPlan.Instance();
-			double dst2 = Convert.BaseUnitsToUserUnits(Settings.UnitCategory.Distance, fp.GetDistanceToDestination());
+			double dst = Convert.BaseUnitsToUserUnits(Settings.UnitCategory.Distance, fp.GetDistanceToDestination());
 			string distUnits = s.DistanceUnitDescription(s.UserDistanceUnits, true);
-			return string.Format("{0:F1} {1}", dst2, distUnits);
+			return string.Format("{0:F1} {1}", dst, distUnits);
 		}
 	}
 	

@@ -562,10 +562,10 @@ namespace EasyCore {
 			Controller controller = Controller.Instance();
 			double trackingAngle = 0.0;
 
-			// Map in a rendering burst is about to take place - clear the list of decluttered features
+			// Map in a rendering burst is about to take place - record the layers decluttered from it
 			_declutteredLayers = layersToExclude;
 			
-			// Only airborne mode rotates the map to the true track. Other modes leave
+			// Only track-up mode rotates the map to the true track. Other modes leave
 			// trackingAngle at 0, which is north up.
 			if(settings.CurrentDisplayMode == Settings.DisplayMode.TRACK_UP) {		// Current (OSD style)
 				trackingAngle = motionData.TrueTrack;
@@ -581,7 +581,7 @@ namespace EasyCore {
 				_projection.Rotation = trackingAngle;
 			}
 			_projection.ViewHeightInDegrees = viewHeightInDegrees;
-			// Outside airborne mode the forward factor is fixed at 0.5, which centres the view
+			// Outside track-up mode the forward factor is fixed at 0.5, which centres the view
 			// point vertically.
 			_projection.ForwardRangeFactor = settings.CurrentDisplayMode == Settings.DisplayMode.TRACK_UP ? settings.ForwardRangePercentage : 0.5;
 			_projection.ViewWidthHeightRatio = this._aspectRatio;
@@ -656,17 +656,17 @@ namespace EasyCore {
 			}
 
 			var commandSearchString = new SqliteCommand("SELECT Id, Name, Lat, Lon, Ident, Elevation, Freq FROM Feature WHERE Ident = @param1 OR Name = @param2", DBConnectionNav);
-			SqliteParameter nameParam = commandSearchString.CreateParameter();
-
-			nameParam.ParameterName = "param1";
 			SqliteParameter identParam = commandSearchString.CreateParameter();
-			identParam.ParameterName = "param2";
 
-			nameParam.Value = ID;
+			identParam.ParameterName = "param1";
+			SqliteParameter nameParam = commandSearchString.CreateParameter();
+			nameParam.ParameterName = "param2";
+
 			identParam.Value = ID;
+			nameParam.Value = ID;
 
-			commandSearchString.Parameters.Add(nameParam);
 			commandSearchString.Parameters.Add(identParam);
+			commandSearchString.Parameters.Add(nameParam);
 
 			var commandSearchStringReader = commandSearchString.ExecuteReader();
 
@@ -767,7 +767,7 @@ namespace EasyCore {
 
 			// User waypoints come from UserWaypoints, not the database, so their inclusion follows
 			// this bit test rather than the SQL filter.
-			if(((ulong)visibleMask & (32768UL & (ulong)layerMask)) != 0) {
+			if((visibleMask & ((ulong)LayerType.UserWaypoints & (ulong)layerMask)) != 0) {
 				foreach(var waypoint in UserWaypoints.Instance().Waypoints()) {
 					results.Add(waypoint);
 				}
@@ -876,9 +876,9 @@ namespace EasyCore {
 			commandSearchStringReader.Close();
 			commandSearchString.Dispose();
 
-			// Add Flight points...
+			// Add user waypoints...
 
-			if((visibleMask & 32768UL) != 0) {
+			if((visibleMask & (ulong)LayerType.UserWaypoints) != 0) {
 				foreach(var waypoint in UserWaypoints.Instance().Waypoints()) {
 					if(hitRect.Contains(new GeoPoint(waypoint.Lon, waypoint.Lat))) {
 						results.Add(waypoint);
@@ -922,7 +922,7 @@ namespace EasyCore {
 
 				// DISTINCT is needed because one airspace can be linked to several of the
 				// overlapping quad keys.
-				SqliteCommand commandSearchString = new SqliteCommand("SELECT DISTINCT A.Id, A.Name, A.Lat, A.Lon, A.Ident, C.Id, A.Freq FROM Feature A, Layer X, LayerType C, MultiQuadFeatureQuadKeyMatch B WHERE A.Id = B.FeatureId AND B.QuadKey IN (" + inClause + ") AND A.LayerId = X.Id AND X.TypeId & " + ((UInt64)268304384 & visibleMask).ToString() + " <> 0 AND X.TypeId = C.Id", DBConnectionNav);
+				SqliteCommand commandSearchString = new SqliteCommand("SELECT DISTINCT A.Id, A.Name, A.Lat, A.Lon, A.Ident, C.Id, A.Freq FROM Feature A, Layer X, LayerType C, MultiQuadFeatureQuadKeyMatch B WHERE A.Id = B.FeatureId AND B.QuadKey IN (" + inClause + ") AND A.LayerId = X.Id AND X.TypeId & " + ((UInt64)LayerType.Airspaces & visibleMask).ToString() + " <> 0 AND X.TypeId = C.Id", DBConnectionNav);
 				SqliteDataReader commandSearchStringReader = commandSearchString.ExecuteReader();
 
 				if(commandSearchStringReader.HasRows) {
@@ -940,13 +940,13 @@ namespace EasyCore {
 							// the second feature, built from closestPoint, is returned, with X as
 							// lon and Y as lat.
 							DBFeature checkedFeature = new DBFeature(this.DBConnectionNav, Id, Name, centerPoint.Lat, centerPoint.Lon, Ident, Type, -1.0/* elevation */, rawFreq),
-								nextPointingFeature = null;
+								closestPointFeature = null;
 
 							Point closestPoint;
 
 							if(checkedFeature.BoundaryWithinDistanceOfPoint(centerPoint, distance, true, out closestPoint)) {
-								nextPointingFeature = new DBFeature(this.DBConnectionNav, Id, Name, closestPoint.Y, closestPoint.X, Ident, Type, -1.0/* elevation */, rawFreq);
-								results.Add(nextPointingFeature);
+								closestPointFeature = new DBFeature(this.DBConnectionNav, Id, Name, closestPoint.Y, closestPoint.X, Ident, Type, -1.0/* elevation */, rawFreq);
+								results.Add(closestPointFeature);
 							}
 						}
 					}
@@ -965,7 +965,7 @@ namespace EasyCore {
 			
 			Settings settings = Settings.GetInstance();
 			
-			// Converts the minX,minY,maxX,maxY box where X == Lon and Y == Lat back into a GeopointBox of SE(maxX,minY) and NW(minX,maxY)
+			// The GeoRect around pt1 and pt2, with NW(min lon, max lat) and SE(max lon, min lat)
 			
 			GeoPoint NW = new GeoPoint(Math.Min(pt1.Lon,pt2.Lon),Math.Max(pt1.Lat, pt2.Lat));
 			GeoPoint SE = new GeoPoint(Math.Max(pt1.Lon,pt2.Lon),Math.Min(pt1.Lat, pt2.Lat));
@@ -985,7 +985,7 @@ namespace EasyCore {
 				ulong visibleMask = (ulong)settings.VisibleLayers;
 				// Unlike AirspaceFeaturesInGeoRect, decluttered layers are not excluded here. Only
 				// the user's visible-layer setting filters the results.
-				SqliteCommand commandSearchString = new SqliteCommand("SELECT DISTINCT A.Id, A.Name, A.Lat, A.Lon, A.Ident, A.Freq FROM Feature A, Layer X, MultiQuadFeatureQuadKeyMatch B WHERE A.Id = B.FeatureId AND B.QuadKey IN (" + inClause + ") AND A.LayerId = X.Id AND X.TypeId & " + ((UInt64)268304384 & visibleMask).ToString() + " <> 0", DBConnectionNav);
+				SqliteCommand commandSearchString = new SqliteCommand("SELECT DISTINCT A.Id, A.Name, A.Lat, A.Lon, A.Ident, A.Freq FROM Feature A, Layer X, MultiQuadFeatureQuadKeyMatch B WHERE A.Id = B.FeatureId AND B.QuadKey IN (" + inClause + ") AND A.LayerId = X.Id AND X.TypeId & " + ((UInt64)LayerType.Airspaces & visibleMask).ToString() + " <> 0", DBConnectionNav);
 				SqliteDataReader commandSearchStringReader = commandSearchString.ExecuteReader();
 
 				if(commandSearchStringReader.HasRows) {
@@ -1069,16 +1069,16 @@ namespace EasyCore {
 					int Id = System.Convert.ToInt32(commandReader[0]);
 					// A null start date becomes OADate 0, which is far in the past, so a missing
 					// start never excludes a feature.
-					double startdate = commandReader.IsDBNull(1) ? 0 : System.Convert.ToDouble(commandReader[1]);
+					double startOADate = commandReader.IsDBNull(1) ? 0 : System.Convert.ToDouble(commandReader[1]);
 					// A missing end date and a stored end date of 0.0 both get the same fixed OLE
 					// Automation date, so only rows with a real end date can expire through the
 					// upper bound.
-					double enddate = commandReader.IsDBNull(2) ? 2858465.0 : System.Convert.ToDouble(commandReader[2]);
-					if(enddate == 0.0) {
-						enddate = 2858465.0;
+					double endOADate = commandReader.IsDBNull(2) ? 2858465.0 : System.Convert.ToDouble(commandReader[2]);
+					if(endOADate == 0.0) {
+						endOADate = 2858465.0;
 					}
-					DateTime startDate = DateTime.FromOADate(startdate);
-					DateTime endDate = DateTime.FromOADate(enddate);
+					DateTime startDate = DateTime.FromOADate(startOADate);
+					DateTime endDate = DateTime.FromOADate(endOADate);
 					// One day is added so a feature stays valid for the whole of its end date. For
 					// example, an end date of midnight on day D excludes the feature only after
 					// midnight on day D+1.

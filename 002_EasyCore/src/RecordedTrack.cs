@@ -33,7 +33,7 @@ namespace EasyCore
         private string _loadedRecordedTrack = "";
 
         /// <summary>
-        /// RecordedTrack is a IFeatureProvider and provides the track line feature of the recorded track.
+        /// Provides the track line feature of the recorded track.
         /// </summary>
         /// <param name="trackFile">The name of the track log, without extension.</param>
         /// <returns>The feature for rendering the track line.</returns>
@@ -75,7 +75,7 @@ namespace EasyCore
                 trk.BaseStream.Seek(76, SeekOrigin.Begin);
 
                 Int32 numberOfFixes = trk.ReadInt32();
-                Int32 number2 = trk.ReadInt32();
+                Int32 flags = trk.ReadInt32();
 
                 List<GeoPoint> fixes = new List<GeoPoint>(numberOfFixes);
 
@@ -158,7 +158,7 @@ namespace EasyCore
             trk.BaseStream.Seek(76, SeekOrigin.Begin);
 
             Int32 numberOfFixes = trk.ReadInt32();
-            Int32 number2 = trk.ReadInt32();
+            Int32 flags = trk.ReadInt32();
 
             // Capacity allows about 55 characters per coordinate line.
             StringBuilder kmlFile = new StringBuilder(kmlHead, numberOfFixes * 55);

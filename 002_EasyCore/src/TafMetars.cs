@@ -28,11 +28,11 @@ namespace EasyCore
                 string tafText = text.Substring(taftStartIndex, nextIndex - taftStartIndex);
 
                 // Only Windows line endings split METAR from TAF; a block without \r\n is dropped.
-                int t1 = tafText.IndexOf("\r\n");
-                if (t1 != -1)
+                int metarEndIndex = tafText.IndexOf("\r\n");
+                if (metarEndIndex != -1)
                 {
-                    string metar = tafText.Substring(0, t1);
-                    string taf = tafText.Substring(t1, tafText.Length - t1).TrimStart();
+                    string metar = tafText.Substring(0, metarEndIndex);
+                    string taf = tafText.Substring(metarEndIndex, tafText.Length - metarEndIndex).TrimStart();
                     tafsMetars.Add(new Tuple<string, string>(metar, taf));
                 }
 

@@ -182,10 +182,10 @@ namespace EasyCore
                 // Every line not loaded counts as discarded, blank ones included. For example, 10
                 // lines with 7 loaded gives "7 points added to User Waypoints. Lines discarded as
                 // invalid : 3".
-                int invalidFines = lines.Length - numberLoaded;
-                if (invalidFines > 0)
+                int invalidLines = lines.Length - numberLoaded;
+                if (invalidLines > 0)
                 {
-                    statusMessage += " Lines discarded as invalid : " + invalidFines.ToString();
+                    statusMessage += " Lines discarded as invalid : " + invalidLines.ToString();
                 }
 
             }

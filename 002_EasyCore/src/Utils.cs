@@ -165,10 +165,10 @@ namespace EasyCore
             {
                 // Rounds down to a multiple of ten; a value with a fractional or units remainder
                 // is flagged as AGL, so 1505 prints "1500FT AGL" and 1500 prints "1500FT".
-                var countup = (uint)(alt / 10) * 10;
-                var remainder = alt - countup;
+                var roundedDown = (uint)(alt / 10) * 10;
+                var remainder = alt - roundedDown;
                 if (remainder > 0)
-                    return String.Format("{0}FT AGL", countup);
+                    return String.Format("{0}FT AGL", roundedDown);
                 else
                     return String.Format("{0}FT", (uint)alt);
             }
@@ -209,9 +209,9 @@ namespace EasyCore
 
         public static string FormatMagneticVariation(Double lon, double lat)
         {
-            var c = MagneticVariationModel.CalculateMagneticVariation((float)lat, (float)lon, 0.0f);
+            var variation = MagneticVariationModel.CalculateMagneticVariation((float)lat, (float)lon, 0.0f);
             // Rounds the magnitude half up and labels negative variation W, positive or zero E.
-            return String.Format("{0}° {1}", (int)(Math.Abs(c) + 0.5), c < 0 ? "W" : "E");
+            return String.Format("{0}° {1}", (int)(Math.Abs(variation) + 0.5), variation < 0 ? "W" : "E");
         }
 
         public static string FormatDistance(GeoPoint pos1, GeoPoint pos2, out double distance)
@@ -255,7 +255,7 @@ namespace EasyCore
 
         public static void CleanupRecordedTrackKMLFiles()
         {
-            // Deletes every recorded track file unconditionally; age is not checked.
+            // Deletes every recorded track KML file unconditionally; age is not checked.
             foreach(var filePath in LocalFileStore.Instance().EnumerateMatchingFiles("*.kml", "FlightTracks", true))
             {
                 System.IO.FileInfo file = new System.IO.FileInfo(filePath);
@@ -269,14 +269,13 @@ namespace EasyCore
         {
             // Time is in hours based
             double forecastMaxAgeInHours = 6;
-            // Satellite and radar images share the METAR/TAF age limit of 1.5 hours.
-            double METARAndTAFMaxAgeInHours = 1.5;
-            double aviationNotamMaxAgeInHours = 10;
+            double radarAndSatelliteMaxAgeInHours = 1.5;
+            double metarAndTafMaxAgeInHours = 10;
 
             CleanupEasyWeatherFiles("*.fore", forecastMaxAgeInHours);
-            CleanupEasyWeatherFiles("*.gsat", METARAndTAFMaxAgeInHours);
-            CleanupEasyWeatherFiles("*.grad", METARAndTAFMaxAgeInHours);
-            CleanupEasyWeatherFiles("*.aspx", aviationNotamMaxAgeInHours);
+            CleanupEasyWeatherFiles("*.gsat", radarAndSatelliteMaxAgeInHours);
+            CleanupEasyWeatherFiles("*.grad", radarAndSatelliteMaxAgeInHours);
+            CleanupEasyWeatherFiles("*.aspx", metarAndTafMaxAgeInHours);
       }
 
         private static void CleanupEasyWeatherFiles(string pattern, double maxAge)
@@ -446,7 +445,7 @@ namespace EasyCore
                 string[] deg_minutes = deg_dec.Split(' ');
 
                 //Assume value is Positive
-                int UorD = 1;
+                int sign = 1;
                 // At most degrees, minutes and seconds are used; further space-separated parts are
                 // ignored.
                 for (int k = 0; k < Math.Min(3, deg_minutes.Length); k++)
@@ -457,11 +456,11 @@ namespace EasyCore
                     if (double.TryParse(deg_minutes[k], System.Globalization.NumberStyles.Float , System.Globalization.CultureInfo.InvariantCulture.NumberFormat , out temp))
                     {
                         if (k == 0 &&  temp < 0)
-                          UorD = -1;
+                          sign = -1;
                         
                         temp = Math.Abs(temp);
                         // Minutes are divided by 60 and seconds by 3600.
-                        latlonitem += ((k == 0) ? temp : ((double)temp / Math.Pow(60, k)));
+                        latlonitem += ((k == 0) ? temp : (temp / Math.Pow(60, k)));
                     }
                     else
                     {
@@ -471,7 +470,7 @@ namespace EasyCore
                 }
 
                 // Adjust if there was a negative value for DEG
-                latlonitem *=  UorD;
+                latlonitem *=  sign;
 
 
                 // We have a Decimal here

@@ -33,11 +33,11 @@ public class VNavMonitor
 		       int waypointIndex = flightPlan.GetNextWaypointIndex();
 		       // Only the final waypoint of the plan triggers the descent check.
 		       if (flightPlan.WayPointIndexValid(waypointIndex) && waypointIndex == flightPlan.NoofWayPoints - 1) {
-			       double distanceToNextWaypointNM = flightPlan.GetDistanceToNextWaypoint() - motionData.GroundSpeed*60.0;
+			       double distanceToNextWaypointM = flightPlan.GetDistanceToNextWaypoint() - motionData.GroundSpeed*60.0;
 			       // A non-positive remaining distance is clamped to 1 so the division below stays
 			       // finite.
-			       if (distanceToNextWaypointNM <= 0.0) {distanceToNextWaypointNM = 1.0;} //avoid div-by-zero
-			       double timeToDescentsec  = distanceToNextWaypointNM / settings.DescentSpeed;
+			       if (distanceToNextWaypointM <= 0.0) {distanceToNextWaypointM = 1.0;} //avoid div-by-zero
+			       double timeToDescentsec  = distanceToNextWaypointM / settings.DescentSpeed;
 			       double recAlt = flightPlan.WayPointForIndex(waypointIndex)!.Height  + Convert.FeetToMeters(1000.0);
 			       // Example: 3000 above recAlt with timeToDescentsec 600 gives recVSpeed 5.
 			       double recVSpeed = (((motionData.Altitude - recAlt)/ timeToDescentsec));

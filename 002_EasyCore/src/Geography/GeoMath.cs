@@ -91,17 +91,17 @@ namespace EasyCore.Geography
         {
             // Reference: http://mathforum.org/library/drmath/view/54680.html
 
-            double btmlon = Convert.DegreesToRadians(pt1.Lon);
-            double btmlat = Convert.DegreesToRadians(pt1.Lat);
+            double lon1 = Convert.DegreesToRadians(pt1.Lon);
+            double lat1 = Convert.DegreesToRadians(pt1.Lat);
 
-            double toplon = Convert.DegreesToRadians(pt2.Lon);
-            double toplat = Convert.DegreesToRadians(pt2.Lat);
+            double lon2 = Convert.DegreesToRadians(pt2.Lon);
+            double lat2 = Convert.DegreesToRadians(pt2.Lat);
 
             // Spherical law of cosines for the central angle in radians; rounding can push the
             // argument just past 1 for nearly identical points, so it is held at 1.
-            double distVincenty = Math.Acos (Math.Min(1.0, Math.Sin(btmlat)*Math.Sin(toplat) + Math.Cos(btmlat)*Math.Cos(toplat)*Math.Cos(btmlon - toplon)));
+            double centralAngle = Math.Acos (Math.Min(1.0, Math.Sin(lat1)*Math.Sin(lat2) + Math.Cos(lat1)*Math.Cos(lat2)*Math.Cos(lon1 - lon2)));
 
-            return Convert.RadiansDistanceToMeters(distVincenty);
+            return Convert.RadiansDistanceToMeters(centralAngle);
         }
 
         public static double RhumbLineTrueCourse(GeoPoint pt1, GeoPoint pt2)
@@ -132,9 +132,9 @@ namespace EasyCore.Geography
             // distance needs to be in meters
             // bearing in degrees
 
-            double WGS84EarthRadiusMetres = 6371 * 1000;
+            double MeanEarthRadiusMetres = 6371 * 1000;
 
-            double rDistance = distance / WGS84EarthRadiusMetres;
+            double rDistance = distance / MeanEarthRadiusMetres;
             double rBearing = Convert.DegreesToRadians(bearing);
             double rCurrentLat = Convert.DegreesToRadians(currentPosition.Lat);
             double rCurrentLon = Convert.DegreesToRadians(currentPosition.Lon);
@@ -271,7 +271,7 @@ namespace EasyCore.Geography
         public static void Test()
         {
             // Find returns null if FACT is missing, and reading Position would then throw.
-            GeoPoint fact = WayPoint.GetAllWaypoints().Find(obj => obj.ID == "FACT").Position;
+            GeoPoint fact = WayPoint.GetAllWaypoints().Find(waypoint => waypoint.ID == "FACT").Position;
 
             GetOverlappingQuadKeys(fact, 1000);
             GetOverlappingQuadKeys(fact, 5000);

@@ -53,8 +53,8 @@ namespace EasyCore.Geography
 
         public Point Project(GeoPoint geoPoint)
         {
-            Point mercatorPoint = LambertProjection(geoPoint);
-            return new Point(mercatorPoint.X * Scale, mercatorPoint.Y * Scale);
+            Point lambertPoint = LambertProjection(geoPoint);
+            return new Point(lambertPoint.X * Scale, lambertPoint.Y * Scale);
         }
 
         /// <summary>
