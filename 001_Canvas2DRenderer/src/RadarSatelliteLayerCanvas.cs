@@ -56,7 +56,7 @@ namespace Canvas2DRenderer
                 int numTotalBytesInArray = _readWidth * _readHeight; //cache number of bytes for readbytes()
                 // The pixel bytes begin after a 24 byte header, one byte per pixel, width times
                 // height bytes in total.
-                _inputBinaryReader.BaseStream.Position = 24;         // data does not start until position 24
+                _inputBinaryReader.BaseStream.Position = fileHeaderSizeInBytes;         // data does not start until position 24
                 Byte[] tmpData = _inputBinaryReader.ReadBytes(numTotalBytesInArray);
                 if (tmpData != null)
                 {

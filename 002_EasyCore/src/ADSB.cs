@@ -131,7 +131,7 @@ namespace EasyCore
         {
             // The address type goes in the top byte and the address in the low 24 bits, e.g. type
             // 1 with address 0xABCDEF gives 0x01ABCDEF.
-            UInt32 AddressKey = (UInt32)(((UInt32)report.AddressType << 24) | report.Address);
+            UInt32 AddressKey = ((UInt32)report.AddressType << 24) | report.Address;
 
             lock (_traffic)
             {

@@ -25,16 +25,15 @@ namespace EasyCore
             DescentSpeed = Convert.KnotsToMetersPerSecond(80);
             CruiseAltitude = Convert.FeetToMeters(3000);
             SwitchFuelTankPeriod = 30;
-            // Arms are in inches from the datum; each entry is an arm and a weight, and the
-            // multiplier of 1 leaves the arm unchanged.
+            // Arms are in inches from the datum; each entry is an arm and a weight.
             _weightAndBalanceEntries = new()
             {
-                new WeightAndBalanceEntry("Empty Weight", (double)39.1 * 1, 1491),
-                new WeightAndBalanceEntry("Front Seats", (double)37 * 1, 360),
-                new WeightAndBalanceEntry("Fuel", (double)47.9 * 1, 240),
-                new WeightAndBalanceEntry("Rear Seats", (double)73 * 1, 180),
-                new WeightAndBalanceEntry("Baggage Area 1", (double)95 * 1, 29),
-                new WeightAndBalanceEntry("Baggage Area 2", (double)123 * 1, 0),
+                new WeightAndBalanceEntry("Empty Weight", 39.1, 1491),
+                new WeightAndBalanceEntry("Front Seats", 37, 360),
+                new WeightAndBalanceEntry("Fuel", 47.9, 240),
+                new WeightAndBalanceEntry("Rear Seats", 73, 180),
+                new WeightAndBalanceEntry("Baggage Area 1", 95, 29),
+                new WeightAndBalanceEntry("Baggage Area 2", 123, 0),
             };
 
         }

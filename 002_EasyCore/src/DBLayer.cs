@@ -109,8 +109,7 @@ namespace EasyCore
                 while (mapDataReader.Read())
                 {
                     _DBId = System.Convert.ToInt32(mapDataReader["Id"]);
-                    int temp = System.Convert.ToInt32(mapDataReader["ShapeTypeId"]);
-                    _shapeTypeId = (ShapeType)temp;
+                    _shapeTypeId = (ShapeType)System.Convert.ToInt32(mapDataReader["ShapeTypeId"]);
                 }
             }
             mapDataReader.Close();
@@ -261,7 +260,7 @@ namespace EasyCore
                             {
                                 #region Draw using database access
                                 this._parentMap._debugUncachedContainers++;
-                                // No need to check for a non-null FeatureList - if the object isn't queued then its FeatureList will be set to null                        
+                                // No need to check for a non-null FeatureIndexList - if the object isn't queued then its FeatureIndexList will be set to null                        
                                 container.AddToQueue();
 
                                 // Load polys and add them to the queue

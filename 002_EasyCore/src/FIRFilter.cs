@@ -59,7 +59,7 @@ namespace EasyCore
                 {
                     // Equal weights of 1/N; the output ramps up from zero until N samples have
                     // been seen.
-                    h[i] = 1.0f / (float)N;
+                    h[i] = 1.0f / N;
                 }
             }
         }

@@ -167,11 +167,11 @@ namespace EasyCore
                     // FlightLogFileSource.
                     if (_simModeFlight)
                     {
-                        writer.Write(1);
+                        writer.Write((int)FlightLogFileSource.SymModeFlight);
                     }
                     else
                     {
-                        writer.Write(0);
+                        writer.Write((int)FlightLogFileSource.UserFlight);
                     }
                     writer.Write(flightPlan.GetFlightStartTime().ToBinary());
                     writer.Write(_departureAirfield);
@@ -236,7 +236,6 @@ namespace EasyCore
             LocalFileStore lfs = LocalFileStore.Instance();
 
             List<string> filenameList = LocalFileStore.Instance().EnumerateMatchingFiles("*.efl", "FlightTracks", false).ToList();
-            List<string> trackFilenames = LocalFileStore.Instance().EnumerateMatchingFiles("*.trk", "FlightTracks", false).ToList();
 
             foreach (String filename in filenameList)
             {
@@ -308,12 +307,13 @@ namespace EasyCore
                         TrackPointInfo startPoint;
                         TrackPointInfo endPoint;
 
-                        // Track files begin with a fixed 76-byte header, and the point count and
-                        // sim-mode flag follow it. Each point record is 24 bytes: two singles (8),
-                        // two Int16 (4), a double (8) and two more Int16 (4).
+                        // Offset 76 holds the second copy of the fix count written by TrackRecording,
+                        // and the flags word follows it, which leaves the reader at 84, where records
+                        // begin. Each point record is 24 bytes: two singles (8), two Int16 (4), a
+                        // double (8) and two more Int16 (4).
                         reader.BaseStream.Seek(76, SeekOrigin.Begin);
                         int noOfPoints = reader.ReadInt32();
-                        int trackSimModeFlag = reader.ReadInt32();
+                        int flags = reader.ReadInt32();
 
                         startPoint = new TrackPointInfo();
                         startPoint.Lat = 0;

@@ -251,20 +251,17 @@ namespace EasyCore
 
         protected double _compassRoseStrokeWidth = 1.0;
 
-        /// <summary>
-        /// The backing field is already a double, so both casts leave the value unchanged.
-        /// </summary>
         public virtual double CompassRoseStrokeWidth
         {
             get
             {
-                return (double)_compassRoseStrokeWidth;
+                return _compassRoseStrokeWidth;
             }
             set
             {
                 if (_compassRoseStrokeWidth != value)
                 {
-                    _compassRoseStrokeWidth = (double)value;
+                    _compassRoseStrokeWidth = value;
                     _compassRoseAttributesChanged = true;
                 }
             }

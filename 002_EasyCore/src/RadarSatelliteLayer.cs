@@ -234,7 +234,7 @@ namespace EasyCore
                 {
                     // A file shorter than the 24-byte header counts as one without the magic
                     // number, so it is closed below.
-                    uint magicNumber = _inputFileStream.Length >= 24 ? _inputBinaryReader.ReadUInt32() : 0;
+                    uint magicNumber = _inputFileStream.Length >= fileHeaderSizeInBytes ? _inputBinaryReader.ReadUInt32() : 0;
 
                     if (magicNumber == 0xEAC0CDE0)
                     {

@@ -824,8 +824,7 @@ namespace EasyCore
         /// </summary>
         public double[] PossibleRangeSelections()
         {
-            double[] rangeSelections = new double[] { 2.0, 4.0, 6.0, 10.0, 20.0, 40.0, 60.0, 100.0, 140.0 };
-            return (rangeSelections);
+            return new double[] { 2.0, 4.0, 6.0, 10.0, 20.0, 40.0, 60.0, 100.0, 140.0 };
         }
 
         /// <summary>

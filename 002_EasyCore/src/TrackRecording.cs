@@ -54,7 +54,7 @@ namespace EasyCore
         }
 
         /// <summary>
-        /// TrackRecording is a IFeatureProvider and is called to obtain the current flight track line
+        /// Called to obtain the current flight track line
         /// </summary>
         /// <returns></returns>
         public IFeature GetCurrentTrackFeature()
@@ -138,7 +138,7 @@ namespace EasyCore
                     _trackFile.Write((Single)(motionData.Position.Lon));
                     _trackFile.Write((Int16)(Convert.MetersPerSecondToKnots(motionData.GroundSpeed)));
                     _trackFile.Write((Int16)(motionData.MagneticTrack));
-                    _trackFile.Write((double)(DateTime.UtcNow.ToOADate()));
+                    _trackFile.Write(DateTime.UtcNow.ToOADate());
                     _trackFile.Write((Int16)(Convert.MetersToFeet(motionData.Altitude)));
                     _trackFile.Write((Int16)0);
 
@@ -161,7 +161,7 @@ namespace EasyCore
             }
         }
         /// <summary>
-        /// Called to write the header and track file.
+        /// Writes the header of the track file.
         /// </summary>
         private void WriteHeader()
         {
@@ -173,14 +173,14 @@ namespace EasyCore
             int flags = 0;
             Int32 firstWord = 0;
 
-            _trackFile.Write((Int32)fileIdentifier);
-            _trackFile.Write((Int32)flags);
+            _trackFile.Write(fileIdentifier);
+            _trackFile.Write(flags);
 
             _trackFile.Write(new byte[60]);
-            _trackFile.Write((Int32)firstWord);
-            _trackFile.Write((Int32)_numberOfFixes);
-            _trackFile.Write((Int32)_numberOfFixes);
-            _trackFile.Write((Int32)flags);
+            _trackFile.Write(firstWord);
+            _trackFile.Write(_numberOfFixes);
+            _trackFile.Write(_numberOfFixes);
+            _trackFile.Write(flags);
         }
 
     }

@@ -10,7 +10,7 @@ namespace EasyCore
         public bool Empty
         {
             // An empty slot is marked by category zero together with ID -1.
-            get { return CategoryID == 0 && ID == -1; }
+            get { return CategoryID == WarningCategory.UNKNOWN_CATEGORY && ID == -1; }
         }
     }
 

@@ -11,7 +11,7 @@ namespace EasyCore.LRUQueues
       public bool Queued
       {
           // QueueSize is used as a null link throughout, since valid slots are 0 to 399.
-          get{ return (_queueElementIndex != (int)LRUQueue.QueueSize); }
+          get{ return (_queueElementIndex != LRUQueue.QueueSize); }
       }
 
       public void AddToQueue()
