@@ -9,7 +9,7 @@ namespace EasyCore
     /// The simulator: each Advance moves the aircraft one step along the current flight plan (the
     /// demo or the user's plan) towards the plan's next waypoint, or along the recorded track
     /// chosen as the other track, at the simulation ground speed. It climbs from the start
-    /// point's elevation at the simulation vertical speed (per minute) to the simulation altitude
+    /// point's elevation at the simulation vertical speed (per second) to the simulation altitude
     /// and stops at the end of the route.
     /// </summary>
     public class FixedTrackDataProvider : IFixedTrackDataProvider

@@ -202,7 +202,7 @@ namespace EasyCore
         }
 
         /// <summary>
-        /// In knots
+        /// In metres per second
         /// </summary>
         public double GroundSpeed
         {
@@ -218,7 +218,7 @@ namespace EasyCore
         }
 
         /// <summary>
-        /// In feet
+        /// In metres
         /// </summary>
         public double Altitude
         {

@@ -24,7 +24,7 @@ namespace EasyCore
             {
                 foreach (int index in FeatureIndexList)
                 {
-                    // Decrement the reference count on the container - 
+                    // Decrement the reference count on the feature - 
                     //   if it's not used anymore we need to free it
                     if (--FeatureArray[index]._referenceCount == 0)
                         FeatureArray[index]._featureDetails = null;

@@ -48,7 +48,7 @@ namespace EasyCore
             // register with the motion data event handlers
             MotionData.Instance().NotifyEvent += new MotionDataChange(ProcessUpdate);
 
-            // register with the controller map change so we can track airfields and DEM layer changes
+            // register with the controller map change so we can follow DEM layer changes
             Controller.Instance().MapChanged += new MapChangedEventHandler(HandleMapChanged);
 
         }
@@ -80,7 +80,7 @@ namespace EasyCore
             {
                 // determine the grid-size in metres
                 double gridSizeM = _demLayer.DEMIntervalInMetres;
-                // determine the grid size of the square we are going to probe for terrain beneath aircraft track
+                // determine how far ahead along the track we are going to probe for terrain
                 double probeRangeM = settings.TerrainForwardTimeWarning * motionData.GroundSpeed;
                 // determine number of grid squares across that data will be sought
                 int gridExtent = (int)((probeRangeM / gridSizeM) +1) * 2;
@@ -94,7 +94,7 @@ namespace EasyCore
                 EquiRectangularProjection projection = new EquiRectangularProjection();
                 projection.CentrePoint = centrePoint;
 
-                // calculate the scaling factors to go to and from COurse/Ground Track/Bearing angles and cartesian angles
+                // both axes use the same metres-per-degree factor, so projected X and Y are metres from the aircraft
                 projection.LonToXFactor = Convert.RadiansDistanceToMeters(Math.PI / 180.0);
                 projection.LatToYFactor = Convert.RadiansDistanceToMeters(Math.PI / 180.0);
 
