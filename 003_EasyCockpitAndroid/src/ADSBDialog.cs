@@ -32,7 +32,7 @@ namespace EasyCockpitAndroid
 
             _displayADSBTraffic = new BooleanElement("Display ADS-B Traffic", settings.DisplayADSBTraffic);
             // Filters are stored in base units and shown in the user's units; the "####" format
-            // drops the fraction, and a value of zero formats as an empty string.
+            // rounds to a whole number, and a value of zero formats as an empty string.
             _horizontalFilter = new EntryElement("Max Horizontal Range (" + distanceUnits + ")", EasyCore.Convert.BaseUnitsToUserUnits(Settings.UnitCategory.Distance, settings.ADSBHorizontalFilter).ToString("####"), inputTypes);
             _verticalFilter = new EntryElement("Max Vertical Range (" + altitudeUnits + ")", EasyCore.Convert.BaseUnitsToUserUnits(Settings.UnitCategory.Altitude, settings.ADSBVerticalFilter).ToString("####"), inputTypes);
 

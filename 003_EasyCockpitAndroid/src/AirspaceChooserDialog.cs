@@ -31,9 +31,9 @@ namespace EasyCockpitAndroid
             {
                 // The distance comes back in base units and is converted below to the user's unit,
                 // with one decimal place and the unit suffix.
-                double bearingDistance = AviationForumla.GreatCircleDistance(FromPt, airspace.Item2);
+                double distance = AviationForumla.GreatCircleDistance(FromPt, airspace.Item2);
                 string distanceUnits = userSettings.DistanceUnitDescription(userSettings.UserDistanceUnits, true);
-                string distanceLabel = string.Format("{0:F1}{1}", EasyCore.Convert.BaseUnitsToUserUnits(Settings.UnitCategory.Distance, bearingDistance), distanceUnits);
+                string distanceLabel = string.Format("{0:F1}{1}", EasyCore.Convert.BaseUnitsToUserUnits(Settings.UnitCategory.Distance, distance), distanceUnits);
 
                 // Each row's callback needs its own copy, because the lambda would otherwise
                 // capture i after later increments.

@@ -70,9 +70,9 @@ namespace EasyCockpitAndroid
         public NavStatsUIManager(Activity host)
         {
             _host = host;
-            int _navStatItemCount = _navStatIDs.GetLength(0);
-            _navStatItems = new NavStatItemView[_navStatItemCount];
-            for (int i=0; i<_navStatItemCount; i++)
+            int navStatItemCount = _navStatIDs.GetLength(0);
+            _navStatItems = new NavStatItemView[navStatItemCount];
+            for (int i=0; i<navStatItemCount; i++)
             {
                 // Each row of _navStatIDs pairs a label view ID with a value view ID. Adding a row
                 // here adds a displayed item, and Settings must then supply an item for that
@@ -345,9 +345,9 @@ namespace EasyCockpitAndroid
             _row2Frequency = host.FindViewById<BorderedTextView>(Resource.Id.Row2_Freq);
             _row2Distance = host.FindViewById<BorderedTextView>(Resource.Id.Row2_Dist);
 
-            int _airspaceWarningRowsCount = _airspaceWarningsIDs.GetLength(0);
-            _airspaceWarningRows = new AirspaceWarningRow[_airspaceWarningRowsCount];
-            for (int i = 0; i < _airspaceWarningRowsCount; i++)
+            int airspaceWarningRowsCount = _airspaceWarningsIDs.GetLength(0);
+            _airspaceWarningRows = new AirspaceWarningRow[airspaceWarningRowsCount];
+            for (int i = 0; i < airspaceWarningRowsCount; i++)
             {
                 _airspaceWarningRows[i] = new AirspaceWarningRow(host,
                                                     _airspaceWarningsIDs[i, 0], _airspaceWarningsIDs[i, 1],

@@ -69,8 +69,7 @@ namespace EasyCockpitAndroid
             var elements = new List<Element>();
             foreach (var destData in EasyCore.DestinationsData.Instance().DestinationsList)
             {
-                var d = new DestinationElement(destData, OnDetailsDisclosure);
-                elements.Add(d);
+                elements.Add(new DestinationElement(destData, OnDetailsDisclosure));
             }
 
             var optionElements = new List<Element>
@@ -196,8 +195,7 @@ namespace EasyCockpitAndroid
             var destinationElements = new List<Element>();
             foreach (var destData in EasyCore.DestinationsData.Instance().DestinationsList)
             {
-                var d = new DestinationElement(destData, OnDetailsDisclosure);
-                destinationElements.Add(d);
+                destinationElements.Add(new DestinationElement(destData, OnDetailsDisclosure));
             }
 
             elements.AddRange(destinationElements);

@@ -26,9 +26,9 @@ namespace EasyCockpitAndroid
       // values.
       if (savedInstanceState != null)
       {
-        int panelIdx = 0;
-        foreach (Element panel in _elements)
-          panel.RestoreInstanceState(savedInstanceState, panelIdx++);
+        int elementIndex = 0;
+        foreach (Element element in _elements)
+          element.RestoreInstanceState(savedInstanceState, elementIndex++);
       }
 
       _listView.Adapter = new DialogElementsAdapter(context, _elements);
@@ -72,9 +72,9 @@ namespace EasyCockpitAndroid
     /// </summary>
     public void SaveInstanceState(Bundle savedInstanceState)
     {
-      int panelIdx = 0;
-      foreach (Element panel in _elements)
-        panel.SaveInstanceState(savedInstanceState, panelIdx++);
+      int elementIndex = 0;
+      foreach (Element element in _elements)
+        element.SaveInstanceState(savedInstanceState, elementIndex++);
     }
   }
 }

@@ -23,8 +23,7 @@ namespace EasyCockpitAndroid
       base.OnCreate(savedInstanceState);
 
       SetContentView(_layoutResourceID);
-      var panels = GetElements();
-      _dlc = new DialogListController(this, FindViewById<ListView>(Resource.Id.ListView), panels, savedInstanceState, SelectableElements);
+      _dlc = new DialogListController(this, FindViewById<ListView>(Resource.Id.ListView), GetElements(), savedInstanceState, SelectableElements);
     }
 
     protected virtual List<Element> GetElements()

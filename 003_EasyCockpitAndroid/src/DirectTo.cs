@@ -21,8 +21,8 @@ namespace EasyCockpitAndroid
     /// </summary>
     public static IFeature SelectedFeature;
     const int OtherNavAidRequest = 101;
-    const long AirfieldLayers = 0x41C0;
-    const long NavaidLayers = 0xBE00;
+    const long AirfieldLayers = (long)LayerType.Airfields;
+    const long NavaidLayers = (long)LayerType.Beacons;
 
     protected override void OnCreate(Bundle savedInstanceState)
     {
@@ -37,15 +37,14 @@ namespace EasyCockpitAndroid
     {
       SelectableElements = true;
 
-      List<Element> panel = new List<Element>();
+      List<Element> elements = new List<Element>();
 
 
-      panel.Add(new CategoryElement("Flight Plan WayPoints"));
+      elements.Add(new CategoryElement("Flight Plan WayPoints"));
 
       foreach (FlightPlanWayPoint wp in FlightPlan.Instance().WayPoints())
       {
-        DirectToElement fpWayPoint = new DirectToElement(wp, OnDetailsDisclosure);
-        panel.Add(fpWayPoint);
+        elements.Add(new DirectToElement(wp, OnDetailsDisclosure));
       }
 
 
@@ -72,28 +71,26 @@ namespace EasyCockpitAndroid
           // The counter goes up on every match, so anything after the tenth is skipped.
           if (airfieldCount++ < 10)
           {
-            DirectToElement el = new DirectToElement(feature, OnDetailsDisclosure);
-            airfield.Add(el);
+            airfield.Add(new DirectToElement(feature, OnDetailsDisclosure));
           } 
         }
         if (((long)feature.LayerType & NavaidLayers) != 0)
         {
           if (navaidCount++ < 10)
           {
-            DirectToElement el = new DirectToElement(feature, OnDetailsDisclosure);
-            navaid.Add(el);
+            navaid.Add(new DirectToElement(feature, OnDetailsDisclosure));
           }
         }
       }
 
-      panel.Add(new CategoryElement("Other Waypoints"));
-      panel.Add(new StringElement("Tap to find other waypoints...", OnOtherNavAids));
-      panel.Add(new CategoryElement("Nearby Airfields"));
-      panel.AddRange(airfield);
-      panel.Add(new CategoryElement("Nearby Waypoints"));
-      panel.AddRange(navaid);
+      elements.Add(new CategoryElement("Other Waypoints"));
+      elements.Add(new StringElement("Tap to find other waypoints...", OnOtherNavAids));
+      elements.Add(new CategoryElement("Nearby Airfields"));
+      elements.AddRange(airfield);
+      elements.Add(new CategoryElement("Nearby Waypoints"));
+      elements.AddRange(navaid);
 
-      return panel;
+      return elements;
     }
 
     private void OnDetailsDisclosure(EasyCore.IFeature feature)

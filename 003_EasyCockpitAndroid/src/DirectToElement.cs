@@ -41,8 +41,8 @@ namespace EasyCockpitAndroid
 			
 			double distance = AviationForumla.GreatCircleDistance(actualPosition, new GeoPoint(feature.Lon, feature.Lat));
             double converted = Convert.BaseUnitsToUserUnits(Settings.UnitCategory.Distance, distance);
-            string converteddist = settings.DistanceUnitDescription(settings.UserDistanceUnits, true);
-            string dist = string.Format ("{0:F0}{1}", converted, converteddist);
+            string distanceUnits = settings.DistanceUnitDescription(settings.UserDistanceUnits, true);
+            string dist = string.Format ("{0:F0}{1}", converted, distanceUnits);
 			
 			double courseTrue = AviationForumla.RhumbLineTrueCourse(actualPosition, new GeoPoint(feature.Lon, feature.Lat));
 			double magVar = MotionData.Instance().MagneticVariation;

@@ -48,7 +48,7 @@ namespace EasyCockpitAndroid
 			_speedUnits = settings.SpeedUnitDescription(settings.UserSpeedUnits, true);
 						
 			double initialTemp = Convert.BaseUnitsToUserUnits(Settings.UnitCategory.Temperature, FlightCalculator.ISATemp(_gpsAltitude));
-			string initialTempDivert = initialTemp.ToString("0.");
+			string initialOat = initialTemp.ToString("0.");
 			string initialAlt = Convert.BaseUnitsToUserUnits(Settings.UnitCategory.Altitude, _gpsAltitude).ToString("0.");
 			
 			double cockpitIAS = Convert.BaseUnitsToUserUnits(Settings.UnitCategory.Speed, FlightCalculator.IndicatedAirspeed(_groundSpeed, _gpsAltitude));
@@ -58,7 +58,7 @@ namespace EasyCockpitAndroid
 			InputTypes sigNumInput = InputTypes.ClassNumber | InputTypes.NumberFlagSigned;			
 			InputTypes numInput = InputTypes.ClassNumber;	
 
-			_oatElement = new EntryElement(CaptionWithUnits("OAT", tempUnits), initialTempDivert, sigNumInput);
+			_oatElement = new EntryElement(CaptionWithUnits("OAT", tempUnits), initialOat, sigNumInput);
 			_altitudeElement = new EntryElement(CaptionWithUnits("Pressure Altitude", _altUnits), initialAlt, sigNumInput);
 			_densityAltitudeElement = new StringElement("Density Altitude", initialAlt, null, false, Color.Blue);			
 			_iasElement = new EntryElement(CaptionWithUnits("IAS", _speedUnits), initialIAS, numInput);
@@ -97,18 +97,18 @@ namespace EasyCockpitAndroid
 		private void InputsChanged ()
 			{
 			bool validInput = true;
-			double oatDivert = 0.0;
+			double oat = 0.0;
 			double altitude = 0.0;
 			double ias = 0.0;
 			double heading = 0.0;
 			try 
 				{
-				oatDivert = Double.Parse(_oatElement.Value);
+				oat = Double.Parse(_oatElement.Value);
 				altitude = Double.Parse(_altitudeElement.Value);
 				ias = Double.Parse(_iasElement.Value);
 				heading = Double.Parse(_headingElement.Value);
 
-				oatDivert = Convert.UserUnitsToBaseUnits(Settings.UnitCategory.Temperature, oatDivert);
+				oat = Convert.UserUnitsToBaseUnits(Settings.UnitCategory.Temperature, oat);
 				altitude = Convert.UserUnitsToBaseUnits(Settings.UnitCategory.Altitude, altitude);
 				ias = Convert.UserUnitsToBaseUnits(Settings.UnitCategory.Speed, ias);
 				}
@@ -119,19 +119,17 @@ namespace EasyCockpitAndroid
 				
 			if (validInput)
 				{
-				double densityAltitude = FlightCalculator.DensityAltitude(altitude, oatDivert );
+				double densityAltitude = FlightCalculator.DensityAltitude(altitude, oat );
 				double tas = FlightCalculator.TrueAirspeed(ias, densityAltitude );
-				double magneticAclift = GeomUtils.AngularAddition(heading, _magneticVariation);
-				double windSpeed = FlightCalculator.WindSpeed(_groundSpeed, tas, _groundTrackTrue, magneticAclift );
-				double windDir = FlightCalculator.WindDirection(_groundSpeed, tas, _groundTrackTrue, magneticAclift );
+				double trueHeading = GeomUtils.AngularAddition(heading, _magneticVariation);
+				double windSpeed = FlightCalculator.WindSpeed(_groundSpeed, tas, _groundTrackTrue, trueHeading );
+				double windDir = FlightCalculator.WindDirection(_groundSpeed, tas, _groundTrackTrue, trueHeading );
 				
-				string daSet = Convert.BaseUnitsToUserUnits(Settings.UnitCategory.Altitude, densityAltitude).ToString("0.");
-				_densityAltitudeElement.Value = daSet + _altUnits;
-				string tasSet = Convert.BaseUnitsToUserUnits(Settings.UnitCategory.Speed, tas).ToString("0.");
-				_tasElement.Value = tasSet + _speedUnits;
-				int windDirUnrounded = (int)(System.Math.Round(windDir));
-				int windSpeedUnrounded = (int)(System.Math.Round(Convert.BaseUnitsToUserUnits(Settings.UnitCategory.Speed, windSpeed)));
-				_windsAloftElement.Value = string.Format("{0}° - {1}{2}", windDirUnrounded, windSpeedUnrounded, _speedUnits); 
+				_densityAltitudeElement.Value = Convert.BaseUnitsToUserUnits(Settings.UnitCategory.Altitude, densityAltitude).ToString("0.") + _altUnits;
+				_tasElement.Value = Convert.BaseUnitsToUserUnits(Settings.UnitCategory.Speed, tas).ToString("0.") + _speedUnits;
+				int windDirRounded = (int)(System.Math.Round(windDir));
+				int windSpeedRounded = (int)(System.Math.Round(Convert.BaseUnitsToUserUnits(Settings.UnitCategory.Speed, windSpeed)));
+				_windsAloftElement.Value = string.Format("{0}° - {1}{2}", windDirRounded, windSpeedRounded, _speedUnits); 
 				}
 			else
 				{

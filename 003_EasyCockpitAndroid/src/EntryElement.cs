@@ -52,8 +52,7 @@ namespace EasyCockpitAndroid
       edit.InputType = _keyboardType;
       if (_digits != null)
       {
-        NumberKeyListener numberkeys = DigitsKeyListener.GetInstance(_digits);
-        edit.KeyListener = numberkeys;
+        edit.KeyListener = DigitsKeyListener.GetInstance(_digits);
       }
       edit.Text = Value;
       // Captured before the dialog so Ok can tell whether the text actually changed.

@@ -102,7 +102,7 @@ namespace EasyCockpitAndroid
 				}
 			DateTime endDate = DateTime.Now.AddMonths(months);
 			
-			double range = 250;			// sensible? default
+			double range;
 			if (Double.TryParse(_rangeElement.Value, out range))
 				{
 				Settings.GetInstance().EventsRange = (int)range;

@@ -232,16 +232,16 @@ namespace EasyCockpitAndroid
         {
             // The section header is added lazily, so it appears once and only if at least one
             // traffic feature is present.
-            bool title = false;
+            bool titleAdded = false;
             foreach (var feature in Features)
             {
                 var traffic = feature as ADSBTrafficFeature;
                 if (traffic != null)
                 {
-                    if (!title)
+                    if (!titleAdded)
                     {
                         root.Add(new CategoryElement("ADS-B Traffic"));
-                        title = true;
+                        titleAdded = true;
                     }
                     var tr = traffic.TrafficReport;
                     // Track is truncated to an integer and padded to three digits. For example, a

@@ -77,8 +77,7 @@ namespace EasyCockpitAndroid
 
             if (!String.IsNullOrEmpty(Feature.Frequency))
             {
-                var frequencyElement = new StringElement(Resources.GetString(Resource.String.qi_Frequency), Feature.Frequency);
-                elements.Add(frequencyElement);
+                elements.Add(new StringElement(Resources.GetString(Resource.String.qi_Frequency), Feature.Frequency));
             }
 
             // Runway details need the full database record. They are shown only when both
@@ -96,8 +95,7 @@ namespace EasyCockpitAndroid
                         if (dbFeature.RunwayLength != null)
                         {
                             runwayMessage = string.Format("{0} {1}m", Utils.RunwayDirectionInfo((int)dbFeature.RunwayDirection), (int)dbFeature.RunwayLength);
-                            var runwayElement = new StringElement(Resources.GetString(Resource.String.qi_Runway), runwayMessage);
-                            elements.Add(runwayElement);
+                            elements.Add(new StringElement(Resources.GetString(Resource.String.qi_Runway), runwayMessage));
                         }
                     }
                 }
@@ -253,10 +251,10 @@ namespace EasyCockpitAndroid
             // between those two waypoints.
             if (flightPlan.WayPointIndexValid(index) && flightPlan.WayPointIndexValid(index + 1))
             {
-                var leg = flightPlan.WayPointForIndex(index);
-                var lastleg = flightPlan.WayPointForIndex(index + 1);
-                var legPosn1 = leg.Position;
-                var legPosn2 = lastleg.Position;
+                var legStart = flightPlan.WayPointForIndex(index);
+                var legEnd = flightPlan.WayPointForIndex(index + 1);
+                var legPosn1 = legStart.Position;
+                var legPosn2 = legEnd.Position;
                 var point = new GeoPoint(Feature.Lon, Feature.Lat);
                 // The projection is centred on the feature, so the flat abeam calculation is done
                 // where the projection is most accurate near the point of interest.
