@@ -93,7 +93,7 @@ namespace EasyCockpitAndroid
             FlightPlan flightPlan = FlightPlan.Instance();
             Settings settings = Settings.GetInstance();
             double totalRangeUserUnits = 0;
-            double totalETEhours = 0;
+            double totalEteSeconds = 0;
             int wayPointIndex = 0;
 
             foreach (FlightPlanWayPoint wayPoint in flightPlan.WayPoints())
@@ -143,7 +143,7 @@ namespace EasyCockpitAndroid
                     // The totals start here rather than adding to earlier rows, so they cover only
                     // what is still to fly. Legs before the next waypoint are already flown and
                     // add nothing.
-                    totalETEhours = flightPlan.GetETEToNextWaypoint();
+                    totalEteSeconds = flightPlan.GetETEToNextWaypoint();
                     totalRangeUserUnits = rangeUserUnits;
                     element.Update(wayPoint.Label, rangeText, groundSpeedText, magneticCourse, eteText, plannedWaypointPassingTime, wayPoint.Frequency);
                 }
@@ -154,18 +154,18 @@ namespace EasyCockpitAndroid
                     double rangeUserUnits = Convert.BaseUnitsToUserUnits(Settings.UnitCategory.Distance, legInfo.Range);
                     string rangeText = string.Format(rangeUserUnits >= 1000 ? "{0:F0}" : "{0:F1}", rangeUserUnits);
                     string groundSpeedText = string.Format("{0:F0}", Convert.BaseUnitsToUserUnits(Settings.UnitCategory.Speed, groundSpeed));
-                    // Range and speed are both in base units, so this gives hours. groundSpeed is
+                    // Range and speed are both in base units, so this gives seconds. groundSpeed is
                     // never below the taxi speed, or else it is the cruise speed, so it is zero
                     // only if one of those settings is zero.
-                    double eteHours = legInfo.Range / groundSpeed;
-                    totalETEhours += eteHours;
+                    double eteSeconds = legInfo.Range / groundSpeed;
+                    totalEteSeconds += eteSeconds;
                     totalRangeUserUnits += rangeUserUnits;
-                    string eteText = Utils.FormatTimeInterval(eteHours, Utils.TimeResolution.HoursMinutes, true);
+                    string eteText = Utils.FormatTimeInterval(eteSeconds, Utils.TimeResolution.HoursMinutes, true);
 
                     // The ETA is taken from the running total, not from this leg alone, so each
                     // row shows the clock time of arrival at that waypoint. For example, 0.25 h to
                     // the next waypoint plus a 0.5 h leg gives an ETA 45 minutes from now.
-                    DateTime eta = Utils.CalculateETA(totalETEhours, Utils.TimeResolution.HoursMinutes);
+                    DateTime eta = Utils.CalculateETA(totalEteSeconds, Utils.TimeResolution.HoursMinutes);
                     string plannedWaypointPassingTime = string.Format("{0:D2}:{1:D2}", eta.Hour, eta.Minute);
 
                     element.Update(wayPoint.Label, rangeText, groundSpeedText, magneticCourse, eteText, plannedWaypointPassingTime, wayPoint.Frequency);
@@ -179,7 +179,7 @@ namespace EasyCockpitAndroid
             // number of waypoints as when the rows were built.
             FlightLogElement totalsElement = _flightPlanSectionElements[wayPointIndex] as FlightLogElement;
             string totalRangeText = string.Format(totalRangeUserUnits >= 1000 ? "{0:F0}" : "{0:F1}", totalRangeUserUnits);
-            string totalFlightTimeText = Utils.FormatTimeInterval(totalETEhours, Utils.TimeResolution.HoursMinutes, true);
+            string totalFlightTimeText = Utils.FormatTimeInterval(totalEteSeconds, Utils.TimeResolution.HoursMinutes, true);
             totalsElement.Update("Totals", totalRangeText, "", "", totalFlightTimeText, "", "");
 
             _lonElement.Value = Utils.GenerateLatLonString(motionData.Position.Lon, Utils.LatLon.Longitude);
@@ -191,10 +191,10 @@ namespace EasyCockpitAndroid
             // The 50 NM search distance is turned into degrees and applied equally to longitude
             // and latitude. This makes a square box in degrees around the aircraft, and the box is
             // narrower on the ground at high latitudes.
-            double VFRHelperSearchAreaNM = Convert.NauticalMilesToDegreesDistance(50);
+            double searchAreaHalfSizeDegrees = Convert.NauticalMilesToDegreesDistance(50);
             GeoPoint aircraftPos = motionData.Position;
-            GeoPoint topLeft = new GeoPoint(aircraftPos.Lon - VFRHelperSearchAreaNM, aircraftPos.Lat + VFRHelperSearchAreaNM);
-            GeoPoint bottomRight = new GeoPoint(aircraftPos.Lon + VFRHelperSearchAreaNM, aircraftPos.Lat - VFRHelperSearchAreaNM);
+            GeoPoint topLeft = new GeoPoint(aircraftPos.Lon - searchAreaHalfSizeDegrees, aircraftPos.Lat + searchAreaHalfSizeDegrees);
+            GeoPoint bottomRight = new GeoPoint(aircraftPos.Lon + searchAreaHalfSizeDegrees, aircraftPos.Lat - searchAreaHalfSizeDegrees);
             GeoRect geoRect = new GeoRect(topLeft, bottomRight);
 
             // Features are sorted by great-circle distance so the nearest reporting points fill

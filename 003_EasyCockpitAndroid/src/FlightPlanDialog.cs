@@ -48,8 +48,8 @@ namespace EasyCockpitAndroid
         protected override List<Element> GetElements()
 		{
 			FlightPlanElement ele;
-			double sum=0,s;
-			uint tele=0;
+			double totalRange=0,totalRangeUserUnits;
+			uint totalEte=0;
             Element element;
 
             // Runs on every rebuild, so a mismatch prompt can appear again after each Reload until
@@ -83,16 +83,16 @@ namespace EasyCockpitAndroid
 
 					// Totals are summed in base units and converted once at the end, so per-leg
 					// rounding does not add up in the total.
-					sum += theLegInfo.Range;
-					tele += theLegInfo.ETE;
+					totalRange += theLegInfo.Range;
+					totalEte += theLegInfo.ETE;
 				}
 				elements.Add (ele);
 				index++;
 			}
 			ele = new FlightPlanElement ();
-			string total = Utils.FormatTimeInterval (tele, Utils.TimeResolution.HoursMinutes, true);
-			s = EasyCore.Convert.BaseUnitsToUserUnits (Settings.UnitCategory.Distance, sum);
-			string strRange = string.Format ((s >= 1000 ? "{0:F0}" : "{0:F1}"), s);
+			string total = Utils.FormatTimeInterval (totalEte, Utils.TimeResolution.HoursMinutes, true);
+			totalRangeUserUnits = EasyCore.Convert.BaseUnitsToUserUnits (Settings.UnitCategory.Distance, totalRange);
+			string strRange = string.Format ((totalRangeUserUnits >= 1000 ? "{0:F0}" : "{0:F1}"), totalRangeUserUnits);
 			ele.Update ("Totals", strRange, "", "", total);
 			elements.Add (ele);
 
@@ -171,7 +171,7 @@ namespace EasyCockpitAndroid
 
 			// These statics are shared with other callers of the chooser, so they are reset before
 			// each launch.
-			FlightPlanLegChooserDialog.InitLegIndices = null; //default is no selection
+			FlightPlanLegChooserDialog.InitLegIndices = null; // null lists every leg
 			FlightPlanLegChooserDialog.AddAtEndOfFlightPlan = false;
 			StartActivityForResult (typeof(FlightPlanLegChooserDialog), (int)ActivityRequests.FlightLegChooserForABeam);
 		}
@@ -240,7 +240,7 @@ namespace EasyCockpitAndroid
 				return;
 			}
 
-			FlightPlanLegChooserDialog.InitLegIndices = null; //default is no selection
+			FlightPlanLegChooserDialog.InitLegIndices = null; // null lists every leg
 			FlightPlanLegChooserDialog.AddAtEndOfFlightPlan = false;
 			StartActivityForResult (typeof(FlightPlanLegChooserDialog), (int)ActivityRequests.FlightLegChooserForAirspaceIntersection);
 		}
@@ -282,9 +282,9 @@ namespace EasyCockpitAndroid
 		private void OnAirspaceChooserClose( int selectedAirspaceIndex ){
 			if (selectedAirspaceIndex != -1) {
 				FlightPlan flightPlan = FlightPlan.Instance ();
-				var val = _airspaceHits.ElementAt (selectedAirspaceIndex);
-				BasicFeature f = new BasicFeature (val.Item1.ID, val.Item2.Lon, val.Item2.Lat,val.Item1.Frequency);
-				flightPlan.InsertWayPoint (new FlightPlanWayPoint (f), _selectedFlightPlanLeg + 1, null);
+				var airspaceHit = _airspaceHits.ElementAt (selectedAirspaceIndex);
+				BasicFeature intersection = new BasicFeature (airspaceHit.Item1.ID, airspaceHit.Item2.Lon, airspaceHit.Item2.Lat,airspaceHit.Item1.Frequency);
+				flightPlan.InsertWayPoint (new FlightPlanWayPoint (intersection), _selectedFlightPlanLeg + 1, null);
 				Reload ();
 			}
 			// Cleared even on cancel so the chooser does not keep the hits list alive.
@@ -505,16 +505,14 @@ namespace EasyCockpitAndroid
 			if ( _savedFlightPlanNames != null && selectedValIndex >= 0 && selectedValIndex < _savedFlightPlanNames.Count) {    
 
 				string localPath;
-				string fullpath;
 
 				string doneMessage = "";
 				
 				selectedFile = _savedFlightPlanNames [selectedValIndex];
 				localPath = LocalFileStore.Instance ().FilePath (selectedFile);			
-				fullpath =  Path.Combine(localPath);
 				// A return of 0 means no plan was imported; doneMessage then holds the reason
 				// shown to the user.
-				int flightplancount = EasyCore.KmlUtils.ReadKMLLineString ( fullpath, ref doneMessage );
+				int flightplancount = EasyCore.KmlUtils.ReadKMLLineString ( localPath, ref doneMessage );
 				if (flightplancount == 0){
 					Alert.ShowAlert (this,"Kml/Kmz Import Info",doneMessage);
 				} else {
@@ -531,7 +529,7 @@ namespace EasyCockpitAndroid
                 // the import still counts.
                 try
                 {
-                    EasyCore.LocalFileStore.Instance().DeleteFile(fullpath);
+                    EasyCore.LocalFileStore.Instance().DeleteFile(localPath);
                 }
                 catch
                 {
@@ -603,17 +601,16 @@ namespace EasyCockpitAndroid
 			
 			List<IParcelable> list = new List<IParcelable>();
 			Android.Net.Uri uri;
-			foreach ( string flightPlan in emailFlightPlansList ) {
+			foreach ( string flightPlanFile in emailFlightPlansList ) {
 				try	{
-					Java.IO.File file = new Java.IO.File ( LocalFileStore.Instance().FilePath (flightPlan));
+					Java.IO.File file = new Java.IO.File ( LocalFileStore.Instance().FilePath (flightPlanFile));
                     // Files are opened to all readers and shared through a FileProvider URI so the
                     // mail app can read them.
                     file.SetReadable(true, false);
                     uri= AndroidX.Core.Content.FileProvider.GetUriForFile(ApplicationContext, "com.ZenlaLin.EasyCockpit.fileprovider", file);
 
                     list.Add (uri);
-				} catch (Exception e) {
-					string errmsg = e.Message;
+				} catch (Exception) {
 				}
 			}
 			if ( list.Count > 0 ){

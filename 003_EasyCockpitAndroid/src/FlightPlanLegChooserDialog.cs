@@ -27,9 +27,9 @@ namespace EasyCockpitAndroid
             FlightPlan theFlightPlan = FlightPlan.Instance();
             if (InitLegIndices != null)
             {
-                foreach (int lIdx in InitLegIndices)
+                foreach (int legIndex in InitLegIndices)
                 {
-                    AddFlightPlanLeg(theFlightPlan, lIdx, result);
+                    AddFlightPlanLeg(theFlightPlan, legIndex, result);
                 }
             }
             else
@@ -47,11 +47,11 @@ namespace EasyCockpitAndroid
                 result.Add(new CategoryElement(""));
                 // Returns the last waypoint's index, one past the last leg index. For example, 5
                 // waypoints give legs 0–3 and this returns 4.
-                Element useflightplan = new StringElement("Add to end of flight plan", () =>
+                Element addToEndElement = new StringElement("Add to end of flight plan", () =>
                 {
                     this.OnSelected(theFlightPlan.NoofWayPoints - 1);
                 });
-                result.Add(useflightplan);
+                result.Add(addToEndElement);
             }
 
             return result;
@@ -63,11 +63,10 @@ namespace EasyCockpitAndroid
         private void AddFlightPlanLeg(FlightPlan flightPlan, int i, List<Element> elements)
         {
             string elementLabel = string.Format("{0} - {1}", flightPlan.WayPointForIndex(i).Label, flightPlan.WayPointForIndex(i+1).Label);
-            int index = i;
 
             Element legElement = new StringElement(elementLabel, () =>
             {
-                this.OnSelected(index);
+                this.OnSelected(i);
             });
 
             elements.Add(legElement);

@@ -42,7 +42,6 @@ namespace EasyCockpitAndroid
             {
                 // This activity will handle a file with .kml or .kmz extension (refer to intent-filter attributes)
                 Android.Net.Uri fileURI = Intent.Data;
-                string filePath = fileURI.EncodedPath;
 
                 // Storage is set up here because this activity can start the app by itself.
                 if (!EasyCockpitApp.StorageInitOk)

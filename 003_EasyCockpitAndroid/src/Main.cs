@@ -142,10 +142,10 @@ namespace EasyCockpitAndroid
 
             Settings settings = Settings.GetInstance();
 
-			// Longest side in density-independent pixels; 590 or more counts as the default device
-			// type, anything smaller as a smaller screen.
-			int pixelHLarge = (int)(Math.Max(metrics.HeightPixels, metrics.WidthPixels) / metrics.Density);
-			settings.DeviceType = pixelHLarge >= 590 ? Settings.DeviceTypes.TABLET : Settings.DeviceTypes.PHONE;
+			// Longest side in density-independent pixels; 590 or more counts as a tablet, anything
+			// smaller as a phone.
+			int longestSideDp = (int)(Math.Max(metrics.HeightPixels, metrics.WidthPixels) / metrics.Density);
+			settings.DeviceType = longestSideDp >= 590 ? Settings.DeviceTypes.TABLET : Settings.DeviceTypes.PHONE;
 
             _exitPanButton = FindViewById<Button>(Resource.Id.ExitPanButton);
             _exitPanButton.Click += ExitPanButtonClick;
@@ -238,10 +238,10 @@ namespace EasyCockpitAndroid
             //	give people the changce to understant what sim mode means
             if (settings.SimulationMode && !_simModeWarningDisplayed)
             {
-                string promptMessage1 = "To run the demo flight plan, select Demo.";
-                promptMessage1 += "\nTo run a user flight plan, select User. You will need to load a flight plan.";
-                promptMessage1 += "\nTo exit simulation, select Cancel SIM. (You can re-enable SIM mode at any time by tap on Settings and then GPS).";
-                Alert.ShowFunctionSelection(this, "Running in Simulation Mode", promptMessage1, "Demo", "Cancel SIM", "User",
+                string promptMessage = "To run the demo flight plan, select Demo.";
+                promptMessage += "\nTo run a user flight plan, select User. You will need to load a flight plan.";
+                promptMessage += "\nTo exit simulation, select Cancel SIM. (You can re-enable SIM mode at any time by tap on Settings and then GPS).";
+                Alert.ShowFunctionSelection(this, "Running in Simulation Mode", promptMessage, "Demo", "Cancel SIM", "User",
                     () =>
                     {
                         Settings.GetInstance().CurrentSimulationType = Settings.SimulationType.FLY_DEMO_FLIGHTPLAN;
@@ -357,19 +357,17 @@ namespace EasyCockpitAndroid
 
         private void SettingsClick(object sender, EventArgs e)
         {
-            // These literal request codes must match the ActivityRequests values that
-            // OnActivityResult compares against.
-            StartActivityForResult(typeof(SettingsUI), 102);
+            StartActivityForResult(typeof(SettingsUI), (int)ActivityRequests.Settings);
         }
 
         private void LayersClick(object sender, EventArgs e)
         {
-            StartActivityForResult(typeof(ViewSettings), 103);
+            StartActivityForResult(typeof(ViewSettings), (int)ActivityRequests.ViewSettings);
         }
 
         private void FlightPlanClick(object sender, EventArgs e)
         {
-            StartActivityForResult(typeof(FlightPlanDialog), 109);
+            StartActivityForResult(typeof(FlightPlanDialog), (int)ActivityRequests.FlightPlan);
         }
 
         private void FlightLogClick(object sender, EventArgs e)
@@ -379,12 +377,12 @@ namespace EasyCockpitAndroid
 
         private void DirectToClick(object sender, EventArgs e)
         {
-            StartActivityForResult(typeof(DirectTo), 101);
+            StartActivityForResult(typeof(DirectTo), (int)ActivityRequests.DirecTo);
         }
 
         private void MoveToClick(object sender, EventArgs e)
         {
-            StartActivityForResult(typeof(WaypointFinder), 100);
+            StartActivityForResult(typeof(WaypointFinder), (int)ActivityRequests.MoveTo);
         }
 
         private void RMINeedlesClick(object sender, EventArgs e)
@@ -496,8 +494,8 @@ namespace EasyCockpitAndroid
         {
             if (requestAutoZoom)
             {
-                double lat1 = 0, lon1 = 0, range = 0;
-                if (FlightPlan.Instance().GetFlightPlanExtremes(ref lat1, ref lon1, ref range))
+                double centreLat = 0, centreLon = 0, range = 0;
+                if (FlightPlan.Instance().GetFlightPlanExtremes(ref centreLat, ref centreLon, ref range))
                 {
                     Settings settings = Settings.GetInstance();
                     settings.DisplayRange = range;
@@ -506,8 +504,8 @@ namespace EasyCockpitAndroid
                     settings.CurrentDisplayMode = EasyCore.Settings.DisplayMode.NORTH_UP;
                     _toggleNorthUpTrackUp.SetImageResource(Resource.Drawable.NorthUpBackground);
                     // A dummy feature holding only the plan's midpoint, used just to give the pan
-                    // a target; the layer type -1 is passed as it stands.
-                    BasicFeature mid = new BasicFeature("", lon1, lat1, unchecked((LayerType)(-1)), "", "");
+                    // a target.
+                    BasicFeature mid = new BasicFeature("", centreLon, centreLat, LayerType.All, "", "");
                     HandleMoveToRequest(mid);
                 }
             }
@@ -538,9 +536,9 @@ namespace EasyCockpitAndroid
             {
                 // Converts a 32-unit touch radius, scaled like the drawn vectors, from device
                 // pixels to geographic units using the tighter of the two axis scales.
-                double ramp = 32f * Canvas2DRenderer.Scale.Factor / Math.Min(_mapView.GeoToDeviceScaleX, _mapView.GeoToDeviceScaleY);
-                double raar = EasyCore.Settings.GetInstance().RubberBandAirspaceIntersectRadius * Canvas2DRenderer.Scale.Factor / Math.Min(_mapView.GeoToDeviceScaleX, _mapView.GeoToDeviceScaleY);
-                FeatureListMenu.Features = FlightPlan.Instance().ProcessRubberBandingAction(ramp, raar);
+                double hitAreaHalfEdge = MapView.TapHitAreaHalfEdgeLength * Canvas2DRenderer.Scale.Factor / Math.Min(_mapView.GeoToDeviceScaleX, _mapView.GeoToDeviceScaleY);
+                double airspaceIntersectRadius = EasyCore.Settings.GetInstance().RubberBandAirspaceIntersectRadius * Canvas2DRenderer.Scale.Factor / Math.Min(_mapView.GeoToDeviceScaleX, _mapView.GeoToDeviceScaleY);
+                FeatureListMenu.Features = FlightPlan.Instance().ProcessRubberBandingAction(hitAreaHalfEdge, airspaceIntersectRadius);
                 StartActivityForResult(typeof(FeatureListMenu), (int)ActivityRequests.RubberBandPointChooser);
             }
             else
@@ -916,7 +914,7 @@ namespace EasyCockpitAndroid
             // The query result is enumerated again by each Count and First call.
             if (featureList.Count() > 0)
             {
-                // A single feature opens directly, except a UserDefined2 feature, which still goes
+                // A single feature opens directly, except a rubber band waypoint, which still goes
                 // through the list menu.
                 if (featureList.Count() == 1 && featureList.First().LayerType != LayerType.RubberBandUserWaypoints)
                 {
@@ -962,9 +960,9 @@ namespace EasyCockpitAndroid
 
             double range = 0.0;
             string strRange = Utils.FormatDistance(motionData.Position, geoTapLocation, out range);
-            string strLabel0 = String.Format("Distance: {0}", strRange);
+            string distanceLabel = String.Format("Distance: {0}", strRange);
             string strBearing = Utils.FormatBearing(motionData.Position, geoTapLocation, motionData.MagneticVariation);
-            string strLabel1 = String.Format("Bearing: {0}", strBearing);
+            string bearingLabel = String.Format("Bearing: {0}", strBearing);
             string strETA = "";
             // ETA is shown only above taxi speed, which also avoids dividing by a ground speed of
             // zero; otherwise the label stays empty.
@@ -978,7 +976,7 @@ namespace EasyCockpitAndroid
             AlertDialog.Builder sheet = new AlertDialog.Builder(this);
 
             // Only item 0 does anything; the distance, bearing and ETA lines are for display only.
-            sheet.SetItems(new string[] { "Add User Waypoint", strLabel0, strLabel1, strETALabel }, (sender, args) =>
+            sheet.SetItems(new string[] { "Add User Waypoint", distanceLabel, bearingLabel, strETALabel }, (sender, args) =>
             {
                 ActionSheetHandler(args, geoTapLocation);
             });

@@ -182,21 +182,21 @@ namespace EasyCockpitAndroid
 
 			txt.AppendLine("Flight Log : " + fileNameDisplay);
 
-			string flightStartTimeDisplay = "Start Time : ";
+			string timeDisplay = "Start Time : ";
 			// DateTime.MinValue marks an unset time, so the label is left with no value rather
 			// than showing year 1.
 			if (!flightLogInfo.FlightStartTime.Equals(DateTime.MinValue))
 			{
-				flightStartTimeDisplay += flightLogInfo.FlightStartTime.ToString();
+				timeDisplay += flightLogInfo.FlightStartTime.ToString();
 			}
-			txt.AppendLine(flightStartTimeDisplay);
+			txt.AppendLine(timeDisplay);
 			txt.AppendLine("Departure Airfield: " + flightLogInfo.DepartureAirfield);
-			flightStartTimeDisplay = "End Time : ";
+			timeDisplay = "End Time : ";
 			if (!flightLogInfo.FlightEndTime.Equals(DateTime.MinValue))
 			{
-				flightStartTimeDisplay += flightLogInfo.FlightEndTime.ToString();
+				timeDisplay += flightLogInfo.FlightEndTime.ToString();
 			}
-			txt.AppendLine(flightStartTimeDisplay);
+			txt.AppendLine(timeDisplay);
 			txt.AppendLine("Arrival Airfield: " + flightLogInfo.ArrivalAirfield);
 
 			txt.AppendLine("Flight Time : " + Utils.FormatTimeInterval(flightLogInfo.FlightTime, Utils.TimeResolution.HoursMinutesSeconds));

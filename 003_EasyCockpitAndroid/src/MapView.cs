@@ -165,9 +165,6 @@ namespace EasyCockpitAndroid
 		{
 			base.OnFinishInflate();
 
-            int width = Width;
-            int height = Height;
-
             _gestureDetector = new GestureDetector(Context, this);
             _scaleGestureDetector = new ScaleGestureDetector(Context, this);
             _doubleTapDetector = new GestureDetector(Context, this);
@@ -179,8 +176,6 @@ namespace EasyCockpitAndroid
             base.OnLayout(changed, left, top, right, bottom);
 
             // defer init
-            int width = Width;
-            int height = Height;
         }
 
         protected override void OnSizeChanged(int w, int h, int oldw, int oldh)
@@ -282,6 +277,10 @@ namespace EasyCockpitAndroid
             return _mapViewVisible();
         }
 
+        /// <summary>
+        /// Only single-pointer events go to the pan and tap detector, so a second finger stops
+        /// feeding it while the scale detector takes over.
+        /// </summary>
         public override bool OnTouchEvent(MotionEvent e)
         {
             bool result = false;
@@ -436,10 +435,6 @@ namespace EasyCockpitAndroid
             return new ForecastLayerCanvas(parentMap, parentMap.MapDEMLayer, this, LoadBitmaps(iconIDs), LoadBitmaps(descriptorIconIDs));
         }
 
-        /// <summary>
-        /// OnTouchEvent sends only single-pointer events here, so a second finger stops feeding the
-        /// pan and tap detector while the scale detector takes over.
-        /// </summary>
         public ADSBLayer CreateADSBLayer(Map parentMap)
         {
             return new ADSBLayerCanvas(parentMap, this);
@@ -458,10 +453,10 @@ namespace EasyCockpitAndroid
                     renderer = new PolylineRenderer(this, _projection);
                     break;
                 case LayerType.Runways:
-                    MultiRenderer rendererCollection1 = new MultiRenderer();
-                    rendererCollection1.Add(new PolylineRenderer(this, _projection));
-                    rendererCollection1.Add(new RunwayHeadingRenderer(this, _projection));
-                    renderer = rendererCollection1;
+                    MultiRenderer runwayRenderers = new MultiRenderer();
+                    runwayRenderers.Add(new PolylineRenderer(this, _projection));
+                    runwayRenderers.Add(new RunwayHeadingRenderer(this, _projection));
+                    renderer = runwayRenderers;
                     break;
                 case LayerType.Road:
                 case LayerType.Railway:
@@ -495,17 +490,16 @@ namespace EasyCockpitAndroid
                     renderer = new TeepeeRenderer(this, _projection);
                     break;
                 case LayerType.AirfieldHelipad:
-                    IconRenderer iconRenderer = new IconRenderer(LoadBitmap(Resource.Drawable.navigationred), this, _projection, 0.0f, 0.0f);
-                    renderer = iconRenderer;
+                    renderer = new IconRenderer(LoadBitmap(Resource.Drawable.navigationred), this, _projection, 0.0f, 0.0f);
                     break;
                 case LayerType.AirfieldRegistered:
                 case LayerType.AirfieldUnregistered:
                 case LayerType.AirfieldMicrolight:
                     int bitmapRes = layerType == LayerType.AirfieldRegistered ? Resource.Drawable.map_icon_airport : layerType == LayerType.AirfieldUnregistered ? Resource.Drawable.vfrsectorclassg : Resource.Drawable.vfrsectorclasss;
-                    MultiRenderer rendererCollection = new MultiRenderer();
-                    rendererCollection.Add(new IconRenderer(LoadBitmap(bitmapRes), this, _projection, 0.0f, 0.0f));
-                    rendererCollection.Add(new GlidingRangeRenderer(this, _projection));
-                    renderer = rendererCollection;
+                    MultiRenderer airfieldRenderers = new MultiRenderer();
+                    airfieldRenderers.Add(new IconRenderer(LoadBitmap(bitmapRes), this, _projection, 0.0f, 0.0f));
+                    airfieldRenderers.Add(new GlidingRangeRenderer(this, _projection));
+                    renderer = airfieldRenderers;
                     break;
                 case LayerType.ParaHang:
                     renderer = new IconRenderer(LoadBitmap(Resource.Drawable.hazard), this, _projection, 0.0f, 0.0f);
@@ -528,10 +522,10 @@ namespace EasyCockpitAndroid
                     break;
                 case LayerType.FlightPlan:
                 case LayerType.Destinations:
-                    MultiRenderer rendererCollection2 = new MultiRenderer();
-                    rendererCollection2.Add(new PolylineRenderer(this, _projection));
-                    rendererCollection2.Add(new MultiFeaturePointRenderer(new CircleRenderer(this, _projection)));
-                    renderer = rendererCollection2;
+                    MultiRenderer flightPlanRenderers = new MultiRenderer();
+                    flightPlanRenderers.Add(new PolylineRenderer(this, _projection));
+                    flightPlanRenderers.Add(new MultiFeaturePointRenderer(new CircleRenderer(this, _projection)));
+                    renderer = flightPlanRenderers;
                     break;
             }
             return renderer;
@@ -715,11 +709,11 @@ namespace EasyCockpitAndroid
             Matrix inverse = new Matrix(GeoToDeviceTransform);
             inverse.Invert(inverse);
             PointF geoPt =MatrixHelper.TransformPoint(inverse, new PointF(x, y));
-            GeoPoint geoPoint = new GeoPoint((double)geoPt.X, (double)geoPt.Y);
+            GeoPoint geoPoint = new GeoPoint(geoPt.X, geoPt.Y);
 
             // This converts a 32 px half-edge, multiplied by Scale.Factor, into geo units. It uses
-            // the larger of the two axis scales, which is the smaller result, so the hit box is
-            // never wider than 32 px on either axis.
+            // the smaller of the two axis scales, which is the larger result, so the hit box is
+            // at least 32 px on both axes.
             double halfHitSize = MapView.TapHitAreaHalfEdgeLength * Scale.Factor / Math.Min(GeoToDeviceScaleX, GeoToDeviceScaleY);
             GeoPoint intersectPoint;
             FlightPlan.Instance().PointIsOnFlightPlan(geoPoint, halfHitSize, out wptIndex, out routeIndex, out intersectPoint);
@@ -779,7 +773,7 @@ namespace EasyCockpitAndroid
             float x = e.GetX();
             float y = e.GetY();
             PointF geoPt = MatrixHelper.TransformPoint(inverse, new PointF(x, y));
-            GeoPoint geoPoint = new GeoPoint((double)geoPt.X, (double)geoPt.Y);
+            GeoPoint geoPoint = new GeoPoint(geoPt.X, geoPt.Y);
 
             MapNotificationListener.DoubleTap(geoPoint);
             return true;

@@ -63,7 +63,6 @@ namespace EasyCockpitAndroid
                 // This activity will handle a file with .efp extension (Easy Cockie Flight Plan)(refer to intent-filter attributes)
                 // Register the file name specified by the Intent URI to the list of flight plan files
                 Android.Net.Uri fileURI = Intent.Data;
-                string filePath = fileURI.EncodedPath;
 
 				// We can have a file URI if actuall using the Install Data box (scheme == file)
 				// If we are selecting in say Google Drive then it's the 'Content' URI
