@@ -101,10 +101,10 @@ namespace EasyCockpitAndroid
     {
       for (int i = 0; i < _fieldIDs.Length; i++)
       {
-        var caption = savedInstanceState.GetCharSequence(GenerateBundleKey(BundleKeyPrefix + i.ToString(), id));
-        if (caption != null)
+        var value = savedInstanceState.GetCharSequence(GenerateBundleKey(BundleKeyPrefix + i.ToString(), id));
+        if (value != null)
         {
-          _initialValues[i] = caption;
+          _initialValues[i] = value;
         }
       }
     }

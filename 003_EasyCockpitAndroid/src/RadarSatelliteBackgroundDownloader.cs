@@ -101,9 +101,9 @@ namespace EasyCockpitAndroid
         }
 
         /// <summary>
-        /// Returns the local name of the newest listed file with the given extension, which the
-        /// server holds and the app keeps under the local extension (as the download screen does,
-        /// 1230.radar is fetched and saved as 1230.grad), or null when none is listed.
+        /// Returns the local name of the newest listed file with the given extension, which is
+        /// fetched and kept under the local extension (as the download screen does, 1230.radar in
+        /// the list is fetched and saved as 1230.grad), or null when none is listed.
         /// </summary>
         private static async Task<string> DownloadNewest(HttpClient httpClient, string[] files, string listExtension, string localExtension)
         {

@@ -203,7 +203,7 @@ namespace EasyCockpitAndroid
 			using Stream inputImport = ContentResolver.OpenInputStream(uri);
 
             // The waypoint file is always copied under this fixed name, and UserWaypoints
-            // registers it from there.
+            // reads its waypoints from there.
             string importedFile = "temp_import.dat";
 
             // Ensure that we are not overwriting an existing temp_import.dat which could be in use by the UserWaypoints class
@@ -225,7 +225,7 @@ namespace EasyCockpitAndroid
             inputImport.Close();
             importWriter.Close();
 
-            // The file must be registered with the UserWaypoints class (i.e. added to the list of user waypoint files)
+            // The file's waypoints must be added to the UserWaypoints class (and saved with the user waypoints)
             string result = UserWaypoints.Instance().ImportUserWaypoints(importedFile);
 
             Alert.ShowAlert(this, "User Waypoints Import", result);

@@ -123,8 +123,7 @@ namespace EasyCockpitAndroid
 				// Copies the loop counter so each closure keeps its own index; capturing i itself
 				// would hand every button the final count.
 				int waypointIndex = i;
-				NavigationElement button = new NavigationElement (String.Format("{0} - {1}", w.ID, w.Name), () => OnWayPointEdit(waypointIndex));
-				root.Add (button);
+				root.Add (new NavigationElement (String.Format("{0} - {1}", w.ID, w.Name), () => OnWayPointEdit(waypointIndex)));
 				i++;
 			}
 			return root;
@@ -141,8 +140,7 @@ namespace EasyCockpitAndroid
         {
             Intent emailIntent = new Intent(Intent.ActionSend);
             emailIntent.PutExtra(Intent.ExtraSubject, "EasyCockpit user waypoints");
-			string str = "EasyCockpit user waypoint file has been attached. ";
-            emailIntent.PutExtra(Intent.ExtraText, str);
+            emailIntent.PutExtra(Intent.ExtraText, "EasyCockpit user waypoint file has been attached. ");
 			string filename = "user_points.dat";
             if (LocalFileStore.Instance().FileExists(filename))
             {
@@ -355,17 +353,17 @@ namespace EasyCockpitAndroid
 			if (requestCode == LATLON_EDITOR && resultCode == Result.Ok)
 			{
 				Utils.LatLon type = LatLonEditorView.LatLon;
-				double c = LatLonEditorView.Coordinate;
+				double coordinate = LatLonEditorView.Coordinate;
 				// Only a changed value updates the waypoint and the display. Any type other than
 				// Lon is treated as latitude.
-				if (type == Utils.LatLon.Longitude && c != Feature.Lon)
+				if (type == Utils.LatLon.Longitude && coordinate != Feature.Lon)
 				{
-					Feature.Lon = c;
+					Feature.Lon = coordinate;
 					this.ReloadLatLon ();
 				}
-				else if (type != Utils.LatLon.Longitude && c != Feature.Lat)
+				else if (type != Utils.LatLon.Longitude && coordinate != Feature.Lat)
 				{
-					Feature.Lat = c;
+					Feature.Lat = coordinate;
 					this.ReloadLatLon ();
 				}
 			}

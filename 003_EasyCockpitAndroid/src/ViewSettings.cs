@@ -335,7 +335,7 @@ namespace EasyCockpitAndroid
             settings.DisplayFrequencies = _displayFrequencies.Value;
             settings.DisplayGlideRangeRings = _glidingRangeRings.Value;
 
-            LayerType layers = (LayerType)0;
+            LayerType layers = LayerType.None;
             if (_politicalLayer.Value)
             {
                 layers |= LayerType.Political;
@@ -484,8 +484,8 @@ namespace EasyCockpitAndroid
             // A stored range within 0.5 of a preset counts as that preset; otherwise it is
             // inserted and sorted in, so the spinner can show it. For example, a stored 7.2 with
             // presets 5 and 10 gives 5, 7.2, 10.
-            bool hasAsIndex = _possibleRangeSelections.FindIndex(range => Math.Abs(currentRange - range) < 0.5) != -1;
-            if (!hasAsIndex)
+            bool matchesPreset = _possibleRangeSelections.FindIndex(range => Math.Abs(currentRange - range) < 0.5) != -1;
+            if (!matchesPreset)
             {
                 _possibleRangeSelections.Add(currentRange);
                 _possibleRangeSelections.Sort();
@@ -500,17 +500,17 @@ namespace EasyCockpitAndroid
         private int RangeIndex(double selectedRange)
         {
             int index = 0;
-            int foundIndex = 0;
+            int position = 0;
             
             foreach (double range in _possibleRangeSelections)
             {
                 if (Math.Abs(selectedRange - range) < 0.5)
                 {
-                    index = foundIndex;
+                    index = position;
                     break;
                 }
 
-                foundIndex++;
+                position++;
             }
 
             return index;

@@ -157,8 +157,8 @@ namespace EasyCockpitAndroid
             }
             else
             {
-                double userUnit = EasyCore.Convert.BaseUnitsToUserUnits(Settings.UnitCategory.Altitude, feature.Height);
-                elevationString = string.Format("{0}{1}", (int)userUnit, settings.AltitudeUnitDescription(settings.UserAltitudeUnits, true));
+                double elevation = EasyCore.Convert.BaseUnitsToUserUnits(Settings.UnitCategory.Altitude, feature.Height);
+                elevationString = string.Format("{0}{1}", (int)elevation, settings.AltitudeUnitDescription(settings.UserAltitudeUnits, true));
             }
 
             double sunriseTime, sunsetTime;

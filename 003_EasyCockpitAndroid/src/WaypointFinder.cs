@@ -25,7 +25,7 @@ namespace EasyCockpitAndroid
         private ListView _waypointList;
         private EditText _searchEdit;
         private WaypointDisplayItemAdapter _featureAdapter;
-        private WaypointDisplayItem _selectedFeature;
+        private WaypointDisplayItem _selectedItem;
         
         /// <summary>
         /// Static list of the quick-scroll IDs, built once. Its order must stay A to Z, then other,
@@ -108,7 +108,7 @@ namespace EasyCockpitAndroid
                         break;
                     }
                     // The letter comes from the loop index: index 2 gives 'A' + 2 = 'C'.
-                    char firstLetter = (char)((int)'A' + loop);
+                    char firstLetter = (char)('A' + loop);
                     position = _featureAdapter.QuickScrollFilter(firstLetter);
 
                     break;
@@ -117,7 +117,7 @@ namespace EasyCockpitAndroid
             }
             
             // Scrolling resets the filter and the view, so any earlier pick is cleared.
-            _selectedFeature = null;
+            _selectedItem = null;
             FindViewById<ListView>(Resource.Id.waypointList).SetSelectionFromTop(position, 0);
         }
 
@@ -127,7 +127,7 @@ namespace EasyCockpitAndroid
         /// </summary>
         private void SelectClicked(object sender, EventArgs e)
         {
-            if (_selectedFeature != null)
+            if (_selectedItem != null)
             {
                 bool itemSelected = false;
                 int childCount = _waypointList.ChildCount;
@@ -143,7 +143,7 @@ namespace EasyCockpitAndroid
 
                 if (itemSelected)
                 {
-                    SelectedFeature = _selectedFeature._feature;
+                    SelectedFeature = _selectedItem._feature;
                     SetResult(Result.Ok);
                     Finish(); 
                 }
@@ -160,14 +160,14 @@ namespace EasyCockpitAndroid
 
         private void SearchEditTextChanged(object sender, TextChangedEventArgs e)
         {
-            _selectedFeature = null;
+            _selectedItem = null;
             _featureAdapter.Filter(e.Text.ToString());
         }
 
         private void WaypointListItemClick(object sender, AdapterView.ItemClickEventArgs e)
         {
             e.View.Selected = true;
-            _selectedFeature = _featureAdapter[e.Position];
+            _selectedItem = _featureAdapter[e.Position];
         }
     }
 

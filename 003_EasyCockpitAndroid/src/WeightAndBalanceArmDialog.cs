@@ -23,8 +23,7 @@ namespace EasyCockpitAndroid
     private void AddEntry(List<Element?> elements, WeightAndBalanceEntry wb)
     {
       // Arm is shown with one decimal, so 12.34 displays as 12.3.
-      NavigationElement entry = new NavigationElement(wb.Description, wb.Arm.ToString("F1"), () => OnElementTapped(wb));
-      elements.Add(entry);
+      elements.Add(new NavigationElement(wb.Description, wb.Arm.ToString("F1"), () => OnElementTapped(wb)));
     }
 
     private void OnElementTapped(WeightAndBalanceEntry wbEntry)

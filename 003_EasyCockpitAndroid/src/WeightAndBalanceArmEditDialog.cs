@@ -27,7 +27,6 @@ namespace EasyCockpitAndroid
 
     protected override List<Element?> GetElements()
     {
-      EasyCore.Settings settings = EasyCore.Settings.GetInstance();
       _description = new EntryElement("Description", WbEntry.Description, InputTypes.TextFlagNoSuggestions | InputTypes.ClassText, null);
       _arm = new EntryElement("Arm", WbEntry.Arm.ToString("F1"), InputTypes.ClassNumber | InputTypes.NumberFlagDecimal | InputTypes.NumberFlagSigned, null);
 

@@ -13,7 +13,7 @@ namespace EasyCockpitAndroid
     {
         private StringElement _totalWeightElement;
         private StringElement _momentElement;
-        private StringElement _cogArm;
+        private StringElement _cogArmElement;
 
         /// <summary>
         /// One entry per weight item, then totals and a link to edit the arms.
@@ -30,10 +30,10 @@ namespace EasyCockpitAndroid
             elements.Add(new CategoryElement(""));
             _totalWeightElement = new StringElement("Total Weight");
             _momentElement = new StringElement("Moment");
-            _cogArm = new StringElement("CoG Arm");
+            _cogArmElement = new StringElement("CoG Arm");
             elements.Add(_totalWeightElement);
             elements.Add(_momentElement);
-            elements.Add(_cogArm);
+            elements.Add(_cogArmElement);
             // Calculate runs only after the total elements exist, because it writes into them.
             Calculate();
             elements.Add(new CategoryElement(""));
@@ -83,7 +83,7 @@ namespace EasyCockpitAndroid
             }
             _totalWeightElement.Value = totalWeight.ToString("F0");
             _momentElement.Value = moment.ToString("F1");
-            _cogArm.Value = cogArm.ToString("F2");
+            _cogArmElement.Value = cogArm.ToString("F2");
         }
 
         private void OnEditArmSettings()

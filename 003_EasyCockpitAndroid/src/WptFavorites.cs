@@ -61,8 +61,7 @@ namespace EasyCockpitAndroid
                 {
                     // Copies the loop variable so each row's lambda keeps its own index.
                     int waypointIndex = i;
-                    NavigationElement el = new NavigationElement($"{waypoint.Label} - {waypoint.Name}", () => OnEditWaypointFavorite(waypointIndex));
-                    elements.Add(el);
+                    elements.Add(new NavigationElement($"{waypoint.Label} - {waypoint.Name}", () => OnEditWaypointFavorite(waypointIndex)));
                 }
             }
 
